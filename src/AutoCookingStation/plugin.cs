@@ -287,7 +287,7 @@ namespace AutoCookingStation
 
                     // with more than one there often is not room for the whole lot
                     Container destination = StoreRules.PickOutputChest(chests, item, count)
-                                            ?? StoreRules.PickOutputChest(chests, item);
+                                            ?? StoreRules.PickOutputChest(chests, item, 1);
                     if (destination != null)
                     {
                         // When only one fits, the bonus copies are discarded rather than split

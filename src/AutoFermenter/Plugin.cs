@@ -22,7 +22,7 @@ namespace AutoFermenter
     // Fermenters need a mead base put in them and the finished mead taken out. With this mod they do that themselves
     // using the chests around them: an empty fermenter takes a mead base from a nearby chest, and finished mead goes
     // into a nearby chest that already has that kind of mead, falling back to one with room. On by default.
-    public class Plugin : FentetorModule
+    public partial class Plugin : FentetorModule
     {
         /// <summary>
         /// MigrateConfig builds the old config file name from this by swapping its prefix for the

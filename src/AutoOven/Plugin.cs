@@ -25,7 +25,7 @@ namespace AutoOven;
 /// pantry: dough, uncooked pies and unforged gear go in, baked food (and forged gear) comes
 /// out, and ovens add wood (liquid frost for the foundry) while baking. Baked food goes into a
 /// chest that already has that food before a fresh one.</summary>
-public class Plugin : FentetorModule
+public partial class Plugin : FentetorModule
 {
     public const string Guid = "fentetor.valheim.autooven";
     public const string Name = "Fentetor's Auto Oven";

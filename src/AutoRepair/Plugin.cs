@@ -11,7 +11,6 @@ using UnityEngine;
 namespace AutoRepair
 {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency(SolveRa.Plugin.Guid)]
     [BepInDependency("fentetor.valheim.recipesort")]
     public class Plugin : FentetorModule
     {

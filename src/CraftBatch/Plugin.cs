@@ -17,7 +17,7 @@ using UnityEngine;
 namespace CraftBatch
 {
     [BepInPlugin(Guid, Name, Version)]
-    public class Plugin : FentetorModule
+    public partial class Plugin : FentetorModule
     {
         public new const string Guid = "fentetor.valheim.craftbatch";
         public new const string Name = "Fentetor's Craft Batch";

@@ -13,8 +13,6 @@ namespace RestyleItems
     /// styles in the variant dialog. This is only offered at a crafting station that can
     /// make the item.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency(SolveRa.Plugin.Guid)]
-    [BepInDependency(ModuleHarmony.Guid)]
     public class Plugin : FentetorModule
     {
         public const String Guid = "fentetor.valheim.restyleitems";

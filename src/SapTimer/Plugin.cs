@@ -11,8 +11,6 @@ namespace SapTimer
     /// Adds to the hover text of an ancient root how much sap it holds and when it is full,
     /// and to a sap extractor when it collects its next sap and when it is full.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency(SolveRa.Plugin.Guid)]
-    [BepInDependency(ModuleHarmony.Guid)]
     public class Plugin : FentetorModule
     {
         public const String Guid = "fentetor.valheim.saptimer";

@@ -36,6 +36,9 @@ namespace SolveRa
         /// Returns false when that plugin is not installed (or has no instance).</summary>
         protected bool SwitchOffReplaced(string guid, string name) => OtherMods.SwitchOff(guid, name, Logger);
 
+        /// <summary>Lists something this module left to another mod, for the duplicates popup.</summary>
+        protected void ReportReplacedMod(string what) => (Host ?? FentetorPlugin.StartingHost)?.ReportReplaced(what);
+
         ModuleConfig _config;
         // the module's config, or null while it has not been created yet
         internal ModuleConfig ConfigOrNull => _config;

@@ -232,6 +232,13 @@ namespace SolveRa
             }
         }
 
+        /// <summary>Lists something that stayed off because another mod provides it, for the duplicates popup.</summary>
+        internal void ReportReplaced(string what)
+        {
+            var entry = Info.Metadata.Name.Replace("Fentetor's ", "") + "|" + what;
+            if (!Duplicates.Contains(entry)) Duplicates.Add(entry);
+        }
+
         void LeaveToSingle(ModuleInfo module)
         {
             Logger.LogInfo($"{module.Title}: runs as its own mod ({module.OldGuid}), so the copy in {Info.Metadata.Name} stays off.");

@@ -16,21 +16,86 @@ namespace SolveRa {
 internal static class StoreRules {
     static ConfigEntry<bool> _leaveOne;
     static ConfigEntry<bool> _onlyMatching;
-    internal static bool CanDeposit(Inventory inv) {
-        return true;
+    // Local Craft From Storage Prime's container markers, when it is installed. Without it every
+    // chest allows everything and no slot is protected.
+    // Prime is reached through reflection so this mod keeps no reference to it.
+    static bool _resolved;
+    static MethodInfo _readMarker;
+    static PropertyInfo _settings;
+    static PropertyInfo _useMarkers;
+    static PropertyInfo _canDeposit;
+    static PropertyInfo _canWithdraw;
+    static MethodInfo _isProtected;
+    // Resolved once, on first use.
+    static void Resolve() {
+        if (_resolved) return;
+        // Set before the lookups, so a failed or partial lookup is never retried on later calls.
+        _resolved = true;
+        try {
+            Type policy = AccessTools.TypeByName("LocalCraftFromStoragePrime.ContainerPolicyApi");
+            Type marker = AccessTools.TypeByName("LocalCraftFromStoragePrime.ContainerMarkerPolicy");
+            Type plugin = AccessTools.TypeByName("LocalCraftFromStoragePrime.Plugin");
+            if (policy == null || marker == null || plugin == null) return;
+            _readMarker = AccessTools.Method(policy, "ReadMarker", new[] { typeof(Inventory), typeof(bool) });
+            _settings = AccessTools.Property(plugin, "Settings");
+            // Without the settings property there is no UseContainerMarkers to read, and markers
+            // count as on.
+            _useMarkers = _settings != null ? AccessTools.Property(_settings.PropertyType, "UseContainerMarkers") : null;
+            _canDeposit = AccessTools.Property(marker, "CanDeposit");
+            _canWithdraw = AccessTools.Property(marker, "CanWithdraw");
+            _isProtected = AccessTools.Method(marker, "IsProtectedPosition", new[] { typeof(int), typeof(int) });
+        } catch (Exception) {
+            // Prime changed shape. Everything is allowed rather than nothing.
+            _readMarker = null;
+        }
     }
+    static object Marker(Inventory inv) {
+        Resolve();
+        // Any missing member means no marker at all, which every caller reads as "allowed, not
+        // protected".
+        if (_readMarker == null || _canDeposit == null || _canWithdraw == null || _isProtected == null) return null;
+        try {
+            bool useMarkers = true;
+            // Settings is read as a static property, and the flag is read again on every call,
+            // so a toggle made in game is honoured.
+            if (_settings != null && _useMarkers != null) useMarkers = (bool)_useMarkers.GetValue(_settings.GetValue(null));
+            return _readMarker.Invoke(null, new object[] { inv, useMarkers });
+        } catch (Exception) {
+            // A failed invocation counts the same as Prime being absent.
+            return null;
+        }
+    }
+    /// <summary>Whether this chest may be stored into. Asks Prime on every call, so a changed marker is honoured rather than remembered.</summary>
+    internal static bool CanDeposit(Inventory inv) {
+        object marker = Marker(inv);
+        // No marker allows depositing; the cast assumes CanDeposit returns a bool.
+        return marker == null || (bool)_canDeposit.GetValue(marker);
+    }
+    /// <summary>Whether this chest may be taken from.</summary>
     internal static bool CanWithdraw(Inventory inv) {
-        return true;
+        object marker = Marker(inv);
+        return marker == null || (bool)_canWithdraw.GetValue(marker);
     }
     internal static bool CanWithdraw(Container chest) { return !ChestFlags.TakeBlocked(chest); }
+    /// <summary>Whether this item sits in a slot Prime counts as protected.</summary>
     internal static bool IsProtected(Inventory inv, ItemDrop.ItemData item) {
-        return false;
+        return IsProtectedSlot(inv, item.m_gridPos.x, item.m_gridPos.y);
     }
+    /// <summary>The same check for a grid position.</summary>
     internal static bool IsProtectedSlot(Inventory inv, int x, int y) {
-        return false;
+        object marker = Marker(inv);
+        // The defaults are reversed here: with no marker, no slot is protected.
+        return marker != null && (bool)_isProtected.Invoke(marker, new object[] { x, y });
     }
+    /// <summary>
+    /// The protected-slot test for a chest's inventory, read once so a scan can ask it per item. Null when Prime is absent or changed shape.
+    /// </summary>
     internal static Func<int, int, bool> ProtectedSlots(Inventory inv) {
-        return null;
+        object marker = Marker(inv);
+        if (marker == null) return null;
+        // The marker is captured once. A marker changed after this call is not seen by the
+        // returned test.
+        return (x, y) => (bool)_isProtected.Invoke(marker, new object[] { x, y });
     }
     /// <summary>
     /// Both read false until BindRules has created the entries.
@@ -54,8 +119,8 @@ internal static class StoreRules {
     }
     internal static Container PickOutputChest(List<Container> nearestFirst, GameObject prefab, int amount) {
         string name = prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name;
-        var fits = nearestFirst.Where(c => c.GetInventory().CanAddItem(prefab, amount)).ToList();
-        var match = fits.FirstOrDefault(c => c.GetInventory().GetAllItems().Any(i => i?.m_shared != null && i.m_shared.m_name == name));
+        var fits = nearestFirst.Where(c => CanDeposit(c.GetInventory()) && c.GetInventory().CanAddItem(prefab, amount)).ToList();
+        var match = fits.FirstOrDefault(c => c.GetInventory().GetAllItems().Any(i => i?.m_shared != null && i.m_shared.m_name == name && !IsProtected(c.GetInventory(), i)));
         // A chest that already holds the item wins even when it is farther away: if the nearer
         // chest A is empty and B holds the item, B is chosen. With no match, the nearest chest
         // with room is used, or null when OnlyMatching is on.
@@ -171,9 +236,10 @@ internal static class StoreRules {
         foreach (var c in nearestFirst) {
             if (!CanWithdraw(c)) continue;
             var inv = c.GetInventory();
+            if (!CanWithdraw(inv)) continue;
             // Chests that block withdrawal are skipped, as is any item that KeepsLast protects;
             // the search then moves on to the next item or chest.
-            var item = inv.GetAllItems().FirstOrDefault(i => match(i) && !KeepsLast(inv, i));
+            var item = inv.GetAllItems().FirstOrDefault(i => match(i) && !KeepsLast(inv, i) && !IsProtected(inv, i));
             // The clone is made before RemoveOneItem changes or removes the stack.
             if (item != null) { taken = item.Clone(); inv.RemoveOneItem(item); return true; }
         }

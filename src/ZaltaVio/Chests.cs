@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using StoreRules = ZaltaVio.Rules;
+using StoreRules = SolveRa.StoreRules;
 using UnityEngine;
 
 namespace ZaltaVio

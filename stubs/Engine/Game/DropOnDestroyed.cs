@@ -1,0 +1,7 @@
+// Stand-in for the game's DropOnDestroyed: what an object drops when destroyed.
+using UnityEngine;
+
+public class DropOnDestroyed : MonoBehaviour
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}
