@@ -13,14 +13,10 @@ namespace SolveRa
     {
         static readonly Dictionary<string, Dictionary<string, ConfigEntryBase>> Groups = new Dictionary<string, Dictionary<string, ConfigEntryBase>>();
 
-        /// <summary>
-        /// Records one entry in its module's group; a second entry under the same name replaces
-        /// the first, with a warning.
-        /// </summary>
+        /// <summary>Records one entry in its module's group, by name.</summary>
         internal static void Add(string guid, ManualLogSource log, string name, ConfigEntryBase entry)
         {
             if (!Groups.TryGetValue(guid, out var group)) Groups[guid] = group = new Dictionary<string, ConfigEntryBase>();
-            if (group.TryGetValue(name, out var was) && was != entry) log?.LogWarning($"Server-wide setting '{name}' was marked twice: the later one counts.");
             group[name] = entry;
         }
 
