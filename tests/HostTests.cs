@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -50,6 +52,48 @@ namespace Tests
                 Assert.Contains("\n" + title + " = true", World.Cfg.Replace("\r", ""));
             }
             Assert.True(bundle.IsRunning(typeof(AutoFuel.Plugin)));
+        }
+
+        [Fact]
+        public void OldSettingsAreCarriedOverOnceAndFirstTimeStepsRunOnceAcrossStarts()
+        {
+            const string oldKinds = "Weapons, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other";
+            var dir = Directory.CreateTempSubdirectory("fentetor-test-").FullName;
+            File.WriteAllText(Path.Combine(dir, "fentetor.valheim.autofermenter.cfg"),
+                "[General]\nChest range (m) = 20\nFill from chests = false\nSpeed multiplier = 3\nGone setting = 5\n");
+            File.WriteAllText(Path.Combine(dir, ElsaDex.Plugin.Guid + ".cfg"), "[Recipe Sort and Search - Sorting]\nKind order = " + oldKinds
+                + "\n[Recycle Tab - General]\nDeep North gear gives back its mould = false\n");
+            var bundle = World.Start(configDir: dir);
+            var range = Entry<float>("Auto Fermenter - General", "Chest range (m)");
+            var kinds = Entry<string>("Recipe Sort and Search - Sorting", "Kind order");
+            var moulds = Entry<bool>("Recycle Tab - General", "Deep North gear gives back its mould");
+            Assert.Equal(20f, range.Value);
+            Assert.False(Entry<bool>("Auto Fermenter - General", "Fill from chests").Value);
+            Assert.Equal(3f, Entry<float>("Auto Fermenter - General", "Speed multiplier").Value);
+            Assert.True(World.Logged("Auto Fermenter: copied 3 setting(s) from fentetor.valheim.autofermenter.cfg."));
+            Assert.Contains("fentetor.valheim.autofermenter", File.ReadAllLines(Path.Combine(dir, ElsaDex.Plugin.Guid + ".migrated.txt")));
+            Assert.StartsWith("Weapons, Throwables,", kinds.Value);
+            Assert.True(moulds.Value);
+
+            // the player's later choices stand on the next start: nothing is copied or forced again
+            range.Value = 12f;
+            kinds.Value = oldKinds;
+            moulds.Value = false;
+            Frames.Reset();
+            var logged = BepInEx.Logging.Logger.Lines.Count;
+            World.Start(configDir: dir);
+            Assert.NotSame(bundle, World.Bundle);
+            Assert.Equal(12f, Entry<float>("Auto Fermenter - General", "Chest range (m)").Value);
+            Assert.Equal(oldKinds, Entry<string>("Recipe Sort and Search - Sorting", "Kind order").Value);
+            Assert.False(Entry<bool>("Recycle Tab - General", "Deep North gear gives back its mould").Value);
+            Assert.DoesNotContain(BepInEx.Logging.Logger.Lines.Skip(logged), l => l.Contains("copied"));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        static ConfigEntry<T> Entry<T>(string section, string key)
+        {
+            Assert.True(World.Bundle.Config.TryGetEntry<T>(section, key, out var entry), section + "/" + key);
+            return entry;
         }
     }
 }

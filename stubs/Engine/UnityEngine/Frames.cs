@@ -179,7 +179,7 @@ namespace UnityEngine
                     break;
                 case Component c:
                     DestroyComponent(c, c.gameObject.activeInHierarchy);
-                    c.gameObject.m_components.Remove(c);
+                    c.gameObject.m_components.RemoveAll(x => ReferenceEquals(x, c));   // by reference: destroyed objects all compare equal
                     break;
                 default:
                     obj.m_destroyed = true;
