@@ -1,0 +1,99 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class HostTests
+    {
+        static ConfigEntry<bool> Switch(string title)
+        {
+            World.Bundle.Config.TryGetEntry<bool>(SolveRa.FentetorPlugin.ModulesSection, title, out var entry);
+            return entry;
+        }
+
+        [Fact]
+        public void SwitchingAModuleOffAndOnInPlayTearsItDownAndStartsItAfresh()
+        {
+            var bundle = World.Start();
+            var barrel = new GameObject("fermenter").AddComponent<Fermenter>();
+            barrel.m_conversion.Add(new Fermenter.ItemConversion { m_from = World.Item("MeadBaseTasty").GetComponent<ItemDrop>(), m_to = World.Item("MeadTasty").GetComponent<ItemDrop>() });
+            barrel.RPC_AddItem(0, "MeadBaseTasty".GetStableHashCode(), false);
+            var first = bundle.GetComponent<FermenterTimer.Plugin>();
+            Assert.Contains("Ready in", barrel.GetHoverText());
+
+            Switch("Fermenter Timer").Value = false;
+            Frames.Play();
+            Assert.True(first == null);
+            Assert.False(bundle.IsRunning(typeof(FermenterTimer.Plugin)));
+            Assert.DoesNotContain("Ready in", barrel.GetHoverText());
+            Assert.True(World.Logged("Fermenter Timer: switched off."));
+            Assert.Contains("Fermenter Timer = false", World.Cfg);
+
+            Switch("Fermenter Timer").Value = true;
+            Frames.Play();
+            Assert.True(bundle.GetComponent<FermenterTimer.Plugin>() != null);
+            Assert.Contains("Ready in", barrel.GetHoverText());
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void AModuleWhoseRequiredPluginIsMissingStaysOffWithItsSwitchWritten()
+        {
+            var bundle = World.Start(replacements: false);
+            foreach (var (title, type) in new[] { ("Shift Fill From Storage", typeof(ShiftFillFromStorage.Plugin)),
+                         ("Craft From Storage Speedup", typeof(CraftStorageSpeedup.Plugin)), ("Craft Storage Count", typeof(CraftStorageCount.Plugin)) })
+            {
+                Assert.False(bundle.IsRunning(type));
+                Assert.True(bundle.GetComponent(type) == null);
+                Assert.True(World.Logged(title + ": off, needs LuminairPrime.valheim.localcraftfromstorageprime."));
+                Assert.Contains("\n" + title + " = true", World.Cfg.Replace("\r", ""));
+            }
+            Assert.True(bundle.IsRunning(typeof(AutoFuel.Plugin)));
+        }
+
+        [Fact]
+        public void OldSettingsAreCarriedOverOnceAndFirstTimeStepsRunOnceAcrossStarts()
+        {
+            const string oldKinds = "Weapons, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other";
+            var dir = Directory.CreateTempSubdirectory("fentetor-test-").FullName;
+            File.WriteAllText(Path.Combine(dir, "fentetor.valheim.autofermenter.cfg"),
+                "[General]\nChest range (m) = 20\nFill from chests = false\nSpeed multiplier = 3\nGone setting = 5\n");
+            File.WriteAllText(Path.Combine(dir, ElsaDex.Plugin.Guid + ".cfg"), "[Recipe Sort and Search - Sorting]\nKind order = " + oldKinds
+                + "\n[Recycle Tab - General]\nDeep North gear gives back its mould = false\n");
+            var bundle = World.Start(configDir: dir);
+            var range = Entry<float>("Auto Fermenter - General", "Chest range (m)");
+            var kinds = Entry<string>("Recipe Sort and Search - Sorting", "Kind order");
+            var moulds = Entry<bool>("Recycle Tab - General", "Deep North gear gives back its mould");
+            Assert.Equal(20f, range.Value);
+            Assert.False(Entry<bool>("Auto Fermenter - General", "Fill from chests").Value);
+            Assert.Equal(3f, Entry<float>("Auto Fermenter - General", "Speed multiplier").Value);
+            Assert.True(World.Logged("Auto Fermenter: copied 3 setting(s) from fentetor.valheim.autofermenter.cfg."));
+            Assert.Contains("fentetor.valheim.autofermenter", File.ReadAllLines(Path.Combine(dir, ElsaDex.Plugin.Guid + ".migrated.txt")));
+            Assert.StartsWith("Weapons, Throwables,", kinds.Value);
+            Assert.True(moulds.Value);
+
+            // the player's later choices stand on the next start: nothing is copied or forced again
+            range.Value = 12f;
+            kinds.Value = oldKinds;
+            moulds.Value = false;
+            Frames.Reset();
+            var logged = BepInEx.Logging.Logger.Lines.Count;
+            World.Start(configDir: dir);
+            Assert.NotSame(bundle, World.Bundle);
+            Assert.Equal(12f, Entry<float>("Auto Fermenter - General", "Chest range (m)").Value);
+            Assert.Equal(oldKinds, Entry<string>("Recipe Sort and Search - Sorting", "Kind order").Value);
+            Assert.False(Entry<bool>("Recycle Tab - General", "Deep North gear gives back its mould").Value);
+            Assert.DoesNotContain(BepInEx.Logging.Logger.Lines.Skip(logged), l => l.Contains("copied"));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        static ConfigEntry<T> Entry<T>(string section, string key)
+        {
+            Assert.True(World.Bundle.Config.TryGetEntry<T>(section, key, out var entry), section + "/" + key);
+            return entry;
+        }
+    }
+}
