@@ -1,0 +1,116 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // A small world for the station modules: a player, the game session, built chests and stations made from prefabs.
+    static class Yard
+    {
+        public static Player Start()
+        {
+            World.Start();
+            if (Game.instance == null) new GameObject("_Game").AddComponent<Game>();
+            return World.Player(Vector3.zero);
+        }
+
+        // A chest the player built (a piece), holding the given stacks.
+        public static Container Chest(Vector3 at, params (GameObject item, int count)[] stacks)
+        {
+            var go = new GameObject("piece_chest_wood");
+            go.transform.position = at;
+            go.AddComponent<Piece>().SetCreator(1L);
+            var chest = go.AddComponent<Container>();
+            foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
+            return chest;
+        }
+
+        // A station placed from a prefab of that name, as the game places it (its fields set before it wakes).
+        public static GameObject Place(string prefab, Vector3 at, Action<GameObject> build)
+        {
+            var go = Frames.MakePrefab(new GameObject(prefab));
+            build(go);
+            return UnityEngine.Object.Instantiate(go, at, Quaternion.identity);
+        }
+
+        public static ItemDrop Drop(this GameObject item) => item.GetComponent<ItemDrop>();
+
+        // A smelter-like station (a windmill when so named) turning each input into its product, burning fuel if given.
+        public static Smelter Smelter(string prefab, Vector3 at, GameObject fuel, params (GameObject from, GameObject to)[] conversions) =>
+            Place(prefab, at, go =>
+            {
+                if (prefab == "windmill") go.AddComponent<Windmill>();
+                var s = go.AddComponent<Smelter>();
+                s.m_fuelItem = fuel?.Drop();
+                if (fuel == null) s.m_maxFuel = 0;
+                if (conversions.Length == 0) s.m_maxOre = 0;
+                foreach (var (from, to) in conversions)
+                    s.m_conversion.Add(new Smelter.ItemConversion { m_from = from?.Drop(), m_to = to.Drop() });
+            }).GetComponent<Smelter>();
+
+        public static ZDO Zdo(this Component station) => station.GetComponent<ZNetView>().GetZDO();
+    }
+
+    public class AutoProcessingTests
+    {
+        [Fact]
+        public void StationsFillAndFuelThemselvesFromChestsInRangeEachKindUnderItsOwnSwitches()
+        {
+            Yard.Start();
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal", 50);
+            GameObject wood = World.Item("Wood"), flax = World.Item("Flax"), thread = World.Item("LinenThread");
+            GameObject tissue = World.Item("Softtissue"), sap = World.Item("Sap"), eitr = World.Item("Eitr");
+            GameObject barley = World.Item("Barley"), flour = World.Item("BarleyFlour"), ice = World.Item("FreezeGland");
+            var chest = Yard.Chest(new Vector3(0, 0, 0), (ore, 20), (coal, 30), (wood, 10), (flax, 5), (tissue, 4), (sap, 10));
+            var second = Yard.Chest(new Vector3(1, 0, 1), (barley, 7), (ice, 30));
+            var furnace = Yard.Smelter("smelter", new Vector3(3, 0, 0), coal, (ore, copper));
+            var kiln = Yard.Smelter("charcoal_kiln", new Vector3(-3, 0, 0), null, (wood, coal));
+            var wheel = Yard.Smelter("piece_spinningwheel", new Vector3(0, 0, 3), null, (flax, thread));
+            var refinery = Yard.Smelter("eitrrefinery", new Vector3(0, 0, -3), sap, (tissue, eitr));
+            var windmill = Yard.Smelter("windmill", new Vector3(2, 0, 2), null, (barley, flour));
+            var frostKiln = Yard.Smelter("piece_frostkiln", new Vector3(-2, 0, 2), ice);
+            var far = Yard.Smelter("smelter", new Vector3(30, 0, 0), coal, (ore, copper));
+
+            Frames.Play();
+
+            Assert.Equal(20, furnace.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(20f, furnace.Zdo().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(0, kiln.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(5, wheel.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(4, refinery.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(4f, refinery.Zdo().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(7, windmill.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(30f, frostKiln.Zdo().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(0, far.Zdo().GetInt(ZDOVars.s_queued));
+            var inv = chest.GetInventory();
+            Assert.Equal(0, inv.Count(ore));
+            Assert.Equal(10, inv.Count(coal));
+            Assert.Equal(10, inv.Count(wood));
+            Assert.Equal(6, inv.Count(sap));
+            Assert.Empty(second.GetInventory().GetAllItems());
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void OutputGoesToTheChestHoldingItElseTheNearestWithRoomAndWithNoChestItDrops()
+        {
+            Yard.Start();
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            var near = Yard.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 3));
+            var holder = Yard.Chest(new Vector3(8, 0, 0), (copper, 1));
+            Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+            var lonely = Yard.Smelter("smelter", new Vector3(100, 0, 0), coal, (ore, copper));
+            lonely.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
+            lonely.m_nview.InvokeRPC("RPC_AddFuel");
+
+            Frames.PlayFor(40f, 1f);
+
+            Assert.Equal(4, holder.GetInventory().Count(copper));
+            Assert.Equal(0, near.GetInventory().Count(copper));
+            var dropped = Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            Assert.Equal("Copper(Clone)", dropped.name);
+            Assert.True(Vector3.Distance(dropped.transform.position, lonely.transform.position) < 1f);
+            Assert.True(World.Logged("No chest with room for 1 Copper"));
+        }
+    }
+}
