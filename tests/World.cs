@@ -59,6 +59,7 @@ namespace Tests
         {
             var go = new GameObject("piece_chest_wood");
             go.transform.position = at;
+            go.AddComponent<Piece>();
             var chest = go.AddComponent<Container>();
             foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
             return chest;
