@@ -69,5 +69,49 @@ namespace Tests
             Assert.False(World.Logged("Oven at"));
             Assert.Empty(Debug.Exceptions);
         }
+
+        [Fact]
+        public void ShiftUseOnTheFuelSwitchFillsTheOvenFromTheBagThenChestsNearThePlayer()
+        {
+            var player = Start();
+            World.Bundle.Config.Bind("0 - Sub-mods", "Craft From Chests", true).Value = false;
+            Frames.Play();
+            var oven = Oven("piece_oven");
+            player.transform.position = new Vector3(0, 0, -30);
+            var chest = World.Chest(new Vector3(0, 0, -32), (_wood, 20));
+            player.GetInventory().AddItem(_wood, 3);
+            var fuelSwitch = oven.m_addFuelSwitch;
+            Assert.Contains("\n[<color=yellow><b>Shift + $KEY_Use</b></color>] Add max", fuelSwitch.GetHoverText());
+
+            Assert.True(fuelSwitch.Interact(player, false, false));
+            Assert.Equal(1f, oven.GetFuel());
+            Assert.Equal("$msg_added $item_wood", player.LastMessage);
+
+            Input.Hold(KeyCode.LeftShift);
+            Assert.True(fuelSwitch.Interact(player, false, false));
+            Assert.Equal(10f, oven.GetFuel());
+            Assert.Equal(0, player.GetInventory().Count(_wood));
+            Assert.Equal(13, chest.GetInventory().Count(_wood));
+            Assert.Equal("$msg_added $item_wood x9 (7 from chests)", player.LastMessage);
+        }
+
+        [Fact]
+        public void SpeedSettingsMakeStoneOvensAndTheFrostFoundryBakeFaster()
+        {
+            Start();
+            Set("Stone oven speed multiplier", 2f);
+            Set("Frost foundry speed multiplier", 4f);
+            var ovens = new[] { Oven("piece_oven"), Oven("piece_FrostFoundry"), Oven("piece_other_oven") };
+            foreach (var oven in ovens)
+            {
+                oven.m_nview.InvokeRPC("RPC_AddFuel");
+                oven.m_nview.InvokeRPC("RPC_AddItem", "BreadDough", false);
+            }
+            Frames.Play();
+            Frames.PlayFor(3f, 0.5f);
+            Assert.Equal(new[] { "BreadDough", "Bread", "BreadDough" }, System.Array.ConvertAll(ovens, o => o.m_nview.GetZDO().GetString("slot0")));
+            Frames.PlayFor(3f, 0.5f);
+            Assert.Equal(new[] { "Bread", "Bread", "BreadDough" }, System.Array.ConvertAll(ovens, o => o.m_nview.GetZDO().GetString("slot0")));
+        }
     }
 }
