@@ -1,0 +1,107 @@
+// The crafting window's sub-mods (Recipe Sort and Search, Recycle Tab, Auto Repair, Restyle Items, Craft Batch), played
+// through the stand-in InventoryGui at a station.
+using System.Linq;
+using BepInEx.Configuration;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using ItemType = ItemDrop.ItemData.ItemType;
+
+namespace Tests
+{
+    public class CraftingWindowTests
+    {
+        static void Set(string section, string key, object value) =>
+            World.Bundle.Config[new ConfigDefinition(section, key)].BoxedValue = value;
+
+        static CraftingStation Station(string name = "workbench", int level = 3)
+        {
+            var station = new GameObject("piece_" + name).AddComponent<CraftingStation>();
+            station.m_name = "$piece_" + name;
+            station.m_level = level;
+            return station;
+        }
+
+        static Recipe Recipe(GameObject item, CraftingStation station, params (GameObject item, int amount, int perLevel)[] needs)
+        {
+            var recipe = new Recipe { m_item = item.GetComponent<ItemDrop>(), m_craftingStation = station };
+            recipe.m_resources = needs.Select(n => new Piece.Requirement { m_resItem = n.item.GetComponent<ItemDrop>(), m_amount = n.amount, m_amountPerLevel = n.perLevel }).ToArray();
+            ObjectDB.instance.m_recipes.Add(recipe);
+            return recipe;
+        }
+
+        static GameObject Gear(string name, ItemType type = ItemType.OneHandedWeapon, int maxQuality = 4)
+        {
+            var gear = World.Item(name, 1, type);
+            var shared = gear.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_maxQuality = maxQuality;
+            shared.m_useDurability = true;
+            return gear;
+        }
+
+        static InventoryGui Gui() => new GameObject("InventoryGui").AddComponent<InventoryGui>();
+
+        static string Name(GameObject row) => row.transform.Find("name").GetComponent<TMP_Text>().text;
+
+        static void Craft(InventoryGui gui, GameObject row)
+        {
+            row.GetComponent<Button>().onClick.Invoke();
+            gui.m_craftButton.onClick.Invoke();
+            Frames.PlayFor(2.1f, 0.5f);
+        }
+
+        [Fact]
+        public void RecycleTabListsTheBagAndGivesBackTheReturnShare()
+        {
+            World.Start();
+            Set("Recycle Tab - General", "Materials returned (%)", 50);
+            var wood = World.Item("Wood");
+            var sword = Gear("Sword");
+            var station = Station();
+            var mould = World.Item("MoldSword");
+            var recipe = Recipe(sword, station, (wood, 10, 6), (mould, 2, 0));
+            var player = World.Player(Vector3.zero);
+            player.AddKnownRecipe(recipe);
+            player.SetCraftingStation(station);
+            var bag = player.GetInventory();
+            var kept = bag.AddItem("Sword", 1, 2, 0, 1, "Player");
+            kept.m_gridPos = new Vector2i(0, 1);
+            var onHotbar = bag.AddItem("Sword", 1, 1, 0, 1, "Player");
+            var gui = Gui();
+            gui.Show(null);
+
+            var tab = gui.m_tabUpgrade.transform.parent.Find("RecycleTab").GetComponent<Button>();
+            Assert.True(tab.gameObject.activeSelf);
+            tab.onClick.Invoke();
+            Assert.Equal(new[] { kept }, gui.m_availableRecipes.Select(p => p.ItemData));
+            var toggle = gui.m_craftButton.transform.parent.Find("RecycleShowEquipped").GetComponent<Button>();
+            toggle.onClick.Invoke();
+            Assert.Equal(2, gui.m_availableRecipes.Count);
+            Assert.Contains("(Hotbar)", Name(gui.m_availableRecipes.Single(p => p.ItemData == onHotbar).InterfaceElement));
+
+            // quality 2 drops to 1 and gives back half of the upgrade's 6 wood
+            Craft(gui, gui.m_availableRecipes.Single(p => p.ItemData == kept).InterfaceElement);
+            Assert.Equal(1, kept.m_quality);
+            Assert.Equal(3, bag.Count(wood));
+
+            // the hotbar sword asks first; yes recycles it away for half of 10 wood and the mould in full
+            onHotbar.m_equipped = true;
+            gui.m_availableRecipes.Single(p => p.ItemData == onHotbar).InterfaceElement.GetComponent<Button>().onClick.Invoke();
+            var popups = new GameObject("UnifiedPopup").AddComponent<UnifiedPopup>();
+            gui.m_craftButton.onClick.Invoke();
+            Assert.True(gui.m_craftTimer < 0f);
+            ((YesNoPopup)UnifiedPopup.Popups.Single()).Yes();
+            Frames.PlayFor(2.1f, 0.5f);
+            Assert.False(bag.ContainsItem(onHotbar));
+            Assert.Equal(8, bag.Count(wood));
+            Assert.Equal(2, bag.Count(mould));
+            Assert.Equal("Recycled $item_sword", player.LastMessage);
+
+            gui.m_tabCraft.onClick.Invoke();
+            Assert.True(tab.interactable);
+            Assert.Equal(new[] { recipe }, gui.m_availableRecipes.Select(p => p.Recipe));
+            Assert.Empty(Debug.Exceptions);
+        }
+    }
+}
