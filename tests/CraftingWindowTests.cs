@@ -103,5 +103,48 @@ namespace Tests
             Assert.Equal(new[] { recipe }, gui.m_availableRecipes.Select(p => p.Recipe));
             Assert.Empty(Debug.Exceptions);
         }
+
+        [Fact]
+        public void AutoRepairRepairsOnOpeningAndChargesCoinsByBiomeQualityAndWear()
+        {
+            World.Start();
+            Set("Auto Repair - Repair cost", "Repairs cost coins", true);
+            Set("Auto Repair - Repair cost", "Coins per biome", "Black Forest 10");
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            var amber = World.Item("Amber"); // found in Black Forest places
+            var coins = World.Item("Coins", 999);
+            var station = Station();
+            var player = World.Player(Vector3.zero);
+            player.SetCraftingStation(station);
+            var bag = player.GetInventory();
+            ItemDrop.ItemData Worn(GameObject gear, int quality, float durability)
+            {
+                Recipe(gear, station, (amber, 1, 1));
+                var item = bag.AddItem(gear.name, 1, quality, 0, 1, "Player");
+                item.m_durability = durability;
+                return item;
+            }
+            var axe = Worn(Gear("Axe"), 1, 0f);
+            var sword = Worn(Gear("Sword"), 3, 100f); // half of 200
+            sword.m_equipped = true;
+            var hammer = Worn(Gear("Hammer", ItemType.Tool), 1, 10f);
+            bag.AddItem(coins, 10);
+            var gui = Gui();
+
+            // the equipped sword first: 10 x (1 + 2 x 50%) x half worn = 10; the hammer is free; the axe waits
+            gui.Show(null);
+            Assert.Equal("Repaired 2 items for 10 coins. 1 more needs 10 coins (you have 0)", player.LastMessage);
+            Assert.Equal(200f, sword.m_durability);
+            Assert.Equal(hammer.GetMaxDurability(), hammer.m_durability);
+            Assert.Equal(0f, axe.m_durability);
+
+            gui.RepairOneItem();
+            Assert.Equal("Repairing the $item_axe costs 10 coins (you have 0)", player.LastMessage);
+            Assert.Equal(0f, axe.m_durability);
+            bag.AddItem(coins, 12);
+            gui.RepairOneItem();
+            Assert.Equal(axe.GetMaxDurability(), axe.m_durability);
+            Assert.Equal(2, bag.Count(coins));
+        }
     }
 }
