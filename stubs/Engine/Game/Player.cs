@@ -19,6 +19,7 @@ public class Player : Humanoid
     public readonly List<(MessageHud.MessageType Type, string Text)> Messages = new List<(MessageHud.MessageType, string)>();
 
     private List<Food> m_foods = new List<Food>();
+    private float m_foodRegenTimer;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private CraftingStation m_currentStation;
@@ -165,6 +166,11 @@ public class Player : Humanoid
             food.m_stamina = s.m_foodStamina * left;
             food.m_eitr = s.m_foodEitr * left;
         }
+        // every 10 s the foods' healing per tick heals the player
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < 10f) return;
+        m_foodRegenTimer = 0f;
+        foreach (var food in m_foods) m_health += food.m_item.m_shared.m_foodRegen;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
