@@ -12,6 +12,13 @@ namespace Tests
 {
     public class CraftingWindowTests
     {
+        // the bundle loaded in a world with its zone system (the game always has one)
+        static void Start()
+        {
+            World.Start();
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        }
+
         static void Set(string section, string key, object value) =>
             World.Bundle.Config[new ConfigDefinition(section, key)].BoxedValue = value;
 
@@ -54,7 +61,7 @@ namespace Tests
         [Fact]
         public void RecycleTabListsTheBagAndGivesBackTheReturnShare()
         {
-            World.Start();
+            Start();
             Set("Recycle Tab - General", "Materials returned (%)", 50);
             var wood = World.Item("Wood");
             var sword = Gear("Sword");
@@ -107,10 +114,9 @@ namespace Tests
         [Fact]
         public void AutoRepairRepairsOnOpeningAndChargesCoinsByBiomeQualityAndWear()
         {
-            World.Start();
+            Start();
             Set("Auto Repair - Repair cost", "Repairs cost coins", true);
             Set("Auto Repair - Repair cost", "Coins per biome", "Black Forest 10");
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             var amber = World.Item("Amber"); // found in Black Forest places
             var coins = World.Item("Coins", 999);
             var station = Station();
@@ -145,6 +151,43 @@ namespace Tests
             gui.RepairOneItem();
             Assert.Equal(axe.GetMaxDurability(), axe.m_durability);
             Assert.Equal(2, bag.Count(coins));
+        }
+
+        [Fact]
+        public void CraftBatchMakesTheShiftAndBigBatchAmountsFromTheSettings()
+        {
+            Start();
+            Set("Craft Batch - Crafting", "Shift amount", 3);
+            Set("Craft Batch - Crafting", "Ctrl+Shift amount", 7);
+            Set("Craft Batch - Crafting", "Big batch key", KeyCode.LeftAlt);
+            var wood = World.Item("Wood", 100);
+            var plank = World.Item("Plank", 100);
+            var station = Station();
+            var player = World.Player(Vector3.zero);
+            player.AddKnownRecipe(Recipe(plank, station, (wood, 2, 0)));
+            player.SetCraftingStation(station);
+            player.GetInventory().AddItem(wood, 100);
+            var gui = Gui();
+            gui.Show(null);
+            var row = gui.m_availableRecipes.Single().InterfaceElement;
+
+            Input.Hold(KeyCode.LeftShift);
+            Input.Hold(KeyCode.LeftAlt);
+            Frames.Play();
+            var amount = gui.m_recipeRequirementList[0].transform.Find("res_amount").GetComponent<TMP_Text>();
+            Assert.Equal("14", amount.text);
+            Assert.True(amount.enableAutoSizing);
+            Assert.Equal(10f, amount.fontSizeMin);
+
+            Input.Hold(KeyCode.LeftShift);
+            Craft(gui, row);
+            Assert.Equal(3, player.GetInventory().Count(plank));
+            Input.Hold(KeyCode.LeftShift);
+            Input.Hold(KeyCode.LeftAlt);
+            Craft(gui, gui.m_availableRecipes.Single().InterfaceElement);
+            Assert.Equal(10, player.GetInventory().Count(plank));
+            Assert.Equal(80, player.GetInventory().Count(wood));
+            Assert.Empty(Debug.Exceptions);
         }
     }
 }
