@@ -51,6 +51,11 @@ namespace Tests
 
         static string Name(GameObject row) => row.transform.Find("name").GetComponent<TMP_Text>().text;
 
+        // The recipe list as shown from the top: rows by name (without "$item_") and kind headings.
+        static string List(InventoryGui gui) => string.Join(", ", gui.m_recipeListRoot.Cast<Transform>()
+            .Where(t => t != null && t.gameObject.activeSelf).OrderBy(t => -((RectTransform)t).anchoredPosition.y)
+            .Select(t => (t.Find("name") ?? t.Find("text")).GetComponent<TMP_Text>().text.Replace("$item_", "")));
+
         static void Craft(InventoryGui gui, GameObject row)
         {
             row.GetComponent<Button>().onClick.Invoke();
@@ -188,6 +193,44 @@ namespace Tests
             Assert.Equal(10, player.GetInventory().Count(plank));
             Assert.Equal(80, player.GetInventory().Count(wood));
             Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void RecipeSortOrdersByKindTypeBiomeAndNameUnderKindHeadings()
+        {
+            Start();
+            Set("Recipe Sort and Search - Sorting", "Kind order", "Armor, Weapons");
+            var amber = World.Item("Amber"); // found in Black Forest places
+            var flax = World.Item("Flax"); // found in Plains places
+            var station = Station();
+            var player = World.Player(Vector3.zero);
+            player.SetCraftingStation(station);
+            void Known(string name, ItemType type, Skills.SkillType skill, GameObject from)
+            {
+                var item = World.Item(name, 1, type);
+                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = skill;
+                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash = 10f;
+                player.AddKnownRecipe(Recipe(item, station, (from, 1, 1)));
+            }
+            Known("Rope", ItemType.Material, Skills.SkillType.None, flax);
+            Known("Blade", ItemType.OneHandedWeapon, Skills.SkillType.Swords, flax);
+            Known("Sword", ItemType.OneHandedWeapon, Skills.SkillType.Swords, amber);
+            Known("Axe", ItemType.OneHandedWeapon, Skills.SkillType.Axes, amber);
+            Known("Helmet", ItemType.Helmet, Skills.SkillType.None, flax);
+            Known("Cape", ItemType.Shoulder, Skills.SkillType.None, amber);
+            var gui = Gui();
+            gui.Show(null);
+            Assert.Equal("Armor, helmet, cape, Weapons, sword, blade, axe, Materials, rope", List(gui));
+
+            Set("Recipe Sort and Search - Sorting", "Sort by type", false);
+            Assert.Equal("Armor, cape, helmet, Weapons, axe, sword, blade, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Sorting", "Newest biome first", true);
+            Assert.Equal("Armor, helmet, cape, Weapons, blade, axe, sword, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Sorting", "Sort by kind", false);
+            Assert.Equal("blade, helmet, rope, axe, cape, sword", List(gui));
+            player.GetInventory().AddItem(amber, 1);
+            Set("Recipe Sort and Search - Sorting", "Craftable first", true);
+            Assert.Equal("axe, cape, sword, blade, helmet, rope", List(gui));
         }
     }
 }
