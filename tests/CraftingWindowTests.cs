@@ -232,5 +232,48 @@ namespace Tests
             Set("Recipe Sort and Search - Sorting", "Craftable first", true);
             Assert.Equal("axe, cape, sword, blade, helmet, rope", List(gui));
         }
+
+        [Fact]
+        public void RestyleKeyOverAnItemAtItsStationPicksItsStyle()
+        {
+            Start();
+            var station = Station();
+            var shield = Gear("Shield", ItemType.Shield);
+            shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_variants = 3;
+            Recipe(shield, station);
+            var player = World.Player(Vector3.zero);
+            player.SetCraftingStation(station);
+            var bag = player.GetInventory();
+            var item = bag.AddItem("Shield", 1, 1, 0, 1, "Player");
+            player.EquipItem(item);
+            bag.AddItem(World.Item("Rope"), 1);
+            var gui = Gui();
+            gui.Show(null);
+            void Press(int x)
+            {
+                gui.m_playerGrid.Hover(x, 0);
+                Input.Hold(KeyCode.R);
+                Frames.Play();
+                Frames.Play();
+            }
+
+            Press(0);
+            var saved = false;
+            bag.m_onChanged += () => saved = true;
+            Assert.True(gui.m_variantDialog.gameObject.activeSelf);
+            gui.m_variantDialog.Select(2);
+            Assert.Equal(2, item.m_variant);
+            Assert.True(saved);
+            Assert.True(item.m_equipped);
+            Assert.Equal(0, gui.m_craftVariant);
+            Assert.Equal("Style changed", player.LastMessage);
+
+            Press(1);
+            Assert.Equal("This item has no other styles", player.LastMessage);
+            player.SetCraftingStation(null);
+            Press(0);
+            Assert.Equal("Restyle at a $piece_workbench", player.LastMessage);
+            Assert.False(gui.m_variantDialog.gameObject.activeSelf);
+        }
     }
 }
