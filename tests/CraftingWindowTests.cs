@@ -195,13 +195,9 @@ namespace Tests
             Assert.Empty(Debug.Exceptions);
         }
 
-        [Fact]
-        public void RecipeSortOrdersByKindTypeBiomeAndNameUnderKindHeadings()
+        // A player at a workbench knowing six recipes of Black Forest amber or Plains flax: a material, weapons and armor.
+        static Player Armoury(GameObject amber, GameObject flax)
         {
-            Start();
-            Set("Recipe Sort and Search - Sorting", "Kind order", "Armor, Weapons");
-            var amber = World.Item("Amber"); // found in Black Forest places
-            var flax = World.Item("Flax"); // found in Plains places
             var station = Station();
             var player = World.Player(Vector3.zero);
             player.SetCraftingStation(station);
@@ -218,6 +214,16 @@ namespace Tests
             Known("Axe", ItemType.OneHandedWeapon, Skills.SkillType.Axes, amber);
             Known("Helmet", ItemType.Helmet, Skills.SkillType.None, flax);
             Known("Cape", ItemType.Shoulder, Skills.SkillType.None, amber);
+            return player;
+        }
+
+        [Fact]
+        public void RecipeSortOrdersByKindTypeBiomeAndNameUnderKindHeadings()
+        {
+            Start();
+            Set("Recipe Sort and Search - Sorting", "Kind order", "Armor, Weapons");
+            var amber = World.Item("Amber"); // found in Black Forest places
+            var player = Armoury(amber, World.Item("Flax")); // flax: found in Plains places
             var gui = Gui();
             gui.Show(null);
             Assert.Equal("Armor, helmet, cape, Weapons, sword, blade, axe, Materials, rope", List(gui));
@@ -274,6 +280,43 @@ namespace Tests
             Press(0);
             Assert.Equal("Restyle at a $piece_workbench", player.LastMessage);
             Assert.False(gui.m_variantDialog.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void RecipeSearchBoxFiltersByEveryWordAndTakesTheKeysWhileTyping()
+        {
+            Start();
+            new GameObject("TextInput").AddComponent<TextInput>();
+            new GameObject("Chat").AddComponent<Chat>();
+            Armoury(World.Item("Amber"), World.Item("Flax"));
+            var gui = Gui();
+            gui.Show(null);
+            var box = gui.m_crafting.Find("FentetorRecipeSearch").GetComponent<TMP_InputField>();
+            Frames.Play();
+            Frames.Play();
+            Assert.True(box.isFocused);
+            Assert.True(Chat.instance.HasFocus());
+
+            box.text = "sw";
+            Assert.Equal("Weapons, sword", List(gui));
+            box.text = "amber  armor";
+            Assert.Equal("Armor, cape", List(gui));
+            box.text = "plains";
+            Assert.Equal("Weapons, blade, Armor, helmet, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Search", "Search ingredients too", false);
+            Assert.Equal("", List(gui));
+            box.transform.Find("Clear").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal("", box.text);
+            Assert.Equal(6, gui.m_availableRecipes.Count);
+
+            // the Use key types into the box instead of closing the window; Escape closes it
+            Input.Hold(KeyCode.E);
+            Frames.Play();
+            Assert.True(InventoryGui.IsVisible());
+            Input.Hold(KeyCode.Escape);
+            Frames.Play();
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Empty(Debug.Exceptions);
         }
     }
 }
