@@ -12,6 +12,13 @@ namespace Tests
 {
     public class CraftingWindowTests
     {
+        // the bundle loaded in a world with its zone system (the game always has one)
+        static void Start()
+        {
+            World.Start();
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        }
+
         static void Set(string section, string key, object value) =>
             World.Bundle.Config[new ConfigDefinition(section, key)].BoxedValue = value;
 
@@ -44,6 +51,11 @@ namespace Tests
 
         static string Name(GameObject row) => row.transform.Find("name").GetComponent<TMP_Text>().text;
 
+        // The recipe list as shown from the top: rows by name (without "$item_") and kind headings.
+        static string List(InventoryGui gui) => string.Join(", ", gui.m_recipeListRoot.Cast<Transform>()
+            .Where(t => t != null && t.gameObject.activeSelf).OrderBy(t => -((RectTransform)t).anchoredPosition.y)
+            .Select(t => (t.Find("name") ?? t.Find("text")).GetComponent<TMP_Text>().text.Replace("$item_", "")));
+
         static void Craft(InventoryGui gui, GameObject row)
         {
             row.GetComponent<Button>().onClick.Invoke();
@@ -54,7 +66,7 @@ namespace Tests
         [Fact]
         public void RecycleTabListsTheBagAndGivesBackTheReturnShare()
         {
-            World.Start();
+            Start();
             Set("Recycle Tab - General", "Materials returned (%)", 50);
             var wood = World.Item("Wood");
             var sword = Gear("Sword");
@@ -107,10 +119,9 @@ namespace Tests
         [Fact]
         public void AutoRepairRepairsOnOpeningAndChargesCoinsByBiomeQualityAndWear()
         {
-            World.Start();
+            Start();
             Set("Auto Repair - Repair cost", "Repairs cost coins", true);
             Set("Auto Repair - Repair cost", "Coins per biome", "Black Forest 10");
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             var amber = World.Item("Amber"); // found in Black Forest places
             var coins = World.Item("Coins", 999);
             var station = Station();
@@ -145,6 +156,167 @@ namespace Tests
             gui.RepairOneItem();
             Assert.Equal(axe.GetMaxDurability(), axe.m_durability);
             Assert.Equal(2, bag.Count(coins));
+        }
+
+        [Fact]
+        public void CraftBatchMakesTheShiftAndBigBatchAmountsFromTheSettings()
+        {
+            Start();
+            Set("Craft Batch - Crafting", "Shift amount", 3);
+            Set("Craft Batch - Crafting", "Ctrl+Shift amount", 7);
+            Set("Craft Batch - Crafting", "Big batch key", KeyCode.LeftAlt);
+            var wood = World.Item("Wood", 100);
+            var plank = World.Item("Plank", 100);
+            var station = Station();
+            var player = World.Player(Vector3.zero);
+            player.AddKnownRecipe(Recipe(plank, station, (wood, 2, 0)));
+            player.SetCraftingStation(station);
+            player.GetInventory().AddItem(wood, 100);
+            var gui = Gui();
+            gui.Show(null);
+            var row = gui.m_availableRecipes.Single().InterfaceElement;
+
+            Input.Hold(KeyCode.LeftShift);
+            Input.Hold(KeyCode.LeftAlt);
+            Frames.Play();
+            var amount = gui.m_recipeRequirementList[0].transform.Find("res_amount").GetComponent<TMP_Text>();
+            Assert.Equal("14", amount.text);
+            Assert.True(amount.enableAutoSizing);
+            Assert.Equal(10f, amount.fontSizeMin);
+
+            Input.Hold(KeyCode.LeftShift);
+            Craft(gui, row);
+            Assert.Equal(3, player.GetInventory().Count(plank));
+            Input.Hold(KeyCode.LeftShift);
+            Input.Hold(KeyCode.LeftAlt);
+            Craft(gui, gui.m_availableRecipes.Single().InterfaceElement);
+            Assert.Equal(10, player.GetInventory().Count(plank));
+            Assert.Equal(80, player.GetInventory().Count(wood));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        // A player at a workbench knowing six recipes of Black Forest amber or Plains flax: a material, weapons and armor.
+        static Player Armoury(GameObject amber, GameObject flax)
+        {
+            var station = Station();
+            var player = World.Player(Vector3.zero);
+            player.SetCraftingStation(station);
+            void Known(string name, ItemType type, Skills.SkillType skill, GameObject from)
+            {
+                var item = World.Item(name, 1, type);
+                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = skill;
+                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_slash = 10f;
+                player.AddKnownRecipe(Recipe(item, station, (from, 1, 1)));
+            }
+            Known("Rope", ItemType.Material, Skills.SkillType.None, flax);
+            Known("Blade", ItemType.OneHandedWeapon, Skills.SkillType.Swords, flax);
+            Known("Sword", ItemType.OneHandedWeapon, Skills.SkillType.Swords, amber);
+            Known("Axe", ItemType.OneHandedWeapon, Skills.SkillType.Axes, amber);
+            Known("Helmet", ItemType.Helmet, Skills.SkillType.None, flax);
+            Known("Cape", ItemType.Shoulder, Skills.SkillType.None, amber);
+            return player;
+        }
+
+        [Fact]
+        public void RecipeSortOrdersByKindTypeBiomeAndNameUnderKindHeadings()
+        {
+            Start();
+            Set("Recipe Sort and Search - Sorting", "Kind order", "Armor, Weapons");
+            var amber = World.Item("Amber"); // found in Black Forest places
+            var player = Armoury(amber, World.Item("Flax")); // flax: found in Plains places
+            var gui = Gui();
+            gui.Show(null);
+            Assert.Equal("Armor, helmet, cape, Weapons, sword, blade, axe, Materials, rope", List(gui));
+
+            Set("Recipe Sort and Search - Sorting", "Sort by type", false);
+            Assert.Equal("Armor, cape, helmet, Weapons, axe, sword, blade, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Sorting", "Newest biome first", true);
+            Assert.Equal("Armor, helmet, cape, Weapons, blade, axe, sword, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Sorting", "Sort by kind", false);
+            Assert.Equal("blade, helmet, rope, axe, cape, sword", List(gui));
+            player.GetInventory().AddItem(amber, 1);
+            Set("Recipe Sort and Search - Sorting", "Craftable first", true);
+            Assert.Equal("axe, cape, sword, blade, helmet, rope", List(gui));
+        }
+
+        [Fact]
+        public void RestyleKeyOverAnItemAtItsStationPicksItsStyle()
+        {
+            Start();
+            var station = Station();
+            var shield = Gear("Shield", ItemType.Shield);
+            shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_variants = 3;
+            Recipe(shield, station);
+            var player = World.Player(Vector3.zero);
+            player.SetCraftingStation(station);
+            var bag = player.GetInventory();
+            var item = bag.AddItem("Shield", 1, 1, 0, 1, "Player");
+            player.EquipItem(item);
+            bag.AddItem(World.Item("Rope"), 1);
+            var gui = Gui();
+            gui.Show(null);
+            void Press(int x)
+            {
+                gui.m_playerGrid.Hover(x, 0);
+                Input.Hold(KeyCode.R);
+                Frames.Play();
+                Frames.Play();
+            }
+
+            Press(0);
+            var saved = false;
+            bag.m_onChanged += () => saved = true;
+            Assert.True(gui.m_variantDialog.gameObject.activeSelf);
+            gui.m_variantDialog.Select(2);
+            Assert.Equal(2, item.m_variant);
+            Assert.True(saved);
+            Assert.True(item.m_equipped);
+            Assert.Equal(0, gui.m_craftVariant);
+            Assert.Equal("Style changed", player.LastMessage);
+
+            Press(1);
+            Assert.Equal("This item has no other styles", player.LastMessage);
+            player.SetCraftingStation(null);
+            Press(0);
+            Assert.Equal("Restyle at a $piece_workbench", player.LastMessage);
+            Assert.False(gui.m_variantDialog.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void RecipeSearchBoxFiltersByEveryWordAndTakesTheKeysWhileTyping()
+        {
+            Start();
+            new GameObject("TextInput").AddComponent<TextInput>();
+            new GameObject("Chat").AddComponent<Chat>();
+            Armoury(World.Item("Amber"), World.Item("Flax"));
+            var gui = Gui();
+            gui.Show(null);
+            var box = gui.m_crafting.Find("FentetorRecipeSearch").GetComponent<TMP_InputField>();
+            Frames.Play();
+            Frames.Play();
+            Assert.True(box.isFocused);
+            Assert.True(Chat.instance.HasFocus());
+
+            box.text = "sw";
+            Assert.Equal("Weapons, sword", List(gui));
+            box.text = "amber  armor";
+            Assert.Equal("Armor, cape", List(gui));
+            box.text = "plains";
+            Assert.Equal("Weapons, blade, Armor, helmet, Materials, rope", List(gui));
+            Set("Recipe Sort and Search - Search", "Search ingredients too", false);
+            Assert.Equal("", List(gui));
+            box.transform.Find("Clear").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal("", box.text);
+            Assert.Equal(6, gui.m_availableRecipes.Count);
+
+            // the Use key types into the box instead of closing the window; Escape closes it
+            Input.Hold(KeyCode.E);
+            Frames.Play();
+            Assert.True(InventoryGui.IsVisible());
+            Input.Hold(KeyCode.Escape);
+            Frames.Play();
+            Assert.False(InventoryGui.IsVisible());
+            Assert.Empty(Debug.Exceptions);
         }
     }
 }
