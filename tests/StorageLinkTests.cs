@@ -2,6 +2,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using LocalCraftFromStoragePrime;
 
 namespace Tests
 {
@@ -64,6 +65,111 @@ namespace Tests
             Frames.PlayFor(1f);
             Assert.True(gui.m_recipeRequirementList[0].activeSelf);
             Assert.Equal("", Shown(gui.m_recipeRequirementList[0]));
+            Assert.Empty(Debug.Exceptions);
+        }
+    
+        [Fact]
+        public void CraftStorageSpeedupReusesTheLoadedChestsForTheSamePlayerStationAndPlaceWithinTheReuseTime()
+        {
+            World.Start();
+            var wood = World.Item("Wood");
+            var player = World.Player(Vector3.zero);
+            var bench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
+            player.SetCraftingStation(bench);
+            World.Chest(new Vector3(2, 0, 0), (wood, 5));
+            int Count() => LinkedMaterialCounts.CountAvailable(
+                MaterialLinkContextFactory.ForSelectedRecipe(player, LinkMode.RequirementDisplay), "$item_wood", -1, true, int.MaxValue);
+
+            Assert.Equal(5, Count());
+            World.Chest(new Vector3(3, 0, 0), (wood, 4));
+            Assert.Equal(5, Count());       // within 0.2 s: the chests loaded before
+            Frames.Play(0.3f);
+            Assert.Equal(9, Count());       // past it: loaded again
+            World.Chest(new Vector3(4, 0, 0), (wood, 1));
+            bench.transform.position = new Vector3(1, 0, 0);
+            Assert.Equal(10, Count());      // another place: loaded again
+            World.Bundle.Config.Bind("Craft From Storage Speedup - General", "Reuse chest list for (s)", 0.2f).Value = 0f;
+            World.Chest(new Vector3(5, 0, 0), (wood, 2));
+            Assert.Equal(12, Count());      // 0: never reused
+        }
+    
+        static void SwitchOff(string module) =>
+            World.Bundle.Config.Bind(SolveRa.FentetorPlugin.ModulesSection, module, true).Value = false;
+
+        /// <summary>A smelter whose fuel and ore switches are wired to it as it wakes.</summary>
+        static Smelter Smelter(Vector3 at, GameObject fuel, GameObject ore, GameObject product)
+        {
+            var go = new GameObject("smelter");
+            go.transform.position = at;
+            go.SetActive(false);
+            var smelter = go.AddComponent<Smelter>();
+            smelter.m_fuelItem = fuel.GetComponent<ItemDrop>();
+            smelter.m_secPerProduct = 1000f;
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = product.GetComponent<ItemDrop>() });
+            smelter.m_addWoodSwitch = new GameObject("add_wood").AddComponent<Switch>();
+            smelter.m_addOreSwitch = new GameObject("add_ore").AddComponent<Switch>();
+            go.SetActive(true);
+            return smelter;
+        }
+
+        [Fact]
+        public void ShiftUseOnASmelterSwitchWithNothingCarriedFillsItFromTheChestsInRangeAndBetterSmelterStillServesCarriers()
+        {
+            World.Start();
+            SwitchOff("Auto Processing");     // its own Shift+use and automatic filling
+            SwitchOff("Craft From Chests");   // its own Shift fill from chests
+            var coal = World.Item("Coal");
+            var ore = World.Item("CopperOre");
+            var copper = World.Item("Copper");
+            var player = World.Player(Vector3.zero);
+            var smelter = Smelter(new Vector3(2, 0, 0), coal, ore, copper);
+            var chest = World.Chest(new Vector3(4, 0, 0), (coal, 30), (ore, 3)).GetInventory();
+            var far = World.Chest(new Vector3(40, 0, 0), (ore, 10)).GetInventory();
+
+            player.GetInventory().AddItem(coal, 4);
+            smelter.m_addWoodSwitch.Interact(player, false, false);      // BetterSmelter: all 4 at once
+            Assert.Equal(4f, smelter.GetFuel());
+            Assert.Equal("$msg_added $item_coal x4", player.LastMessage);
+
+            Input.Hold(KeyCode.LeftShift);
+            smelter.m_addWoodSwitch.Interact(player, false, false);
+            Frames.PlayFor(1f);
+            Assert.Equal(9f, smelter.GetFuel());                        // full but the one slot left free
+            Assert.Equal(25, chest.Count(coal));
+
+            Input.Hold(KeyCode.LeftShift);
+            smelter.m_addOreSwitch.Interact(player, false, false);
+            Frames.PlayFor(1f);
+            Assert.Equal(3, smelter.GetQueueSize());                    // until the chests in range are out
+            Assert.Equal(0, chest.Count(ore));
+            Assert.Equal(10, far.Count(ore));
+            Assert.Empty(Debug.Exceptions);
+        }
+    
+        [Fact]
+        public void UsingAnEmptyRoofedFermenterWithNoMeadBaseCarriedTakesOneFromAChestInRange()
+        {
+            World.Start();
+            SwitchOff("Auto Fermenter");      // fills fermenters from chests by itself
+            SwitchOff("Craft From Chests");   // its own mead base from chests
+            var meadBase = World.Item("MeadBaseTasty");
+            var mead = World.Item("MeadTasty");
+            var player = World.Player(Vector3.zero);
+            var fermenter = new GameObject("fermenter").AddComponent<Fermenter>();
+            fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase.GetComponent<ItemDrop>(), m_to = mead.GetComponent<ItemDrop>() });
+            var chest = World.Chest(new Vector3(3, 0, 0), (meadBase, 2)).GetInventory();
+
+            fermenter.m_hasRoof = false;
+            fermenter.Interact(player, false, false);
+            Assert.Equal(Fermenter.Status.Empty, fermenter.GetStatus());
+            Assert.Equal(2, chest.Count(meadBase));                     // nothing taken that it would refuse
+
+            fermenter.m_hasRoof = true;
+            Assert.True(fermenter.Interact(player, false, false));
+            Assert.Equal(Fermenter.Status.Fermenting, fermenter.GetStatus());
+            Assert.Equal("MeadBaseTasty".GetStableHashCode(), fermenter.m_nview.GetZDO().GetInt(ZDOVars.s_content));
+            Assert.Equal(1, chest.Count(meadBase));
+            Assert.Equal("$msg_added $item_meadbasetasty", player.LastMessage);
             Assert.Empty(Debug.Exceptions);
         }
     }
