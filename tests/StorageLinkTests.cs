@@ -1,4 +1,3 @@
-using System.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -16,20 +15,14 @@ namespace Tests
             return label != null && label.gameObject.activeSelf ? label.text : "";
         }
 
-        [Fact]
-        public void CraftStorageCountShowsBagPlusChestsInRangeAboveEachRequirementAndNothingWhileRecycling()
+        /// <summary>A workbench with a known club recipe (3 wood, 2 stone), and the player at it.</summary>
+        static (Player player, CraftingStation bench, GameObject wood, GameObject stone, GameObject club) ClubAtWorkbench()
         {
-            World.Start();
-            // Craft From Chests puts its own label of the same name on these rows
-            World.Bundle.Config.Bind(SolveRa.FentetorPlugin.ModulesSection, "Craft From Chests", true).Value = false;
             var wood = World.Item("Wood");
             var stone = World.Item("Stone");
             var club = World.Item("Club", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
             var bench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
-            bench.m_name = "$piece_workbench";
-            var recipe = new Recipe();
-            recipe.m_item = club.GetComponent<ItemDrop>();
-            recipe.m_craftingStation = bench;
+            var recipe = new Recipe { m_item = club.GetComponent<ItemDrop>(), m_craftingStation = bench };
             recipe.m_resources = new[]
             {
                 new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 3 },
@@ -39,8 +32,28 @@ namespace Tests
             var player = World.Player(Vector3.zero);
             player.AddKnownRecipe(recipe);
             player.SetCraftingStation(bench);
+            return (player, bench, wood, stone, club);
+        }
+
+        static void OffTheHotbar(Inventory bag, GameObject item) =>
+            bag.GetItem(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name).m_gridPos = new Vector2i(0, 1);
+
+        static void PressRecycleTab(InventoryGui gui) =>
+            gui.m_tabUpgrade.transform.parent.Find("RecycleTab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+        static void SwitchOff(string module) =>
+            World.Bundle.Config.Bind(SolveRa.FentetorPlugin.ModulesSection, module, true).Value = false;
+
+        [Fact]
+        public void CraftStorageCountShowsBagPlusChestsInRangeAboveEachRequirementAndNothingWhileRecycling()
+        {
+            World.Start();
+            SwitchOff("Craft From Chests");   // puts its own label of the same name on these rows
+            var (player, bench, wood, stone, club) = ClubAtWorkbench();
             player.GetInventory().AddItem(wood, 2);
-            World.Chest(new Vector3(3, 0, 0), (wood, 5), (stone, 4));
+            bench.transform.position = new Vector3(10, 0, 0);
+            World.Chest(new Vector3(25, 0, 0), (wood, 5), (stone, 4));     // in range of the station, not of the player
+            World.Chest(new Vector3(-12, 0, 0), (stone, 1));               // in range of the player, not of the station
             World.Chest(new Vector3(60, 0, 0), (wood, 40), (stone, 40));   // out of range
             var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
             var hud = new GameObject("Hud").AddComponent<Hud>();
@@ -57,17 +70,20 @@ namespace Tests
             player.m_selectedPiece = piece;
             Frames.Play();
             Assert.Equal("+4", Shown(hud.m_requirementItems[0]));
+            bench.transform.position = new Vector3(-40, 0, 0);             // no station in reach: around the player
+            Frames.Play(0.6f);
+            Assert.Equal("+1", Shown(hud.m_requirementItems[0]));
 
             player.GetInventory().AddItem(club, 1);
-            player.GetInventory().GetItem("$item_club").m_gridPos = new Vector2i(0, 1);   // off the hotbar
+            OffTheHotbar(player.GetInventory(), club);
             gui.UpdateCraftingPanel();
-            gui.m_tabUpgrade.transform.parent.Find("RecycleTab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            PressRecycleTab(gui);
             Frames.PlayFor(1f);
             Assert.True(gui.m_recipeRequirementList[0].activeSelf);
             Assert.Equal("", Shown(gui.m_recipeRequirementList[0]));
             Assert.Empty(Debug.Exceptions);
         }
-    
+
         [Fact]
         public void CraftStorageSpeedupReusesTheLoadedChestsForTheSamePlayerStationAndPlaceWithinTheReuseTime()
         {
@@ -92,9 +108,6 @@ namespace Tests
             World.Chest(new Vector3(5, 0, 0), (wood, 2));
             Assert.Equal(12, Count());      // 0: never reused
         }
-    
-        static void SwitchOff(string module) =>
-            World.Bundle.Config.Bind(SolveRa.FentetorPlugin.ModulesSection, module, true).Value = false;
 
         /// <summary>A smelter whose fuel and ore switches are wired to it as it wakes.</summary>
         static Smelter Smelter(Vector3 at, GameObject fuel, GameObject ore, GameObject product)
@@ -145,7 +158,7 @@ namespace Tests
             Assert.Equal(10, far.Count(ore));
             Assert.Empty(Debug.Exceptions);
         }
-    
+
         [Fact]
         public void UsingAnEmptyRoofedFermenterWithNoMeadBaseCarriedTakesOneFromAChestInRange()
         {
@@ -170,6 +183,74 @@ namespace Tests
             Assert.Equal("MeadBaseTasty".GetStableHashCode(), fermenter.m_nview.GetZDO().GetInt(ZDOVars.s_content));
             Assert.Equal(1, chest.Count(meadBase));
             Assert.Equal("$msg_added $item_meadbasetasty", player.LastMessage);
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void WhileTheRecycleTabIsActiveCraftingDoesNotPayThroughTheStoragePayment()
+        {
+            World.Start();
+            SwitchOff("Craft From Chests");   // pays from chests by itself
+            var (player, _, wood, stone, club) = ClubAtWorkbench();
+            var bag = player.GetInventory();
+            bag.AddItem(wood, 1);
+            var chest = World.Chest(new Vector3(3, 0, 0), (wood, 5), (stone, 4)).GetInventory();
+            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            gui.Show(null);
+
+            gui.m_craftButton.onClick.Invoke();                          // crafting: what the bag lacks comes from the chest
+            Frames.PlayFor(2.5f);
+            Assert.Equal(1, bag.Count(club));
+            Assert.Equal((3, 2), (chest.Count(wood), chest.Count(stone)));
+
+            OffTheHotbar(bag, club);
+            PressRecycleTab(gui);
+            gui.m_craftButton.onClick.Invoke();                          // recycling: nothing is taken from the chest
+            Frames.PlayFor(2.5f);
+            Assert.Equal(0, bag.Count(club));
+            Assert.Equal((3, 2), (bag.Count(wood), bag.Count(stone)));
+            Assert.Equal((3, 2), (chest.Count(wood), chest.Count(stone)));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        /// <summary>A built chest (a piece, as the auto stations require) holding the stacks, in the slots in order.</summary>
+        static Inventory BuiltChest(Vector3 at, params (GameObject item, int count)[] stacks)
+        {
+            var go = new GameObject("piece_chest_wood");
+            go.transform.position = at;
+            go.AddComponent<Piece>();
+            var inventory = go.AddComponent<Container>().GetInventory();
+            foreach (var (item, count) in stacks) inventory.AddItem(item, count);
+            return inventory;
+        }
+
+        static GameObject Marker(string sharedName)
+        {
+            var marker = World.Item(sharedName.TrimStart('$'));
+            marker.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = sharedName;
+            return marker;
+        }
+
+        [Fact]
+        public void AutoProcessingHonoursTheContainerMarkers()
+        {
+            World.Start();
+            new GameObject("_Game").AddComponent<Game>();
+            var coal = World.Item("Coal");
+            var ore = World.Item("CopperOre");
+            var copper = World.Item("Copper");
+            World.Player(new Vector3(0, 0, 10));
+            var noDeposit = BuiltChest(new Vector3(1, 0, 0), (Marker(ContainerMarkerPolicy.NoDeposit), 1), (copper, 1));
+            var noWithdraw = BuiltChest(new Vector3(2, 0, 0), (Marker(ContainerMarkerPolicy.NoWithdraw), 1), (ore, 5));
+            var keptRow = BuiltChest(new Vector3(3, 0, 0), (Marker(ContainerMarkerPolicy.KeepRow), 1), (ore, 4));   // the ore in the marker's row
+            var plain = BuiltChest(new Vector3(4, 0, 0), (ore, 2), (coal, 10));
+            var smelter = Smelter(Vector3.zero, coal, ore, copper);
+            smelter.m_secPerProduct = 10f;
+
+            Frames.PlayFor(25f, 0.5f);
+            Assert.Equal((5, 4, 0), (noWithdraw.Count(ore), keptRow.Count(ore), plain.Count(ore)));
+            Assert.Equal(1, noDeposit.Count(copper));                   // holds copper, but may not be stored into
+            Assert.Equal(2, noWithdraw.Count(copper));                  // the nearest that may
             Assert.Empty(Debug.Exceptions);
         }
     }
