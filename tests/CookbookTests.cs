@@ -145,5 +145,45 @@ namespace Tests
             Assert.Contains("Show undiscovered = true", World.Cfg);
             Assert.Empty(Debug.Exceptions);
         }
+
+        static void Click(Canvas book, string path) => book.transform.Find(path).GetComponent<Button>().onClick.Invoke();
+
+        static string[] Names(Canvas book) => Rows(book).Select(r => r.Texts[0]).ToArray();
+
+        [Fact]
+        public void ColumnTitlesSortTabsGroupArrowsFoldAndSearchFiltersEachWritingItsSetting()
+        {
+            Start(kitchen: true);
+            Press(KeyCode.K);
+            var book = Book;
+            Click(book, "Window/GroupNone");
+            Click(book, "Window/Header/ColHealth");
+            Assert.Equal(new[] { "$item_stew", "$item_cookedmeat", "$item_meadtasty" }, Names(book));
+            Click(book, "Window/Header/ColHealth");
+            Assert.Equal(new[] { "$item_cookedmeat", "$item_stew", "$item_meadtasty" }, Names(book));
+            Assert.Contains("Group by = None", World.Cfg);
+            Assert.Contains("Sort by = Health", World.Cfg);
+            Assert.Contains("Highest first = false", World.Cfg);
+
+            Click(book, "Window/GroupStation");
+            var groups = book.transform.Find("Window/List/Content").Cast<Transform>().Where(t => t.name == "Group" && ((RectTransform)t).anchoredPosition.y > -100000f)
+                .OrderByDescending(t => ((RectTransform)t).anchoredPosition.y).Select(t => t.GetComponentInChildren<TextMeshProUGUI>().text.Split(' ')[0]);
+            Assert.Equal(new[] { "$piece_cauldron", "$piece_cookingstation" }, groups);
+            Assert.Contains("Group by = Station", World.Cfg);
+
+            Click(book, "Window/Header/FoodArrow");
+            Assert.Equal(new[] { "$item_meadtasty" }, Names(book));
+            Click(book, "Window/List/Content/Meads");
+            Assert.Empty(Names(book));
+            Assert.Contains("Show food = false", World.Cfg);
+            Assert.Contains("Show meads = false", World.Cfg);
+
+            var search = book.GetComponentInChildren<TMPro.TMP_InputField>();
+            search.text = "cookedmeat"; // the cooked meat by name, the stew by ingredient; folded lists open
+            Assert.Equal(new[] { "$item_stew", "$item_cookedmeat" }, Names(book));
+            search.text = "honey";
+            Assert.Equal(new[] { "$item_meadtasty" }, Names(book));
+            Assert.Empty(Debug.Exceptions);
+        }
     }
 }
