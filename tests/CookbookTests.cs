@@ -10,13 +10,14 @@ namespace Tests
     public class CookbookTests
     {
         // The bundle, the game's windows and a player; the book is built in the background five seconds later.
-        static Player Start(bool kitchen = false)
+        static Player Start(bool kitchen = false, int fish = 0)
         {
             World.Start();
             new GameObject("_GameMain").AddComponent<InventoryGui>();
             new GameObject("Menu").AddComponent<Menu>();
             var player = World.Player(Vector3.zero);
             if (kitchen) Kitchen(player);
+            for (int i = 0; i < fish; i++) player.AddKnownItem(Drop(Food("Fish" + i, 10f, 10f, 600f, 1f)).m_itemData);
             Frames.PlayFor(6f);
             return player;
         }
@@ -183,6 +184,55 @@ namespace Tests
             Assert.Equal(new[] { "$item_stew", "$item_cookedmeat" }, Names(book));
             search.text = "honey";
             Assert.Equal(new[] { "$item_meadtasty" }, Names(book));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void WithCookingMasteryRunningEachValueShowsTheSkillBonusAndSwitchedOffNone()
+        {
+            var player = Start(kitchen: true);
+            player.m_skills.RaiseSkill(Skills.SkillType.Cooking, 40f); // the 1.5 of Cooking 100 makes 1.2 at 40
+            Press(KeyCode.K);
+            string Plus(string n) => " <size=70%><color=#8fd17a>+" + n + "</color></size>";
+            Assert.Equal(new[] { "$item_cookedmeat", "30" + Plus("6"), "10" + Plus("2"), "-", "40" + Plus("8"), "20m" + Plus("4"), "2" + Plus("0.4") },
+                Rows(Book)[0].Texts.Take(7));
+
+            Press(KeyCode.K);
+            Assert.True(World.Bundle.Config.TryGetEntry("0 - Sub-mods", "Cooking Mastery", out BepInEx.Configuration.ConfigEntry<bool> on));
+            on.Value = false;
+            Press(KeyCode.K);
+            Assert.Equal(new[] { "$item_cookedmeat", "30", "10", "-", "40", "20m", "2" }, Rows(Book)[0].Texts.Take(7));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void OpenBookTakesTheGamesInputAndWheelAndHoveringAFoodShowsItsItemTooltip()
+        {
+            var player = Start(kitchen: true, fish: 20); // more than the list shows
+            player.gameObject.AddComponent<PlayerController>();
+            var stake = Frames.MakePrefab(new GameObject("piece_stake")).AddComponent<Piece>();
+            (player.m_inPlaceMode, player.m_selectedPiece, player.m_noPlacementCost) = (true, stake, true);
+            int Placed() => UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Length;
+            Press(KeyCode.K);
+
+            ZInput.HoldButton("Attack");
+            Frames.Play();
+            Assert.Equal(0, Placed()); // no action while the book is open
+            Input.mouseScrollDelta = new Vector2(0f, -1f);
+            Assert.Equal(0f, ZInput.GetMouseScrollWheel()); // the game reads no wheel
+            Frames.PlayFor(1f);
+            Assert.Equal(2 * 44f, ((RectTransform)Book.transform.Find("Window/List/Content")).anchoredPosition.y); // the book glides two rows
+
+            var icon = Book.transform.Find("Window/List/Content/Row/Icon").gameObject;
+            foreach (var handler in icon.GetComponents<UnityEngine.EventSystems.IPointerEnterHandler>()) handler.OnPointerEnter(null);
+            Assert.Equal("$item_cookedmeat", UITooltip.Shown.m_topic);
+            Assert.Contains("$item_food_health: <color=#ff8080ff>30</color>", UITooltip.Shown.m_text);
+
+            Press(KeyCode.K);
+            Assert.Null(UITooltip.Shown);
+            ZInput.HoldButton("Attack");
+            Frames.Play();
+            Assert.Equal(1, Placed());
             Assert.Empty(Debug.Exceptions);
         }
     }
