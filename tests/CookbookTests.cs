@@ -235,5 +235,23 @@ namespace Tests
             Assert.Equal(1, Placed());
             Assert.Empty(Debug.Exceptions);
         }
+
+        [Fact]
+        public void WhileTypingInTheSearchBoxTheOpenKeyAndEscapeAreLeftToTheBox()
+        {
+            Start();
+            Press(KeyCode.K);
+            var search = Book.GetComponentInChildren<TMPro.TMP_InputField>();
+            search.ActivateInputField();
+            Assert.True(TextInput.IsVisible()); // the game takes the keys as typing
+            Press(KeyCode.K);
+            Press(KeyCode.Escape);
+            Assert.True(Book.enabled);
+            Assert.False(Menu.IsVisible());
+            search.DeactivateInputField();
+            Press(KeyCode.Escape);
+            Assert.False(Book.enabled);
+            Assert.Empty(Debug.Exceptions);
+        }
     }
 }

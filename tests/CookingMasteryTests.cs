@@ -73,6 +73,10 @@ namespace Tests
 
             Assert.Equal(5, player.GetInventory().Count(recipe.m_item.gameObject));
             Assert.Equal(5f + 5 * 5f, player.GetSkillLevel(Skills.SkillType.Cooking));
+            gui.OnCraftPressed(); // the meat is used up: a failed craft trains nothing
+            Frames.PlayFor(2.5f);
+            Assert.Equal("$msg_missingrequirement", player.LastMessage);
+            Assert.Equal(5f + 5 * 5f, player.GetSkillLevel(Skills.SkillType.Cooking));
             Assert.Empty(Debug.Exceptions);
         }
 
