@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -90,10 +93,71 @@ namespace Tests
             Assert.Empty(Debug.Exceptions);
         }
 
+        [Fact]
+        public void AModuleInstalledOnItsOwnTooEitherRunsThereOrTheOtherCopyIsSwitchedOff()
+        {
+            var bundle = World.Start(also: typeof(HostTests).Assembly);
+            var ours = (OwnSapTimer)Chainloader.PluginInfos["fentetor.valheim.saptimer"].Instance;
+            var other = (OtherAutoFermenter)Chainloader.PluginInfos["fentetor.valheim.autofermenter"].Instance;
+            // our own separate build (loaded after the bundle's Awake) runs the module, the bundle's copy stands down
+            Assert.False(bundle.IsRunning(typeof(SapTimer.Plugin)));
+            Assert.True(ours.IsRunning(typeof(SapTimer.Plugin)));
+            Assert.True(World.Logged("Sap Timer: runs as its own mod (fentetor.valheim.saptimer), so the copy in Fentetor's Crafting and Automation stays off."));
+            // another plug-in with a module's old id (loaded before the bundle) is silenced, the bundle's copy runs
+            Assert.True(bundle.IsRunning(typeof(AutoFermenter.Plugin)));
+            Assert.False(other.enabled);
+            Assert.False(other.GetComponent<OtherHelper>().enabled);
+            Assert.True(World.Logged("Auto Fermenter is installed too: switched it off (1 patches removed), ours does its job."));
+            Assert.DoesNotContain("[other copy]", new GameObject("fermenter").AddComponent<Fermenter>().GetHoverText());
+            other.Setting.Value = 2;
+            Assert.Equal(0, OtherAutoFermenter.Changes);
+            // with HoneyPlease loaded, Auto Processing leaves beehives alone and says so
+            Assert.Equal(4, new GameObject("beehive").AddComponent<Beehive>().m_maxHoney);
+            Assert.True(World.Logged("HoneyPlease is installed, so beehives are left to it."));
+            Assert.Empty(Debug.Exceptions);
+        }
+
         static ConfigEntry<T> Entry<T>(string section, string key)
         {
             Assert.True(World.Bundle.Config.TryGetEntry<T>(section, key, out var entry), section + "/" + key);
             return entry;
         }
+    }
+
+    // Plug-ins loaded only with the test assembly (World.Start(also: ...)): our own separate build of a module, another
+    // mod carrying a module's old id, and HoneyPlease (only its id).
+    [BepInPlugin("fentetor.valheim.saptimer", "Fentetor's Sap Timer", "1.0.1")]
+    public class OwnSapTimer : SolveRa.FentetorPlugin
+    {
+        protected override bool Standalone => true;
+        protected override SolveRa.ModuleInfo[] Modules { get; } =
+            { new SolveRa.ModuleInfo(typeof(SapTimer.Plugin), "Sap Timer", "fentetor.valheim.saptimer", "") };
+    }
+
+    [BepInPlugin("fentetor.valheim.autofermenter", "Auto Fermenter", "0.9.0")]
+    public class OtherAutoFermenter : BaseUnityPlugin
+    {
+        public static int Changes;
+        public ConfigEntry<int> Setting;
+
+        void Awake()
+        {
+            Setting = Config.Bind("General", "Anything", 1, "");
+            Setting.SettingChanged += (_, __) => Changes++;
+            gameObject.AddComponent<OtherHelper>();
+            new Harmony(Info.Metadata.GUID).Patch(AccessTools.Method(typeof(Fermenter), nameof(Fermenter.GetHoverText)),
+                postfix: new HarmonyMethod(typeof(OtherAutoFermenter), nameof(Marked)));
+        }
+
+        static void Marked(ref string __result) => __result += " [other copy]";
+    }
+
+    public class OtherHelper : MonoBehaviour
+    {
+    }
+
+    [BepInPlugin("ExampleModder.HoneyPlease", "HoneyPlease", "1.0.0")]
+    public class HoneyPlease : BaseUnityPlugin
+    {
     }
 }

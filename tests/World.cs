@@ -13,17 +13,18 @@ namespace Tests
         public static string ConfigDir;
         public static ElsaDex.Plugin Bundle;
 
-        /// <summary>The game's singletons, then the replacements (unless left out) and the bundle; one frame played.</summary>
-        public static ElsaDex.Plugin Start(bool replacements = true, string configDir = null)
+        /// <summary>The game's singletons, then the replacements (unless left out), the bundle and the plug-ins of `also`
+        /// (in one load); one frame played.</summary>
+        public static ElsaDex.Plugin Start(bool replacements = true, string configDir = null, System.Reflection.Assembly also = null)
         {
             ConfigDir = configDir ?? Directory.CreateTempSubdirectory("fentetor-test-").FullName;
             Paths.ConfigPath = ConfigDir;
             if (ZNet.instance == null) new GameObject("_NetworkManager").AddComponent<ZNet>();
             if (ZNetScene.instance == null) new GameObject("_ZNetScene").AddComponent<ZNetScene>();
             if (ObjectDB.instance == null) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
-            Chainloader.Load(replacements
+            Chainloader.Load((replacements
                 ? new[] { typeof(LocalCraftFromStoragePrime.Plugin).Assembly, typeof(ElsaDex.Plugin).Assembly }
-                : new[] { typeof(ElsaDex.Plugin).Assembly });
+                : new[] { typeof(ElsaDex.Plugin).Assembly }).Append(also).Where(a => a != null).ToArray());
             Bundle = (ElsaDex.Plugin)Chainloader.PluginInfos[ElsaDex.Plugin.Guid].Instance;
             Frames.Play();
             return Bundle;
