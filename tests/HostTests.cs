@@ -117,6 +117,47 @@ namespace Tests
             Assert.Empty(Debug.Exceptions);
         }
 
+        [Fact]
+        public void OncePerGameOnePopupListsWhatWasSwitchedOffAndWhatToRemove()
+        {
+            World.Start(also: typeof(HostTests).Assembly);
+            Frames.PlayFor(3);
+            Assert.Empty(UnifiedPopup.Popups);   // no main menu yet
+            new GameObject("_GameMain").AddComponent<FejdStartup>();
+            new GameObject("_Popups").AddComponent<UnifiedPopup>();
+            Frames.PlayFor(2);
+            var popup = (WarningPopup)Assert.Single(UnifiedPopup.Popups);
+            Assert.Equal("Mods switched off", popup.header);
+            Assert.StartsWith("<b>Auto Fermenter</b>\n\nFentetor's mods do the same, so these are switched off.", popup.text);
+            Assert.Contains("<b>HoneyPlease (now in Auto Processing)</b>\n\nRemove these", popup.text);
+            popup.Ok();
+            Frames.PlayFor(3);
+            Assert.Empty(UnifiedPopup.Popups);
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void NoPopupInBatchMode()
+        {
+            Application.isBatchMode = true;
+            World.Start(also: typeof(HostTests).Assembly);
+            new GameObject("_GameMain").AddComponent<FejdStartup>();
+            new GameObject("_Popups").AddComponent<UnifiedPopup>();
+            Frames.PlayFor(3);
+            Assert.Empty(UnifiedPopup.Popups);
+        }
+
+        [Fact]
+        public void NoPopupWithNothingToSay()
+        {
+            World.Start();
+            new GameObject("_GameMain").AddComponent<FejdStartup>();
+            new GameObject("_Popups").AddComponent<UnifiedPopup>();
+            Frames.PlayFor(3);
+            Assert.Empty(UnifiedPopup.Popups);
+            Assert.Empty(Debug.Exceptions);
+        }
+
         static ConfigEntry<T> Entry<T>(string section, string key)
         {
             Assert.True(World.Bundle.Config.TryGetEntry<T>(section, key, out var entry), section + "/" + key);
