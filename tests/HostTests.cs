@@ -158,6 +158,26 @@ namespace Tests
             Assert.Empty(Debug.Exceptions);
         }
 
+        [Fact]
+        public void EverySettingGetsAnOrderCountingDownInBindOrderAndAnOrderAlreadySetStays()
+        {
+            var bundle = World.Start();
+            bundle.Config.Bind("Z - Test", "Own order", 1, new ConfigDescription("", null, new ConfigurationManagerAttributes { Order = 5 }));
+            bundle.Config.Bind("Z - Test", "Blank order", 1, new ConfigDescription("", null, new ConfigurationManagerAttributes()));
+            Switch("Cookbook").Value = false;
+            Switch("Cookbook").Value = true;   // a module's start puts the settings in order again
+            var keys = bundle.Config.Keys.ToList();
+            Assert.True(keys.Count > 100);
+            for (var i = 0; i < keys.Count; i++)
+                Assert.Equal(keys[i].Key == "Own order" ? 5 : 1000 - i, Order(bundle.Config[keys[i]]));
+        }
+
+        static int? Order(ConfigEntryBase entry)
+        {
+            var tag = Assert.Single(entry.Description.Tags, t => t.GetType().Name == "ConfigurationManagerAttributes");
+            return (int?)tag.GetType().GetField("Order").GetValue(tag);
+        }
+
         static ConfigEntry<T> Entry<T>(string section, string key)
         {
             Assert.True(World.Bundle.Config.TryGetEntry<T>(section, key, out var entry), section + "/" + key);
@@ -191,6 +211,11 @@ namespace Tests
         }
 
         static void Marked(ref string __result) => __result += " [other copy]";
+    }
+
+    public class ConfigurationManagerAttributes
+    {
+        public int? Order;
     }
 
     public class OtherHelper : MonoBehaviour
