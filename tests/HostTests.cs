@@ -172,6 +172,34 @@ namespace Tests
                 Assert.Equal(keys[i].Key == "Own order" ? 5 : 1000 - i, Order(bundle.Config[keys[i]]));
         }
 
+        [Fact]
+        public void WhileTheCreativeWorldIsActiveAutoFuelLeavesFiresAlone()
+        {
+            World.Start();
+            new GameObject("_GameMain").AddComponent<Game>();
+            World.Player(Vector3.zero);
+            var wood = World.Item("Wood").GetComponent<ItemDrop>();
+            var chestObject = new GameObject("piece_chest_wood");
+            chestObject.AddComponent<Piece>().SetCreator(1);
+            var chest = chestObject.AddComponent<Container>();
+            chest.GetInventory().AddItem(wood.gameObject, 10);
+            var fireObject = new GameObject("fire_pit");
+            fireObject.transform.position = new Vector3(3, 0, 0);
+            var piece = fireObject.AddComponent<Piece>();
+            piece.m_name = "Campfire";
+            piece.SetCreator(1);
+            fireObject.SetActive(false);
+            fireObject.AddComponent<Fireplace>().m_fuelItem = wood;
+            fireObject.SetActive(true);
+
+            CreativeWorldMod.Plugin._active = true;
+            Frames.PlayFor(6);
+            Assert.Equal(10, chest.GetInventory().Count(wood.gameObject));
+            CreativeWorldMod.Plugin._active = false;
+            Frames.PlayFor(6);
+            Assert.Equal(3, chest.GetInventory().Count(wood.gameObject));
+        }
+
         static int? Order(ConfigEntryBase entry)
         {
             var tag = Assert.Single(entry.Description.Tags, t => t.GetType().Name == "ConfigurationManagerAttributes");
