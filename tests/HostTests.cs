@@ -121,6 +121,8 @@ namespace Tests
         public void OncePerGameOnePopupListsWhatWasSwitchedOffAndWhatToRemove()
         {
             World.Start(also: typeof(HostTests).Assembly);
+            // the test plug-ins share one assembly, so silencing the other one stopped our Sap Timer too: let it start
+            Chainloader.PluginInfos["fentetor.valheim.saptimer"].Instance.enabled = true;
             Frames.PlayFor(3);
             Assert.Empty(UnifiedPopup.Popups);   // no main menu yet
             new GameObject("_GameMain").AddComponent<FejdStartup>();
