@@ -51,7 +51,7 @@ namespace Tests
             {
                 Assert.False(bundle.IsRunning(type));
                 Assert.True(bundle.GetComponent(type) == null);
-                Assert.True(World.Logged(title + ": off, needs LuminairPrime.valheim.localcraftfromstorageprime."));
+                Assert.True(World.Logged(title + ": off, needs " + LocalCraftFromStoragePrime.Plugin.Guid + "."));
                 Assert.Contains("\n" + title + " = true", World.Cfg.Replace("\r", ""));
             }
             Assert.True(bundle.IsRunning(typeof(AutoFuel.Plugin)));
@@ -62,7 +62,7 @@ namespace Tests
         {
             const string oldKinds = "Weapons, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other";
             var dir = Directory.CreateTempSubdirectory("fentetor-test-").FullName;
-            File.WriteAllText(Path.Combine(dir, "fentetor.valheim.autofermenter.cfg"),
+            File.WriteAllText(Path.Combine(dir, AutoFermenter.Plugin.Guid + ".cfg"),
                 "[General]\nChest range (m) = 20\nFill from chests = false\nSpeed multiplier = 3\nGone setting = 5\n");
             File.WriteAllText(Path.Combine(dir, ElsaDex.Plugin.Guid + ".cfg"), "[Recipe Sort and Search - Sorting]\nKind order = " + oldKinds
                 + "\n[Recycle Tab - General]\nDeep North gear gives back its mould = false\n");
@@ -73,8 +73,8 @@ namespace Tests
             Assert.Equal(20f, range.Value);
             Assert.False(Entry<bool>("Auto Fermenter - General", "Fill from chests").Value);
             Assert.Equal(3f, Entry<float>("Auto Fermenter - General", "Speed multiplier").Value);
-            Assert.True(World.Logged("Auto Fermenter: copied 3 setting(s) from fentetor.valheim.autofermenter.cfg."));
-            Assert.Contains("fentetor.valheim.autofermenter", File.ReadAllLines(Path.Combine(dir, ElsaDex.Plugin.Guid + ".migrated.txt")));
+            Assert.True(World.Logged($"Auto Fermenter: copied 3 setting(s) from {AutoFermenter.Plugin.Guid}.cfg."));
+            Assert.Contains(AutoFermenter.Plugin.Guid, File.ReadAllLines(Path.Combine(dir, ElsaDex.Plugin.Guid + ".migrated.txt")));
             Assert.StartsWith("Weapons, Throwables,", kinds.Value);
             Assert.True(moulds.Value);
 
@@ -97,12 +97,12 @@ namespace Tests
         public void AModuleInstalledOnItsOwnTooEitherRunsThereOrTheOtherCopyIsSwitchedOff()
         {
             var bundle = World.Start(also: typeof(HostTests).Assembly);
-            var ours = (OwnSapTimer)Chainloader.PluginInfos["fentetor.valheim.saptimer"].Instance;
-            var other = (OtherAutoFermenter)Chainloader.PluginInfos["fentetor.valheim.autofermenter"].Instance;
+            var ours = (OwnSapTimer)Chainloader.PluginInfos[SapTimer.Plugin.Guid].Instance;
+            var other = (OtherAutoFermenter)Chainloader.PluginInfos[AutoFermenter.Plugin.Guid].Instance;
             // our own separate build (loaded after the bundle's Awake) runs the module, the bundle's copy stands down
             Assert.False(bundle.IsRunning(typeof(SapTimer.Plugin)));
             Assert.True(ours.IsRunning(typeof(SapTimer.Plugin)));
-            Assert.True(World.Logged("Sap Timer: runs as its own mod (fentetor.valheim.saptimer), so the copy in Fentetor's Crafting and Automation stays off."));
+            Assert.True(World.Logged($"Sap Timer: runs as its own mod ({SapTimer.Plugin.Guid}), so the copy in Fentetor's Crafting and Automation stays off."));
             // another plug-in with a module's old id (loaded before the bundle) is silenced, the bundle's copy runs
             Assert.True(bundle.IsRunning(typeof(AutoFermenter.Plugin)));
             Assert.False(other.enabled);
@@ -122,7 +122,7 @@ namespace Tests
         {
             World.Start(also: typeof(HostTests).Assembly);
             // the test plug-ins share one assembly, so silencing the other one stopped our Sap Timer too: let it start
-            Chainloader.PluginInfos["fentetor.valheim.saptimer"].Instance.enabled = true;
+            Chainloader.PluginInfos[SapTimer.Plugin.Guid].Instance.enabled = true;
             Frames.PlayFor(3);
             Assert.Empty(UnifiedPopup.Popups);   // no main menu yet
             new GameObject("_GameMain").AddComponent<FejdStartup>();
@@ -217,15 +217,15 @@ namespace Tests
 
     // Plug-ins loaded only with the test assembly (World.Start(also: ...)): our own separate build of a module, another
     // mod carrying a module's old id, and HoneyPlease (only its id).
-    [BepInPlugin("fentetor.valheim.saptimer", "Fentetor's Sap Timer", "1.0.1")]
+    [BepInPlugin(SapTimer.Plugin.Guid, "Fentetor's Sap Timer", "1.0.1")]
     public class OwnSapTimer : SolveRa.FentetorPlugin
     {
         protected override bool Standalone => true;
         protected override SolveRa.ModuleInfo[] Modules { get; } =
-            { new SolveRa.ModuleInfo(typeof(SapTimer.Plugin), "Sap Timer", "fentetor.valheim.saptimer", "") };
+            { new SolveRa.ModuleInfo(typeof(SapTimer.Plugin), "Sap Timer", SapTimer.Plugin.Guid, "") };
     }
 
-    [BepInPlugin("fentetor.valheim.autofermenter", "Auto Fermenter", "0.9.0")]
+    [BepInPlugin(AutoFermenter.Plugin.Guid, "Auto Fermenter", "0.9.0")]
     public class OtherAutoFermenter : BaseUnityPlugin
     {
         public static int Changes;
