@@ -1,0 +1,206 @@
+// Craft From Chests in the running bundle: crafting, building, the counts, filling stations and the chest checkbox
+// with the chests in range as if they were in the bag.
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    public class CraftFromChestsTests
+    {
+        static Player Start()
+        {
+            World.Start();
+            new GameObject("_GameMain").AddComponent<Game>();
+            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            new GameObject("_GUI").AddComponent<InventoryGui>();
+            new GameObject("_Hud").AddComponent<Hud>();
+            return World.Player(Vector3.zero);
+        }
+
+        /// <summary>A chest built by a player (id 1 is the local one), holding the given stacks.</summary>
+        static Container Built(Vector3 at, params (GameObject item, int count)[] stacks)
+        {
+            var go = new GameObject("piece_chest_wood");
+            go.transform.position = at;
+            go.AddComponent<Piece>().SetCreator(1L);
+            var chest = go.AddComponent<Container>();
+            foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
+            return chest;
+        }
+
+        static Piece.Requirement Needs(GameObject item, int amount) =>
+            new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount };
+
+        static Recipe Recipe(Player player, GameObject made, params Piece.Requirement[] needs)
+        {
+            var recipe = new Recipe { m_item = made.GetComponent<ItemDrop>(), m_resources = needs };
+            ObjectDB.instance.m_recipes.Add(recipe);
+            player.AddKnownRecipe(recipe);
+            return recipe;
+        }
+
+        static Piece PiecePrefab(params Piece.Requirement[] needs)
+        {
+            var piece = Frames.MakePrefab(new GameObject("wood_wall")).AddComponent<Piece>();
+            piece.m_name = "$piece_woodwall";
+            piece.m_resources = needs;
+            return piece;
+        }
+
+        static void Set(string section, string key, string value) =>
+            World.Bundle.Config[new BepInEx.Configuration.ConfigDefinition("Craft From Chests - " + section, key)].SetSerializedValue(value);
+
+        [Fact]
+        public void CraftingPaysTheShortfallFromANearbyChestAndTheRestFromTheBag()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            var club = World.Item("Club", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Recipe(player, club, Needs(wood, 5));
+            player.GetInventory().AddItem(wood, 2);
+            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+
+            var gui = InventoryGui.instance;
+            gui.Show(null);
+            gui.m_craftButton.onClick.Invoke();
+            Frames.PlayFor(3f);
+
+            Assert.Equal(1, player.GetInventory().Count(club));
+            Assert.Equal(0, player.GetInventory().Count(wood));
+            Assert.Equal(7, chest.GetInventory().Count(wood));
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void CraftingHonoursRangePersonalChestsCartsAndShipsAndItsSwitch()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            Recipe(player, World.Item("Club", 1), Needs(wood, 5));
+            bool CanCraft() { Frames.Play(1f); InventoryGui.instance.Show(null); return InventoryGui.instance.m_availableRecipes[0].CanCraft; }
+
+            var far = Built(new Vector3(60, 0, 0), (wood, 10));
+            Assert.False(CanCraft());
+            Set("1 - Chests", "Range (m)", "70");
+            Assert.True(CanCraft());
+            Object.Destroy(far.gameObject);
+
+            var mine = Built(new Vector3(5, 0, 0), (wood, 10));
+            mine.m_privacy = Container.PrivacySetting.Private;
+            Assert.False(CanCraft());
+            Set("1 - Chests", "Personal chests", "true");
+            Assert.True(CanCraft());
+            mine.GetComponent<Piece>().SetCreator(2L);   // another player's personal chest
+            Assert.False(CanCraft());
+            Object.Destroy(mine.gameObject);
+
+            var ship = new GameObject("Karve");
+            ship.AddComponent<Ship>();
+            var onShip = new GameObject("piece_chest_wood");
+            onShip.transform.SetParent(ship.transform);
+            onShip.AddComponent<Piece>().SetCreator(1L);
+            onShip.AddComponent<Container>().GetInventory().AddItem(wood, 10);
+            Assert.False(CanCraft());
+            Set("1 - Chests", "Carts and ships", "true");
+            Assert.True(CanCraft());
+
+            Set("2 - Use chests for", "Crafting", "false");
+            Assert.False(CanCraft());
+        }
+
+        [Fact]
+        public void BuildingPaysThePieceFromANearbyChest()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            player.GetInventory().AddItem(wood, 1);
+            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            player.m_inPlaceMode = true;
+            player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
+
+            ZInput.HoldButton("Attack");
+            Frames.Play();
+
+            Assert.Single(Object.FindObjectsByType<Piece>(FindObjectsSortMode.None), p => p.m_name == "$piece_woodwall");
+            Assert.Equal(0, player.GetInventory().Count(wood));
+            Assert.Equal(7, chest.GetInventory().Count(wood));
+            Assert.DoesNotContain(player.Messages, m => m.Text == "$msg_missingrequirement");
+        }
+
+        [Fact]
+        public void RecipeListAndBuildPanelCountTheChestsAsCarried()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            player.GetInventory().AddItem(wood, 2);
+            Built(new Vector3(10, 0, 0), (wood, 3));
+            Recipe(player, World.Item("Club", 1), Needs(wood, 5));
+            player.m_inPlaceMode = true;
+            player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
+
+            var gui = InventoryGui.instance;
+            gui.Show(null);
+            Frames.Play();
+
+            Assert.True(gui.m_availableRecipes[0].CanCraft);
+            Assert.True(gui.m_craftButton.interactable);
+            Assert.Equal(Color.white, gui.m_recipeRequirementList[0].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.Equal(Color.white, Hud.instance.m_requirementItems[0].transform.Find("res_amount").GetComponent<TMPro.TMP_Text>().color);
+            Assert.True(player.HaveRequirements(player.m_selectedPiece, Player.RequirementMode.CanBuild));
+        }
+
+        [Fact]
+        public void UntickingTheCraftingCheckboxKeepsEveryoneOutOfThatChest()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            Recipe(player, World.Item("Club", 1), Needs(wood, 5));
+            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            var gui = InventoryGui.instance;
+
+            gui.Show(chest);
+            var box = gui.m_stackAllButton.transform.parent.Find("FentetorTakeFromCheckbox").GetComponent<Toggle>();
+            Assert.True(box.isOn);
+            box.isOn = false;
+            Assert.True(chest.m_nview.GetZDO().GetBool("fentetor_notake"));
+            Assert.True(SolveRa.ChestFlags.TakeBlocked(chest));
+            gui.Hide();
+            Frames.Play(1f);   // the chests in range are looked up again after a second
+            gui.Show(null);
+            Assert.False(gui.m_availableRecipes[0].CanCraft);
+
+            gui.Show(chest);
+            Assert.False(box.isOn);
+            box.isOn = true;
+            Assert.False(chest.m_nview.GetZDO().GetBool("fentetor_notake"));
+            Frames.Play(1f);
+            gui.Show(null);
+            Assert.True(gui.m_availableRecipes[0].CanCraft);
+        }
+
+        [Fact]
+        public void AFireTakesFuelFromAChestAndShiftFillsItUpBagFirst()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            var chest = Built(new Vector3(10, 0, 0), (wood, 20));
+            var fire = new GameObject("fire_pit").AddComponent<Fireplace>();
+            fire.m_fuelItem = wood.GetComponent<ItemDrop>();
+            float Fuel() => fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+
+            Assert.True(fire.Interact(player, false, false));
+            Assert.Equal(4f, Fuel());
+            Assert.Equal(19, chest.GetInventory().Count(wood));
+
+            player.GetInventory().AddItem(wood, 2);
+            Input.Hold(KeyCode.LeftShift);
+            Assert.True(fire.Interact(player, false, false));
+            Assert.Equal(10f, Fuel());
+            Assert.Equal(0, player.GetInventory().Count(wood));
+            Assert.Equal(15, chest.GetInventory().Count(wood));
+            Assert.Equal("$msg_added $item_wood x6 (4 from chests)", player.LastMessage);
+        }
+    }
+}
