@@ -202,5 +202,70 @@ namespace Tests
             Assert.Equal(15, chest.GetInventory().Count(wood));
             Assert.Equal("$msg_added $item_wood x6 (4 from chests)", player.LastMessage);
         }
+
+        [Fact]
+        public void SmeltersOvensCookingStationsAndFermentersTakeFromChestsWhenTheBagHasNone()
+        {
+            var player = Start();
+            var (coal, ore, wood, meat, mead) = (World.Item("Coal"), World.Item("CopperOre"), World.Item("Wood"),
+                World.Item("RawMeat"), World.Item("MeadBaseTasty"));
+            var chest = Built(new Vector3(10, 0, 0), (coal, 5), (ore, 30), (wood, 5), (meat, 5), (mead, 2));
+            ItemDrop Drop(GameObject item) => item.GetComponent<ItemDrop>();
+
+            var smelter = new GameObject("smelter").AddComponent<Smelter>();
+            smelter.m_fuelItem = Drop(coal);
+            smelter.m_maxOre = 10;   // Auto Processing sized it on waking
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Drop(ore), m_to = Drop(World.Item("Copper")) });
+            Assert.True(smelter.OnAddFuel(null, player, null));
+            Assert.Equal(1f, smelter.GetFuel());
+            Assert.Equal("$msg_added $item_coal", player.LastMessage);
+            Input.Hold(KeyCode.LeftShift);
+            Assert.True(smelter.OnAddOre(null, player, null));
+            Assert.Equal(10, smelter.GetQueueSize());
+            Assert.Equal(20, chest.GetInventory().Count(ore));
+            Assert.Equal("$msg_added $item_copperore x10", player.LastMessage);
+            Frames.Play();
+
+            var oven = new GameObject("piece_oven").AddComponent<CookingStation>();
+            oven.m_useFuel = true;
+            oven.m_fuelItem = Drop(wood);
+            oven.m_slots = new[] { new GameObject("slot0").transform };
+            oven.m_conversion.Add(new CookingStation.ItemConversion { m_from = Drop(meat), m_to = Drop(World.Item("CookedMeat")) });
+            Assert.True(oven.OnAddFuelSwitch(null, player, null));
+            Assert.Equal(1f, oven.GetFuel());
+            Assert.True(oven.OnInteract(player));
+            Assert.Equal("RawMeat", oven.m_nview.GetZDO().GetString("slot0"));
+            Assert.Equal((4, 4), (chest.GetInventory().Count(wood), chest.GetInventory().Count(meat)));
+
+            var barrel = new GameObject("fermenter").AddComponent<Fermenter>();
+            barrel.m_conversion.Add(new Fermenter.ItemConversion { m_from = Drop(mead), m_to = Drop(World.Item("MeadTasty")) });
+            Assert.True(barrel.Interact(player, false, false));
+            Assert.Equal(Fermenter.Status.Fermenting, barrel.GetStatus());
+            Assert.Equal(1, chest.GetInventory().Count(mead));
+            Assert.Equal("$msg_added $item_meadbasetasty", player.LastMessage);
+            Assert.Empty(player.GetInventory().GetAllItems());
+        }
+
+        [Fact]
+        public void ChestCountsShowWhatBagAndChestsHoldAboveEachRequirement()
+        {
+            var player = Start();
+            var (wood, stone, flint) = (World.Item("Wood"), World.Item("Stone"), World.Item("Flint"));
+            player.GetInventory().AddItem(wood, 2);
+            Built(new Vector3(10, 0, 0), (wood, 7), (stone, 3));
+            Recipe(player, World.Item("Club", 1), Needs(wood, 5), Needs(flint, 1));
+            player.m_inPlaceMode = true;
+            player.m_selectedPiece = PiecePrefab(Needs(stone, 4), Needs(flint, 2));
+            string Label(GameObject row) =>
+                row.transform.Find("zaltavio_count") is Transform t && t.gameObject.activeSelf ? t.GetComponent<TMPro.TMP_Text>().text : null;
+
+            InventoryGui.instance.Show(null);
+            Frames.Play();
+
+            var craft = InventoryGui.instance.m_recipeRequirementList;
+            Assert.Equal(("+9", null), (Label(craft[0]), Label(craft[1])));
+            var build = Hud.instance.m_requirementItems;
+            Assert.Equal(("+3", null), (Label(build[0]), Label(build[1])));
+        }
     }
 }
