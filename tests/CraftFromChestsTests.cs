@@ -267,5 +267,83 @@ namespace Tests
             var build = Hud.instance.m_requirementItems;
             Assert.Equal(("+3", null), (Label(build[0]), Label(build[1])));
         }
+
+        [Fact]
+        public void AChestOwnedElsewhereIsAskedForAndTheNextTryTakesFromIt()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            chest.m_nview.GetZDO().SetOwner(2L);   // another client holds it
+            player.m_inPlaceMode = true;
+            player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
+            int Placed() => Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Count(p => p.m_name == "$piece_woodwall");
+
+            ZInput.HoldButton("Attack");
+            Frames.Play();
+            Assert.True(chest.m_nview.IsOwner());   // the owner granted the request
+            Assert.False(InventoryGui.IsVisible());   // the answer does not open the chest's window
+            Assert.Equal(0, Placed());
+            Assert.Equal("Getting the materials from a chest: try again", player.LastMessage);
+            Assert.DoesNotContain(player.Messages, m => m.Text == "$msg_missingrequirement");
+
+            Frames.Play();
+            ZInput.HoldButton("Attack");
+            Frames.Play();
+            Assert.Equal(1, Placed());
+            Assert.Equal(6, chest.GetInventory().Count(wood));
+        }
+
+        [Fact]
+        public void LocalCraftFromStoragePrimesSettingsAreTakenOverOnceAndThePlugInSwitchedOff()
+        {
+            var dir = System.IO.Directory.CreateTempSubdirectory("fentetor-test-").FullName;
+            BepInEx.Paths.ConfigPath = dir;
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, OldPrime.Guid + ".cfg"), string.Join("\n",
+                "[01 - General]", "Enabled = true", "ContainerTypes = piece_chest_wood, piece_chest_private, Karve",
+                "[02 - Craft from Storage]", "Enabled = true", "Distance = 30", "[03 - Build from Storage]", "Enabled = false"));
+            var old = new GameObject("Old").AddComponent<OldPrime>();
+            BepInEx.Bootstrap.Chainloader.PluginInfos[OldPrime.Guid] = old.Info;
+
+            World.Start(configDir: dir);
+
+            Assert.True(World.Logged("Took over Local Craft From Storage's settings once: range 30 m, crafting True, building False, " +
+                "fires and stations True, personal chests True, carts and ships True."));
+            var cfg = World.Cfg.Replace("\r", "");
+            Assert.Contains("Range (m) = 30\n", cfg);
+            Assert.Contains("Building = false\n", cfg);
+            Assert.Contains("#once:Craft From Chests:from local craft from storage",
+                System.IO.File.ReadAllText(World.CfgPath.Replace(".cfg", ".migrated.txt")));
+            Assert.False(old.enabled);
+            Assert.True(World.Logged("Local Craft From Storage Prime is installed too: switched it off"));
+        }
+
+        [Fact]
+        public void LeaveOneInEachChestKeepsTheLastOneInItsChest()
+        {
+            var player = Start();
+            var wood = World.Item("Wood");
+            var chest = Built(new Vector3(10, 0, 0), (wood, 5));
+            Set("Chest rules", "Leave 1 in each chest", "true");
+            var recipe = Recipe(player, World.Item("Club", 1), Needs(wood, 5));
+            var gui = InventoryGui.instance;
+            Frames.Play(1f);
+            gui.Show(null);
+            Assert.False(gui.m_availableRecipes[0].CanCraft);
+
+            recipe.m_resources[0].m_amount = 4;
+            Frames.Play();
+            gui.Show(null);
+            gui.m_craftButton.onClick.Invoke();
+            Frames.PlayFor(3f);
+            Assert.Equal(1, chest.GetInventory().Count(wood));
+        }
+    }
+
+    /// <summary>Stands in for Local Craft From Storage Prime under the id its config file is named after.</summary>
+    [BepInEx.BepInPlugin(Guid, "Local Craft From Storage Prime", "1.0.0")]
+    public class OldPrime : BepInEx.BaseUnityPlugin
+    {
+        public const string Guid = "ExampleModder.valheim.localcraftfromstorageprime";
     }
 }
