@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CraftingHonoursRangePersonalChestsCartsAndShipsAndItsSwitch()
+        public void CraftingHonoursRangePersonalChestsWardsCartsAndShipsAndItsSwitch()
         {
             var player = Start();
             var wood = World.Item("Wood");
@@ -95,6 +95,17 @@ namespace Tests
             mine.GetComponent<Piece>().SetCreator(2L);   // another player's personal chest
             Assert.False(CanCraft());
             Object.Destroy(mine.gameObject);
+
+            var ward = new GameObject("guard_stone");
+            ward.transform.position = new Vector3(40, 0, 0);
+            ward.AddComponent<Piece>().SetCreator(2L);
+            ward.AddComponent<PrivateArea>().m_radius = 10f;
+            var warded = Built(new Vector3(40, 0, 0), (wood, 10));
+            warded.m_checkGuardStone = true;
+            Assert.False(CanCraft());
+            ward.GetComponent<PrivateArea>().m_permitted.Add(1L);
+            Assert.True(CanCraft());
+            Object.Destroy(warded.gameObject);
 
             var ship = new GameObject("Karve");
             ship.AddComponent<Ship>();
@@ -172,12 +183,18 @@ namespace Tests
             Assert.False(gui.m_availableRecipes[0].CanCraft);
 
             gui.Show(chest);
+            Frames.Play();
             Assert.False(box.isOn);
+            Assert.False(gui.m_containerName.enabled);   // the box stands where the chest's title was
             box.isOn = true;
             Assert.False(chest.m_nview.GetZDO().GetBool("fentetor_notake"));
+            Set("3 - Show", "Take from it checkbox", "false");   // switched off with the window open
+            Assert.False(box.gameObject.activeSelf);
+            Assert.True(gui.m_containerName.enabled);
             Frames.Play(1f);
             gui.Show(null);
             Assert.True(gui.m_availableRecipes[0].CanCraft);
+            Assert.Empty(Debug.Exceptions);
         }
 
         [Fact]
@@ -266,6 +283,7 @@ namespace Tests
             Assert.Equal(("+9", null), (Label(craft[0]), Label(craft[1])));
             var build = Hud.instance.m_requirementItems;
             Assert.Equal(("+3", null), (Label(build[0]), Label(build[1])));
+            Assert.Empty(Debug.Exceptions);
         }
 
         [Fact]
