@@ -48,6 +48,9 @@ namespace Tests
                     s.m_conversion.Add(new Smelter.ItemConversion { m_from = from?.Drop(), m_to = to.Drop() });
             }).GetComponent<Smelter>();
 
+        // Sets a setting of the bundle's config file (the entry already bound, or bound now with that value).
+        public static void Set<T>(string section, string key, T value) => World.Bundle.Config.Bind(section, key, value).Value = value;
+
         public static ZDO Zdo(this Component station) => station.GetComponent<ZNetView>().GetZDO();
     }
 
