@@ -99,5 +99,22 @@ namespace Tests
             Assert.True(player.m_skills.GetSkillLevel(Skills.SkillType.Cooking) > 0f);
             Assert.Empty(Debug.Exceptions);
         }
+
+        [Fact]
+        public void TheSpeedSettingScalesCookingAndALongGapCountsAsOneSecond()
+        {
+            Start();
+            Yard.Set("Auto Cooking Station - General", "Speed multiplier", 2f);
+            var station = Station(Vector3.zero, 1, true);
+            station.m_nview.InvokeRPC("RPC_AddItem", "RawMeat", false);
+
+            Frames.Play();
+            Frames.PlayFor(3f, 0.5f);
+            Assert.Equal(6f, station.Zdo().GetFloat("slot0"), 3);
+            Frames.Play(3600f);
+
+            Assert.Equal(8f, station.Zdo().GetFloat("slot0"), 3);
+            Assert.Equal(("RawMeat", 0), (Slot(station, 0), station.Zdo().GetInt("slotstatus0")));
+        }
     }
 }

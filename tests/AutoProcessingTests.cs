@@ -115,5 +115,45 @@ namespace Tests
             Assert.True(Vector3.Distance(dropped.transform.position, lonely.transform.position) < 1f);
             Assert.True(World.Logged("No chest with room for 1 Copper"));
         }
+
+        [Fact]
+        public void HivesAndSapExtractorsEmptyIntoChestsWithTheHiveSettingsAndTheSapMadeWhileAway()
+        {
+            Yard.Start();
+            GameObject honey = World.Item("Honey"), feathers = World.Item("Feathers"), sap = World.Item("Sap");
+            feathers.Drop().m_itemData.m_shared.m_name = "$item_feathers";
+            Localization.instance.AddWord("item_honey", "Honey");
+            var hive = Yard.Place("piece_beehive", Vector3.zero, go => go.AddComponent<Beehive>().m_honeyItem = honey.Drop()).GetComponent<Beehive>();
+            var nest = Yard.Place("piece_birdnest", new Vector3(0, 0, 3), go => go.AddComponent<Beehive>().m_honeyItem = feathers.Drop()).GetComponent<Beehive>();
+            var hiveChest = Yard.Chest(new Vector3(15, 0, 0));
+            Assert.Equal((50, 600f, (Heightmap.Biome)(-1), 0f), (hive.m_maxHoney, hive.m_secPerUnit, hive.m_biome, hive.m_maxCover));
+
+            Frames.Play();
+            Frames.Play(1300f);
+            Assert.EndsWith("\nNext honey in <color=yellow>8:20</color>", hive.GetHoverText());
+            Frames.Play(2f);
+
+            Assert.Equal(2, hiveChest.GetInventory().Count(honey));
+            Assert.Equal(2, hiveChest.GetInventory().Count(feathers));
+            Assert.Equal(0, hive.Zdo().GetInt(ZDOVars.s_level));
+
+            var root = Yard.Place("Root", new Vector3(100, 0, 0), go => go.AddComponent<ResourceRoot>()).GetComponent<ResourceRoot>();
+            root.Zdo().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-20000).Ticks); // away for 20000 s: 50 sap past its cap
+            var extractor = Yard.Place("piece_sapcollector", new Vector3(101, 0, 0), go =>
+            {
+                var e = go.AddComponent<SapCollector>();
+                e.m_spawnItem = sap.Drop();
+                e.m_mustConnectTo = root.m_nview;
+            }).GetComponent<SapCollector>();
+            extractor.Zdo().Set(ZDOVars.s_level, 3);
+            var sapChest = Yard.Chest(new Vector3(103, 0, 0));
+
+            Frames.PlayFor(130f, 2f);
+
+            Assert.Equal(3 + 50 + 50, sapChest.GetInventory().Count(sap)); // the extractor's, the root's, the root's while away
+            Assert.Equal(0, extractor.GetLevel());
+            Assert.True(root.GetLevel() < 1f);
+            Assert.Empty(Debug.Exceptions);
+        }
     }
 }
