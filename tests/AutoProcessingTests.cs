@@ -155,5 +155,58 @@ namespace Tests
             Assert.True(root.GetLevel() < 1f);
             Assert.Empty(Debug.Exceptions);
         }
+
+        [Fact]
+        public void CapacitySpeedWindAndGrainShareSettingsChangeWhatStationsDo()
+        {
+            Yard.Start();
+            Yard.Set("Auto Processing - 2 - Capacity", "Furnace max ore", 5);
+            Yard.Set("Auto Processing - 3 - Furnaces", "Speed multiplier", 2f);
+            Yard.Set("Auto Processing - 7 - Windmill", "Ignore wind and cover", true);
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            GameObject barley = World.Item("Barley"), barleyFlour = World.Item("BarleyFlour"), oat = World.Item("Oat"), oatFlour = World.Item("OatFlour");
+            var chest = Yard.Chest(new Vector3(2, 0, 0), (ore, 20), (coal, 20), (barley, 3), (oat, 10));
+            var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+            var windmill = Yard.Smelter("windmill", new Vector3(4, 0, 0), null, (barley, barleyFlour), (oat, oatFlour));
+            windmill.m_windmill.m_power = 0.1f; // a light wind
+
+            Frames.Play();
+            Assert.Equal((5, 5f), (furnace.m_maxOre, furnace.m_secPerProduct));
+            Assert.Equal(5, furnace.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(3 + 1, windmill.Zdo().GetInt(ZDOVars.s_queued)); // all the barley, a tenth of the oats
+            Assert.Equal(9, chest.GetInventory().Count(oat));
+
+            Frames.PlayFor(12f, 1f);
+            Assert.Equal(2, chest.GetInventory().Count(copper));
+            Assert.Equal(1, chest.GetInventory().Count(barleyFlour));
+            Assert.Equal(9, chest.GetInventory().Count(oat));
+        }
+
+        [Fact]
+        public void AStationWithAChestNotLoadedYetWaitsAndOneWithoutWorks()
+        {
+            Yard.Start();
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            var chestPrefab = Frames.MakePrefab(new GameObject("piece_chest_wood"));
+            chestPrefab.AddComponent<Piece>();
+            chestPrefab.AddComponent<Container>();
+            ZNetScene.instance.m_prefabs.Add(chestPrefab);
+            UnityEngine.Object.Destroy(UnityEngine.Object.Instantiate(chestPrefab, new Vector3(3, 0, 0), Quaternion.identity));
+            Frames.Play(); // the chest is unloaded: its ZDO stays where it was
+            var waiting = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+            var working = Yard.Smelter("smelter", new Vector3(200, 0, 0), coal, (ore, copper));
+            foreach (var s in new[] { waiting, working })
+            {
+                s.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
+                s.m_nview.InvokeRPC("RPC_AddFuel");
+            }
+
+            Frames.PlayFor(12f, 1f);
+
+            Assert.Equal(1, waiting.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(0, working.Zdo().GetInt(ZDOVars.s_queued));
+            var made = Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            Assert.True(Vector3.Distance(made.transform.position, working.transform.position) < 1f);
+        }
     }
 }
