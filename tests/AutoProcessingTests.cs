@@ -48,6 +48,9 @@ namespace Tests
                     s.m_conversion.Add(new Smelter.ItemConversion { m_from = from?.Drop(), m_to = to.Drop() });
             }).GetComponent<Smelter>();
 
+        // Sets a setting of the bundle's config file (the entry already bound, or bound now with that value).
+        public static void Set<T>(string section, string key, T value) => World.Bundle.Config.Bind(section, key, value).Value = value;
+
         public static ZDO Zdo(this Component station) => station.GetComponent<ZNetView>().GetZDO();
     }
 
@@ -111,6 +114,99 @@ namespace Tests
             Assert.Equal("Copper(Clone)", dropped.name);
             Assert.True(Vector3.Distance(dropped.transform.position, lonely.transform.position) < 1f);
             Assert.True(World.Logged("No chest with room for 1 Copper"));
+        }
+
+        [Fact]
+        public void HivesAndSapExtractorsEmptyIntoChestsWithTheHiveSettingsAndTheSapMadeWhileAway()
+        {
+            Yard.Start();
+            GameObject honey = World.Item("Honey"), feathers = World.Item("Feathers"), sap = World.Item("Sap");
+            feathers.Drop().m_itemData.m_shared.m_name = "$item_feathers";
+            Localization.instance.AddWord("item_honey", "Honey");
+            var hive = Yard.Place("piece_beehive", Vector3.zero, go => go.AddComponent<Beehive>().m_honeyItem = honey.Drop()).GetComponent<Beehive>();
+            var nest = Yard.Place("piece_birdnest", new Vector3(0, 0, 3), go => go.AddComponent<Beehive>().m_honeyItem = feathers.Drop()).GetComponent<Beehive>();
+            var hiveChest = Yard.Chest(new Vector3(15, 0, 0));
+            Assert.Equal((50, 600f, (Heightmap.Biome)(-1), 0f), (hive.m_maxHoney, hive.m_secPerUnit, hive.m_biome, hive.m_maxCover));
+
+            Frames.Play();
+            Frames.Play(1300f);
+            Assert.EndsWith("\nNext honey in <color=yellow>8:20</color>", hive.GetHoverText());
+            Frames.Play(2f);
+
+            Assert.Equal(2, hiveChest.GetInventory().Count(honey));
+            Assert.Equal(2, hiveChest.GetInventory().Count(feathers));
+            Assert.Equal(0, hive.Zdo().GetInt(ZDOVars.s_level));
+
+            var root = Yard.Place("Root", new Vector3(100, 0, 0), go => go.AddComponent<ResourceRoot>()).GetComponent<ResourceRoot>();
+            root.Zdo().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-20000).Ticks); // away for 20000 s: 50 sap past its cap
+            var extractor = Yard.Place("piece_sapcollector", new Vector3(101, 0, 0), go =>
+            {
+                var e = go.AddComponent<SapCollector>();
+                e.m_spawnItem = sap.Drop();
+                e.m_mustConnectTo = root.m_nview;
+            }).GetComponent<SapCollector>();
+            extractor.Zdo().Set(ZDOVars.s_level, 3);
+            var sapChest = Yard.Chest(new Vector3(103, 0, 0));
+
+            Frames.PlayFor(130f, 2f);
+
+            Assert.Equal(3 + 50 + 50, sapChest.GetInventory().Count(sap)); // the extractor's, the root's, the root's while away
+            Assert.Equal(0, extractor.GetLevel());
+            Assert.True(root.GetLevel() < 1f);
+            Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void CapacitySpeedWindAndGrainShareSettingsChangeWhatStationsDo()
+        {
+            Yard.Start();
+            Yard.Set("Auto Processing - 2 - Capacity", "Furnace max ore", 5);
+            Yard.Set("Auto Processing - 3 - Furnaces", "Speed multiplier", 2f);
+            Yard.Set("Auto Processing - 7 - Windmill", "Ignore wind and cover", true);
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            GameObject barley = World.Item("Barley"), barleyFlour = World.Item("BarleyFlour"), oat = World.Item("Oat"), oatFlour = World.Item("OatFlour");
+            var chest = Yard.Chest(new Vector3(2, 0, 0), (ore, 20), (coal, 20), (barley, 3), (oat, 10));
+            var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+            var windmill = Yard.Smelter("windmill", new Vector3(4, 0, 0), null, (barley, barleyFlour), (oat, oatFlour));
+            windmill.m_windmill.m_power = 0.1f; // a light wind
+
+            Frames.Play();
+            Assert.Equal((5, 5f), (furnace.m_maxOre, furnace.m_secPerProduct));
+            Assert.Equal(5, furnace.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(3 + 1, windmill.Zdo().GetInt(ZDOVars.s_queued)); // all the barley, a tenth of the oats
+            Assert.Equal(9, chest.GetInventory().Count(oat));
+
+            Frames.PlayFor(12f, 1f);
+            Assert.Equal(2, chest.GetInventory().Count(copper));
+            Assert.Equal(1, chest.GetInventory().Count(barleyFlour));
+            Assert.Equal(9, chest.GetInventory().Count(oat));
+        }
+
+        [Fact]
+        public void AStationWithAChestNotLoadedYetWaitsAndOneWithoutWorks()
+        {
+            Yard.Start();
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            var chestPrefab = Frames.MakePrefab(new GameObject("piece_chest_wood"));
+            chestPrefab.AddComponent<Piece>();
+            chestPrefab.AddComponent<Container>();
+            ZNetScene.instance.m_prefabs.Add(chestPrefab);
+            UnityEngine.Object.Destroy(UnityEngine.Object.Instantiate(chestPrefab, new Vector3(3, 0, 0), Quaternion.identity));
+            Frames.Play(); // the chest is unloaded: its ZDO stays where it was
+            var waiting = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+            var working = Yard.Smelter("smelter", new Vector3(200, 0, 0), coal, (ore, copper));
+            foreach (var s in new[] { waiting, working })
+            {
+                s.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
+                s.m_nview.InvokeRPC("RPC_AddFuel");
+            }
+
+            Frames.PlayFor(12f, 1f);
+
+            Assert.Equal(1, waiting.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(0, working.Zdo().GetInt(ZDOVars.s_queued));
+            var made = Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            Assert.True(Vector3.Distance(made.transform.position, working.transform.position) < 1f);
         }
     }
 }
