@@ -11,7 +11,7 @@ namespace Tests
             {
                 var piece = go.AddComponent<Piece>();
                 piece.m_name = "$piece_" + prefab;
-                piece.SetCreator(1L);
+                if (prefab != "fire_pit_world") piece.SetCreator(1L);
                 go.AddComponent<Fireplace>().m_fuelItem = fuel.Drop();
             }).GetComponent<Fireplace>();
 
@@ -37,6 +37,25 @@ namespace Tests
             Assert.Equal(23, chest.GetInventory().Count(wood));
             Assert.Equal(0, chest.GetInventory().Count(coal));
             Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void FiresAboveTheRefillShareNotBuiltByAPlayerOrWithoutAChestInRangeAreLeftAlone()
+        {
+            Yard.Start();
+            GameObject wood = World.Item("Wood");
+            var chest = Yard.Chest(Vector3.zero, (wood, 50));
+            var half = Fire("fire_pit", new Vector3(3, 0, 0), wood);
+            half.m_nview.GetZDO().Set(ZDOVars.s_fuel, 5.5f);
+            var wild = Fire("fire_pit_world", new Vector3(-3, 0, 0), wood);
+            var far = Fire("fire_pit", new Vector3(150, 0, 0), wood);
+
+            Frames.Play();
+
+            Assert.Equal(5.5f, half.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(3f, wild.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(3f, far.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(50, chest.GetInventory().Count(wood));
         }
     }
 }

@@ -208,5 +208,65 @@ namespace Tests
             var made = Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
             Assert.True(Vector3.Distance(made.transform.position, working.transform.position) < 1f);
         }
+
+        [Fact]
+        public void ChestRulesLeaveOneSkipBlockedPrivateGroupAndOpenChestsAndStoreOnlyWhereItIs()
+        {
+            Yard.Start();
+            Yard.Set("Craft From Chests - Chest rules", "Leave 1 in each chest", true);
+            Yard.Set("Craft From Chests - Chest rules", "Only store into chests that already have it", true);
+            GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
+            var kept = Yard.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 10));
+            var blocked = Yard.Chest(new Vector3(-2, 0, 0), (ore, 5));
+            blocked.m_nview.GetZDO().Set(SolveRa.ChestFlags.NoTake, true);
+            var othersPrivate = Yard.Chest(new Vector3(0, 0, 2), (ore, 5));
+            othersPrivate.m_privacy = Container.PrivacySetting.Private;
+            othersPrivate.GetComponent<Piece>().SetCreator(2L);
+            var group = Yard.Chest(new Vector3(0, 0, -2), (ore, 5));
+            group.m_privacy = Container.PrivacySetting.Group;
+            var open = Yard.Chest(new Vector3(3, 0, 3), (ore, 5));
+            open.SetInUse(true);
+            var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
+
+            Frames.Play();
+            Assert.Equal(2, furnace.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal((1, 8), (kept.GetInventory().Count(ore), kept.GetInventory().Count(coal)));
+            Assert.All(new[] { blocked, othersPrivate, group, open }, c => Assert.Equal(5, c.GetInventory().Count(ore)));
+
+            Frames.PlayFor(12f, 1f);
+            Assert.Equal("Copper(Clone)", Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)).name);
+        }
+
+        [Fact]
+        public void HoneyWithNoRoomStaysInTheHiveUntilTheRetryAndHandExtractionGivesStacks()
+        {
+            Yard.Start();
+            GameObject honey = World.Item("Honey");
+            var stacks = new (GameObject, int)[6];
+            for (int i = 0; i < 6; i++) stacks[i] = (World.Item("Stone" + i), 50);
+            var chest = Yard.Chest(new Vector3(5, 0, 0), stacks);
+            Beehive Hive(Vector3 at) => Yard.Place("piece_beehive", at, go =>
+            {
+                var h = go.AddComponent<Beehive>();
+                h.m_honeyItem = honey.Drop();
+                h.m_spawnPoint = new GameObject("spawn").transform;
+                h.m_spawnPoint.SetParent(go.transform, false);
+            }).GetComponent<Beehive>();
+            Beehive waiting = Hive(Vector3.zero), byHand = Hive(new Vector3(0, 0, 3));
+
+            Frames.Play();
+            Frames.Play(1300f);
+            Frames.Play(2f);
+            Assert.Equal(2, waiting.GetHoneyLevel());
+            byHand.m_nview.InvokeRPC("RPC_Extract");
+            Assert.Equal(2, Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)).m_itemData.m_stack);
+
+            chest.GetInventory().RemoveItem(chest.GetInventory().GetAllItems()[0]);
+            Frames.Play(2f);
+            Assert.Equal(0, chest.GetInventory().Count(honey));
+            Frames.Play(30f);
+            Assert.Equal(2, chest.GetInventory().Count(honey));
+            Assert.Equal(0, waiting.GetHoneyLevel());
+        }
     }
 }
