@@ -20,9 +20,9 @@ namespace Tests
                     s.m_slots[i] = new GameObject("slot" + i).transform;
                     s.m_slots[i].SetParent(go.transform, false);
                 }
-                s.m_overCookedItem = burnt.Drop();
-                s.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw.Drop(), m_to = cooked.Drop() });
-                foreach (var item in more) s.m_conversion.Add(new CookingStation.ItemConversion { m_from = item.Drop(), m_to = cooked.Drop() });
+                s.m_overCookedItem = burnt.AsDrop();
+                s.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw.AsDrop(), m_to = cooked.AsDrop() });
+                foreach (var item in more) s.m_conversion.Add(new CookingStation.ItemConversion { m_from = item.AsDrop(), m_to = cooked.AsDrop() });
             }).GetComponent<CookingStation>();
             if (lit)
             {
@@ -42,7 +42,7 @@ namespace Tests
             return player;
         }
 
-        static string Slot(CookingStation station, int i) => station.Zdo().GetString("slot" + i);
+        static string Slot(CookingStation station, int i) => station.ZdoOf().GetString("slot" + i);
 
         [Fact]
         public void DoneAndBurntItemsGoIntoOutputChestsWithBonusAndSkillAndWithNoRoomDropBeforeBurning()
@@ -54,8 +54,8 @@ namespace Tests
             var station = Station(Vector3.zero, 2, true);
             var alone = Station(new Vector3(50, 0, 0), 1, true);
             station.m_nview.InvokeRPC("RPC_AddItem", "RawMeat", false);
-            station.Zdo().Set("slot1", "Coal");                 // a slot the game burnt while nobody was near
-            station.Zdo().Set("slotstatus1", 2);
+            station.ZdoOf().Set("slot1", "Coal");                 // a slot the game burnt while nobody was near
+            station.ZdoOf().Set("slotstatus1", 2);
             alone.m_nview.InvokeRPC("RPC_AddItem", "RawMeat", false);
 
             Frames.PlayFor(13f, 0.5f);
@@ -110,11 +110,11 @@ namespace Tests
 
             Frames.Play();
             Frames.PlayFor(3f, 0.5f);
-            Assert.Equal(6f, station.Zdo().GetFloat("slot0"), 3);
+            Assert.Equal(6f, station.ZdoOf().GetFloat("slot0"), 3);
             Frames.Play(3600f);
 
-            Assert.Equal(8f, station.Zdo().GetFloat("slot0"), 3);
-            Assert.Equal(("RawMeat", 0), (Slot(station, 0), station.Zdo().GetInt("slotstatus0")));
+            Assert.Equal(8f, station.ZdoOf().GetFloat("slot0"), 3);
+            Assert.Equal(("RawMeat", 0), (Slot(station, 0), station.ZdoOf().GetInt("slotstatus0")));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Tests
                 var piece = go.AddComponent<Piece>();
                 piece.m_name = "$piece_" + prefab;
                 if (prefab != "fire_pit_world") piece.SetCreator(1L);
-                go.AddComponent<Fireplace>().m_fuelItem = fuel.Drop();
+                go.AddComponent<Fireplace>().m_fuelItem = fuel.AsDrop();
             }).GetComponent<Fireplace>();
 
         [Fact]
@@ -25,6 +25,7 @@ namespace Tests
             var pit = Fire("fire_pit", Vector3.zero, wood);
             var brazier = Fire("piece_brazierceiling01", new Vector3(5, 0, 0), coal);
             var hearth = Fire("hearth", new Vector3(-5, 0, 0), wood);
+            uint revision = chest.m_nview.GetZDO().DataRevision;
             var amounts = new List<float>();
             pit.m_nview.Register<float>("RPC_AddFuelAmount", (sender, amount) => { amounts.Add(amount); pit.RPC_AddFuelAmount(sender, amount); });
 
@@ -36,6 +37,7 @@ namespace Tests
             Assert.Equal(3f, hearth.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
             Assert.Equal(23, chest.GetInventory().Count(wood));
             Assert.Equal(0, chest.GetInventory().Count(coal));
+            Assert.Equal(revision + 1, chest.m_nview.GetZDO().DataRevision); // saved once, after the sweep
             Assert.Empty(Debug.Exceptions);
         }
 

@@ -33,7 +33,7 @@ namespace Tests
             return UnityEngine.Object.Instantiate(go, at, Quaternion.identity);
         }
 
-        public static ItemDrop Drop(this GameObject item) => item.GetComponent<ItemDrop>();
+        public static ItemDrop AsDrop(this GameObject item) => item.GetComponent<ItemDrop>();
 
         // A smelter-like station (a windmill when so named) turning each input into its product, burning fuel if given.
         public static Smelter Smelter(string prefab, Vector3 at, GameObject fuel, params (GameObject from, GameObject to)[] conversions) =>
@@ -41,17 +41,17 @@ namespace Tests
             {
                 if (prefab == "windmill") go.AddComponent<Windmill>();
                 var s = go.AddComponent<Smelter>();
-                s.m_fuelItem = fuel?.Drop();
+                s.m_fuelItem = fuel?.AsDrop();
                 if (fuel == null) s.m_maxFuel = 0;
                 if (conversions.Length == 0) s.m_maxOre = 0;
                 foreach (var (from, to) in conversions)
-                    s.m_conversion.Add(new Smelter.ItemConversion { m_from = from?.Drop(), m_to = to.Drop() });
+                    s.m_conversion.Add(new Smelter.ItemConversion { m_from = from?.AsDrop(), m_to = to.AsDrop() });
             }).GetComponent<Smelter>();
 
         // Sets a setting of the bundle's config file (the entry already bound, or bound now with that value).
         public static void Set<T>(string section, string key, T value) => World.Bundle.Config.Bind(section, key, value).Value = value;
 
-        public static ZDO Zdo(this Component station) => station.GetComponent<ZNetView>().GetZDO();
+        public static ZDO ZdoOf(this Component station) => station.GetComponent<ZNetView>().GetZDO();
     }
 
     public class AutoProcessingTests
@@ -76,15 +76,15 @@ namespace Tests
 
             Frames.Play();
 
-            Assert.Equal(20, furnace.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(20f, furnace.Zdo().GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(0, kiln.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(5, wheel.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(4, refinery.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(4f, refinery.Zdo().GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(7, windmill.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(30f, frostKiln.Zdo().GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(0, far.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(20, furnace.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(20f, furnace.ZdoOf().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(0, kiln.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(5, wheel.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(4, refinery.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(4f, refinery.ZdoOf().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(7, windmill.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(30f, frostKiln.ZdoOf().GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(0, far.ZdoOf().GetInt(ZDOVars.s_queued));
             var inv = chest.GetInventory();
             Assert.Equal(0, inv.Count(ore));
             Assert.Equal(10, inv.Count(coal));
@@ -121,10 +121,10 @@ namespace Tests
         {
             Yard.Start();
             GameObject honey = World.Item("Honey"), feathers = World.Item("Feathers"), sap = World.Item("Sap");
-            feathers.Drop().m_itemData.m_shared.m_name = "$item_feathers";
+            feathers.AsDrop().m_itemData.m_shared.m_name = "$item_feathers";
             Localization.instance.AddWord("item_honey", "Honey");
-            var hive = Yard.Place("piece_beehive", Vector3.zero, go => go.AddComponent<Beehive>().m_honeyItem = honey.Drop()).GetComponent<Beehive>();
-            var nest = Yard.Place("piece_birdnest", new Vector3(0, 0, 3), go => go.AddComponent<Beehive>().m_honeyItem = feathers.Drop()).GetComponent<Beehive>();
+            var hive = Yard.Place("piece_beehive", Vector3.zero, go => go.AddComponent<Beehive>().m_honeyItem = honey.AsDrop()).GetComponent<Beehive>();
+            var nest = Yard.Place("piece_birdnest", new Vector3(0, 0, 3), go => go.AddComponent<Beehive>().m_honeyItem = feathers.AsDrop()).GetComponent<Beehive>();
             var hiveChest = Yard.Chest(new Vector3(15, 0, 0));
             Assert.Equal((50, 600f, (Heightmap.Biome)(-1), 0f), (hive.m_maxHoney, hive.m_secPerUnit, hive.m_biome, hive.m_maxCover));
 
@@ -135,17 +135,17 @@ namespace Tests
 
             Assert.Equal(2, hiveChest.GetInventory().Count(honey));
             Assert.Equal(2, hiveChest.GetInventory().Count(feathers));
-            Assert.Equal(0, hive.Zdo().GetInt(ZDOVars.s_level));
+            Assert.Equal(0, hive.ZdoOf().GetInt(ZDOVars.s_level));
 
             var root = Yard.Place("Root", new Vector3(100, 0, 0), go => go.AddComponent<ResourceRoot>()).GetComponent<ResourceRoot>();
-            root.Zdo().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-20000).Ticks); // away for 20000 s: 50 sap past its cap
+            root.ZdoOf().Set(ZDOVars.s_lastTime, ZNet.instance.GetTime().AddSeconds(-20000).Ticks); // away for 20000 s: 50 sap past its cap
             var extractor = Yard.Place("piece_sapcollector", new Vector3(101, 0, 0), go =>
             {
                 var e = go.AddComponent<SapCollector>();
-                e.m_spawnItem = sap.Drop();
+                e.m_spawnItem = sap.AsDrop();
                 e.m_mustConnectTo = root.m_nview;
             }).GetComponent<SapCollector>();
-            extractor.Zdo().Set(ZDOVars.s_level, 3);
+            extractor.ZdoOf().Set(ZDOVars.s_level, 3);
             var sapChest = Yard.Chest(new Vector3(103, 0, 0));
 
             Frames.PlayFor(130f, 2f);
@@ -172,8 +172,8 @@ namespace Tests
 
             Frames.Play();
             Assert.Equal((5, 5f), (furnace.m_maxOre, furnace.m_secPerProduct));
-            Assert.Equal(5, furnace.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(3 + 1, windmill.Zdo().GetInt(ZDOVars.s_queued)); // all the barley, a tenth of the oats
+            Assert.Equal(5, furnace.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(3 + 1, windmill.ZdoOf().GetInt(ZDOVars.s_queued)); // all the barley, a tenth of the oats
             Assert.Equal(9, chest.GetInventory().Count(oat));
 
             Frames.PlayFor(12f, 1f);
@@ -203,8 +203,8 @@ namespace Tests
 
             Frames.PlayFor(12f, 1f);
 
-            Assert.Equal(1, waiting.Zdo().GetInt(ZDOVars.s_queued));
-            Assert.Equal(0, working.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(1, waiting.ZdoOf().GetInt(ZDOVars.s_queued));
+            Assert.Equal(0, working.ZdoOf().GetInt(ZDOVars.s_queued));
             var made = Assert.Single(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
             Assert.True(Vector3.Distance(made.transform.position, working.transform.position) < 1f);
         }
@@ -229,7 +229,7 @@ namespace Tests
             var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
 
             Frames.Play();
-            Assert.Equal(2, furnace.Zdo().GetInt(ZDOVars.s_queued));
+            Assert.Equal(2, furnace.ZdoOf().GetInt(ZDOVars.s_queued));
             Assert.Equal((1, 8), (kept.GetInventory().Count(ore), kept.GetInventory().Count(coal)));
             Assert.All(new[] { blocked, othersPrivate, group, open }, c => Assert.Equal(5, c.GetInventory().Count(ore)));
 
@@ -248,7 +248,7 @@ namespace Tests
             Beehive Hive(Vector3 at) => Yard.Place("piece_beehive", at, go =>
             {
                 var h = go.AddComponent<Beehive>();
-                h.m_honeyItem = honey.Drop();
+                h.m_honeyItem = honey.AsDrop();
                 h.m_spawnPoint = new GameObject("spawn").transform;
                 h.m_spawnPoint.SetParent(go.transform, false);
             }).GetComponent<Beehive>();
