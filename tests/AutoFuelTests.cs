@@ -11,8 +11,8 @@ namespace Tests
             {
                 var piece = go.AddComponent<Piece>();
                 piece.m_name = "$piece_" + prefab;
-                piece.SetCreator(1L);
-                go.AddComponent<Fireplace>().m_fuelItem = fuel.Drop();
+                if (prefab != "fire_pit_world") piece.SetCreator(1L);
+                go.AddComponent<Fireplace>().m_fuelItem = fuel.AsDrop();
             }).GetComponent<Fireplace>();
 
         [Fact]
@@ -25,6 +25,7 @@ namespace Tests
             var pit = Fire("fire_pit", Vector3.zero, wood);
             var brazier = Fire("piece_brazierceiling01", new Vector3(5, 0, 0), coal);
             var hearth = Fire("hearth", new Vector3(-5, 0, 0), wood);
+            uint revision = chest.m_nview.GetZDO().DataRevision;
             var amounts = new List<float>();
             pit.m_nview.Register<float>("RPC_AddFuelAmount", (sender, amount) => { amounts.Add(amount); pit.RPC_AddFuelAmount(sender, amount); });
 
@@ -36,7 +37,27 @@ namespace Tests
             Assert.Equal(3f, hearth.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
             Assert.Equal(23, chest.GetInventory().Count(wood));
             Assert.Equal(0, chest.GetInventory().Count(coal));
+            Assert.Equal(revision + 1, chest.m_nview.GetZDO().DataRevision); // saved once, after the sweep
             Assert.Empty(Debug.Exceptions);
+        }
+
+        [Fact]
+        public void FiresAboveTheRefillShareNotBuiltByAPlayerOrWithoutAChestInRangeAreLeftAlone()
+        {
+            Yard.Start();
+            GameObject wood = World.Item("Wood");
+            var chest = Yard.Chest(Vector3.zero, (wood, 50));
+            var half = Fire("fire_pit", new Vector3(3, 0, 0), wood);
+            half.m_nview.GetZDO().Set(ZDOVars.s_fuel, 5.5f);
+            var wild = Fire("fire_pit_world", new Vector3(-3, 0, 0), wood);
+            var far = Fire("fire_pit", new Vector3(150, 0, 0), wood);
+
+            Frames.Play();
+
+            Assert.Equal(5.5f, half.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(3f, wild.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(3f, far.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel), 1);
+            Assert.Equal(50, chest.GetInventory().Count(wood));
         }
     }
 }
