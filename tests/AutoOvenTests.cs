@@ -11,7 +11,6 @@ namespace Tests
         static Player Start()
         {
             World.Start();
-            new GameObject("_GameMain").AddComponent<Game>();
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
             _wood = World.Item("Wood");
             _dough = World.Item("BreadDough");

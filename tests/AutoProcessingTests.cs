@@ -10,7 +10,6 @@ namespace Tests
         public static Player Start()
         {
             World.Start();
-            if (Game.instance == null) new GameObject("_Game").AddComponent<Game>();
             return World.Player(Vector3.zero);
         }
 

@@ -49,7 +49,6 @@ namespace Tests
         public void CookingXpIsMultipliedAndCraftingFoodAtAStationTrainsCookingPerItemMade()
         {
             World.Start();
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>(); // crafting reads the world's keys
             var gui = new GameObject("_GameMain").AddComponent<InventoryGui>();
             var player = World.Player(Vector3.zero);
             player.RaiseSkill(Skills.SkillType.Cooking, 1f);

@@ -12,8 +12,6 @@ namespace Tests
         static Player Start()
         {
             World.Start();
-            new GameObject("_GameMain").AddComponent<Game>();
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             new GameObject("_GUI").AddComponent<InventoryGui>();
             new GameObject("_Hud").AddComponent<Hud>();
             return World.Player(Vector3.zero);

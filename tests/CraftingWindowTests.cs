@@ -12,13 +12,6 @@ namespace Tests
 {
     public class CraftingWindowTests
     {
-        // the bundle loaded in a world with its zone system (the game always has one)
-        static void Start()
-        {
-            World.Start();
-            new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
-        }
-
         static void Set(string section, string key, object value) =>
             World.Bundle.Config[new ConfigDefinition(section, key)].BoxedValue = value;
 
@@ -66,7 +59,7 @@ namespace Tests
         [Fact]
         public void RecycleTabListsTheBagAndGivesBackTheReturnShare()
         {
-            Start();
+            World.Start();
             Set("Recycle Tab - General", "Materials returned (%)", 50);
             var wood = World.Item("Wood");
             var sword = Gear("Sword");
@@ -119,7 +112,7 @@ namespace Tests
         [Fact]
         public void AutoRepairRepairsOnOpeningAndChargesCoinsByBiomeQualityAndWear()
         {
-            Start();
+            World.Start();
             Set("Auto Repair - Repair cost", "Repairs cost coins", true);
             Set("Auto Repair - Repair cost", "Coins per biome", "Black Forest 10");
             var amber = World.Item("Amber"); // found in Black Forest places
@@ -161,7 +154,7 @@ namespace Tests
         [Fact]
         public void CraftBatchMakesTheShiftAndBigBatchAmountsFromTheSettings()
         {
-            Start();
+            World.Start();
             Set("Craft Batch - Crafting", "Shift amount", 3);
             Set("Craft Batch - Crafting", "Ctrl+Shift amount", 7);
             Set("Craft Batch - Crafting", "Big batch key", KeyCode.LeftAlt);
@@ -220,7 +213,7 @@ namespace Tests
         [Fact]
         public void RecipeSortOrdersByKindTypeBiomeAndNameUnderKindHeadings()
         {
-            Start();
+            World.Start();
             Set("Recipe Sort and Search - Sorting", "Kind order", "Armor, Weapons");
             var amber = World.Item("Amber"); // found in Black Forest places
             var player = Armoury(amber, World.Item("Flax")); // flax: found in Plains places
@@ -242,7 +235,7 @@ namespace Tests
         [Fact]
         public void RestyleKeyOverAnItemAtItsStationPicksItsStyle()
         {
-            Start();
+            World.Start();
             var station = Station();
             var shield = Gear("Shield", ItemType.Shield);
             shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_variants = 3;
@@ -285,7 +278,7 @@ namespace Tests
         [Fact]
         public void RecipeSearchBoxFiltersByEveryWordAndTakesTheKeysWhileTyping()
         {
-            Start();
+            World.Start();
             new GameObject("TextInput").AddComponent<TextInput>();
             new GameObject("Chat").AddComponent<Chat>();
             Armoury(World.Item("Amber"), World.Item("Flax"));

@@ -32,7 +32,6 @@ namespace Tests
         public void FermenterTapsDoneMeadIntoTheChestWithThatMeadAndTakesTheNextBase()
         {
             Start();
-            new GameObject("_GameMain").AddComponent<Game>();
             World.Player(new Vector3(0, 0, -3));
             var fermenter = Fermenter(29f);
             var zdo = fermenter.m_nview.GetZDO();

@@ -130,7 +130,8 @@ namespace Tests
             Frames.PlayFor(2);
             var popup = (WarningPopup)Assert.Single(UnifiedPopup.Popups);
             Assert.Equal("Mods switched off", popup.header);
-            Assert.StartsWith("<b>Auto Fermenter</b>\n\nFentetor's mods do the same, so these are switched off.", popup.text);
+            // (the test assembly's other plug-ins, such as Craft From Chests' old-id one, may be listed beside it)
+            Assert.Matches(@"^<b>(.+\n)*Auto Fermenter(\n.+)*</b>\n\nFentetor's mods do the same, so these are switched off\.", popup.text);
             Assert.Contains("<b>HoneyPlease (now in Auto Processing)</b>\n\nRemove these", popup.text);
             popup.Ok();
             Frames.PlayFor(3);
@@ -178,7 +179,6 @@ namespace Tests
         public void WhileTheCreativeWorldIsActiveAutoFuelLeavesFiresAlone()
         {
             World.Start();
-            new GameObject("_GameMain").AddComponent<Game>();
             World.Player(Vector3.zero);
             var wood = World.Item("Wood").GetComponent<ItemDrop>();
             var chestObject = new GameObject("piece_chest_wood");

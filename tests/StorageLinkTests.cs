@@ -235,7 +235,6 @@ namespace Tests
         public void AutoProcessingHonoursTheContainerMarkers()
         {
             World.Start();
-            new GameObject("_Game").AddComponent<Game>();
             var coal = World.Item("Coal");
             var ore = World.Item("CopperOre");
             var copper = World.Item("Copper");

@@ -22,6 +22,8 @@ namespace Tests
             if (ZNet.instance == null) new GameObject("_NetworkManager").AddComponent<ZNet>();
             if (ZNetScene.instance == null) new GameObject("_ZNetScene").AddComponent<ZNetScene>();
             if (ObjectDB.instance == null) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+            if (Game.instance == null) new GameObject("_GameMain").AddComponent<Game>();
+            if (ZoneSystem.instance == null) new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             Chainloader.Load((replacements
                 ? new[] { typeof(LocalCraftFromStoragePrime.Plugin).Assembly, typeof(ElsaDex.Plugin).Assembly }
                 : new[] { typeof(ElsaDex.Plugin).Assembly }).Append(also).Where(a => a != null).ToArray());
