@@ -18,6 +18,8 @@ namespace Tests
                 Assert.Contains("\n" + title + " = true", cfg.Replace("\r", ""));
             Assert.Contains("[Auto Fermenter - ", cfg);
             Assert.Contains("[Craft From Chests - Chest rules]", cfg);
+            Assert.Empty(UnityEngine.Debug.Exceptions);
+            Assert.DoesNotContain(BepInEx.Logging.Logger.Lines, l => l.StartsWith("[Error") || l.StartsWith("[Warning"));
         }
     }
 }
