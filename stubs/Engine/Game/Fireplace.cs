@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class Fireplace : MonoBehaviour
 {
-    public string m_name = "Fire";
     public float m_maxFuel = 10f;
     public float m_startFuel = 3f;
     public float m_secPerFuel = 60f;

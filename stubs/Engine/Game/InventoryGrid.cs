@@ -27,15 +27,10 @@ public class InventoryGrid : MonoBehaviour
         m_hovered = null;
     }
 
-    // Test-facing: the pointer is over the slot at (x, y) until Unhover.
+    // Test-facing: the pointer is over the slot at (x, y).
     public void Hover(int x, int y)
     {
         m_hovered = new InventoryElement { Position = new Vector2i(x, y) };
-    }
-
-    public void Unhover()
-    {
-        m_hovered = null;
     }
 
     private InventoryElement GetHoveredElement() => m_hovered;

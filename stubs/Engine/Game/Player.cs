@@ -57,12 +57,6 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        m_playerName = name;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool unique = false)
     {
@@ -86,11 +80,6 @@ public class Player : Humanoid
     public void AddKnownItem(ItemDrop.ItemData item)
     {
         if (item?.m_shared != null) m_knownMaterial.Add(item.m_shared.m_name);
-    }
-
-    public void AddKnownPiece(Piece piece)
-    {
-        if (piece != null) m_knownRecipes.Add(piece.m_name);
     }
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);

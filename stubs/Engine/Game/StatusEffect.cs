@@ -3,7 +3,6 @@ using UnityEngine;
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public string m_tooltip = "";
     public float m_ttl;
 

@@ -15,7 +15,5 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => (x << 16) ^ (ushort)y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }

@@ -29,7 +29,6 @@ public class ZDO
     public Vector3 GetPosition() => m_view != null ? m_view.transform.position : m_position;
     public void SetPosition(Vector3 position) => m_position = position;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 

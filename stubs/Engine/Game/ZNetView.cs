@@ -48,8 +48,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
 
     private void Add(string name, Delegate f)
     {

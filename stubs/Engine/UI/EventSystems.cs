@@ -34,9 +34,6 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public BaseEventData(EventSystem eventSystem)
-        {
-        }
     }
 
     public class PointerEventData : BaseEventData
@@ -46,10 +43,6 @@ namespace UnityEngine.EventSystems
             Left = 0,
             Right = 1,
             Middle = 2
-        }
-
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
-        {
         }
 
         public InputButton button { get; set; }

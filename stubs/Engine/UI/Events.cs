@@ -22,11 +22,6 @@ namespace UnityEngine.Events
             _listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            _listeners.Remove(call);
-        }
-
         public void Invoke()
         {
             foreach (var call in _listeners.ToArray()) call();

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI's RectMask2D and ClipperRegistry: a mask registers itself while enabled; the
-// registry is a plain set a test can read (Clippers). Nothing is clipped.
+// registry is a plain set. Nothing is clipped.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -12,9 +12,6 @@ namespace UnityEngine.UI
     public static class ClipperRegistry
     {
         private static readonly HashSet<IClipper> Registered = new HashSet<IClipper>();
-
-        // Test-facing: the clippers registered now.
-        public static IReadOnlyCollection<IClipper> Clippers => Registered;
 
         public static void Register(IClipper c)
         {

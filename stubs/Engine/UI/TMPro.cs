@@ -74,7 +74,6 @@ namespace TMPro
         }
 
         public float preferredWidth => GetPreferredValues(_text).x;
-        public float preferredHeight => GetPreferredValues(_text).y;
 
         public Vector2 GetPreferredValues(string text)
         {

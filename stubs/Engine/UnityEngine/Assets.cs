@@ -49,8 +49,6 @@ namespace UnityEngine
             m_pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }

@@ -72,17 +72,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            routine?.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in Frames.Routines.ToArray())
-                if (c.m_owner == this && c.m_routine == routine) c.Stop();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var c in Frames.Routines.ToArray())

@@ -10,8 +10,6 @@ namespace UnityEngine
         public static readonly List<string> Lines = new List<string>();
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        public static void Log(object message) => Write("Info", message);
-
         public static void LogWarning(object message) => Write("Warning", message);
 
         public static void LogError(object message) => Write("Error", message);

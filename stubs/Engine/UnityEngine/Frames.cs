@@ -226,7 +226,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_routine;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         private object m_waitFor;
         private double m_resumeAt;
@@ -235,7 +234,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            m_routine = routine;
             m_stack.Push(routine);
         }
 

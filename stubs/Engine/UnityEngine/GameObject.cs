@@ -11,10 +11,6 @@ namespace UnityEngine
         internal bool m_active = true;
         [NonSerialized] internal bool m_prefab;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }
@@ -28,8 +24,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_active;
 

@@ -63,16 +63,6 @@ namespace UnityEngine
             else Frames.DestroyNow(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (Alive(obj)) Frames.DestroyNow(obj);
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Cloning.Instantiate(original, null, true, null, null);
-        }
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return Cloning.Instantiate(original, parent, false, null, null);
@@ -86,11 +76,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return Cloning.Instantiate(original, null, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return Cloning.Instantiate(original, parent, true, position, rotation);
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Random on System.Random; InitState sets the seed.
+// Stand-in for UnityEngine.Random on System.Random.
 using System;
 
 namespace UnityEngine
@@ -7,13 +7,9 @@ namespace UnityEngine
     {
         private static System.Random s_random = new System.Random();
 
-        public static void InitState(int seed) => s_random = new System.Random(seed);
-
         public static float value => (float)s_random.NextDouble();
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
 
         public static Vector2 insideUnitCircle
         {

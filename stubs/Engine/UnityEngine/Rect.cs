@@ -21,7 +21,6 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 min => new Vector2(x, y);
-        public Vector2 max => new Vector2(x + width, y + height);
         public Vector2 size => new Vector2(width, height);
 
         public override string ToString() => "(x:" + x + ", y:" + y + ", width:" + width + ", height:" + height + ")";
@@ -37,8 +36,6 @@ namespace UnityEngine
             this.center = center;
             extents = size * 0.5f;
         }
-
-        public Vector3 size => extents * 2f;
 
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;

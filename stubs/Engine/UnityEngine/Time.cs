@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float deltaTime => s_deltaTime;
         public static float unscaledTime => (float)s_time;
         public static float unscaledDeltaTime => s_deltaTime;
-        public static float realtimeSinceStartup => (float)s_time;
         public static int frameCount => s_frameCount;
 
         internal static void Advance(float seconds)
