@@ -1,7 +1,6 @@
 // Stand-in for the game's Beehive (beehives, bird nests): one unit ("level") per m_secPerUnit of ZNet time
 // ("product" = the time worked on the next one, "lastTime" = ZNet ticks of the last update), up to
 // m_maxHoney; extracting drops them all. There is no world terrain: m_biome and m_maxCover limit nothing.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,8 +20,7 @@ public class Beehive : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         m_nview.Register("RPC_Extract", RPC_Extract);
     }
 
@@ -48,20 +46,17 @@ public class Beehive : MonoBehaviour
         if (level <= 0 || m_honeyItem == null) return;
         Transform at = m_spawnPoint != null ? m_spawnPoint : transform;
         m_spawnEffect.Create(at.position, Quaternion.identity);
-        for (int i = 0; i < level; i++) Instantiate(m_honeyItem.gameObject, at.position, Quaternion.identity);
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
+        Stations.Extract(m_nview, m_honeyItem, level, at);
     }
 
     private void UpdateBees()
     {
         if (ZNet.instance == null) return;
         var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_lastTime, now);
-        zdo.Set(ZDOVars.s_lastTime, now);
+        double seconds = Stations.Elapsed(zdo, ZDOVars.s_lastTime);
         int level = zdo.GetInt(ZDOVars.s_level);
         if (level >= m_maxHoney) { zdo.Set(ZDOVars.s_product, 0f); return; }
-        float product = zdo.GetFloat(ZDOVars.s_product) + (float)TimeSpan.FromTicks(now - last).TotalSeconds;
+        float product = zdo.GetFloat(ZDOVars.s_product) + (float)seconds;
         while (product >= m_secPerUnit && level < m_maxHoney)
         {
             product -= m_secPerUnit;

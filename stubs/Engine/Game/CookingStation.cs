@@ -3,6 +3,7 @@
 // cooked by the time GetDeltaTime reports while the fire is lit; fuel ("fuel") when m_useFuel.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -40,8 +41,7 @@ public class CookingStation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         m_nview.Register<int, string>("RPC_SetSlotVisual", RPC_SetSlotVisual);
@@ -85,23 +85,10 @@ public class CookingStation : MonoBehaviour
         return false;
     }
 
-    public bool IsItemAllowed(string itemName)
-    {
-        foreach (var c in m_conversion)
-            if (c.m_from != null && c.m_from.gameObject.name == itemName) return true;
-        return false;
-    }
+    public bool IsItemAllowed(string itemName) => Stations.Takes(m_conversion.Select(c => c.m_from), itemName);
 
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+        => Stations.FirstCarried(inventory, m_conversion.Select(c => c.m_from));
 
     // Takes a finished item off (it drops at its slot), or puts a cookable item of the user's on.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -152,34 +139,11 @@ public class CookingStation : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuel))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.GetInventory().RemoveItem(fuel, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuel);
-        return true;
-    }
+        => Stations.FuelSwitch(m_nview, m_fuelItem, m_maxFuel, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverFuelSwitch()
-    {
-        return m_name + " (" + m_fuelItem.m_itemData.m_shared.m_name + " " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")\n[$KEY_Use] $piece_smelter_add";
-    }
+        => Stations.FuelHover(m_name, m_fuelItem, GetFuel(), m_maxFuel);
 
     // Puts the item in the first free slot.
     public void RPC_AddItem(long sender, string itemName, bool cheated)
@@ -196,11 +160,7 @@ public class CookingStation : MonoBehaviour
     }
 
     // Adds one fuel.
-    public void RPC_AddFuel(long sender)
-    {
-        var zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_fuel, zdo.GetFloat(ZDOVars.s_fuel) + 1f);
-    }
+    public void RPC_AddFuel(long sender) => Stations.AddFuel(m_nview, 1f);
 
     // Shows the item on the slot: a child object named after it (none for "").
     public void RPC_SetSlotVisual(long sender, int slot, string item)
@@ -214,11 +174,7 @@ public class CookingStation : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetDeltaTime()
     {
-        var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_startTime, now);
-        zdo.Set(ZDOVars.s_startTime, now);
-        return (float)TimeSpan.FromTicks(now - last).TotalSeconds;
+        return (float)Stations.Elapsed(m_nview.GetZDO(), ZDOVars.s_startTime);
     }
 
     // While the fire is lit each slot cooks on: past its cook time it turns into the product (done),

@@ -4,6 +4,7 @@
 // (a fermenting barrel without cover starts over).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -32,8 +33,7 @@ public class Fermenter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         m_nview.Register<int, bool>("RPC_AddItem", RPC_AddItem);
         m_nview.Register("RPC_Tap", RPC_Tap);
     }
@@ -64,15 +64,7 @@ public class Fermenter : MonoBehaviour
     }
 
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+        => Stations.FirstCarried(inventory, m_conversion.Select(c => c.m_from));
 
     // Empty: puts in a base the user carries (under a roof); ready: taps it.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,5 @@
 // Stand-in for the game's Fireplace (fires, torches, braziers): fuel in the ZDO ("fuel"), burning one
 // unit per m_secPerFuel of ZNet time.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -18,8 +17,7 @@ public class Fireplace : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         var zdo = m_nview.GetZDO();
         if (m_nview.IsOwner() && zdo.GetFloat(ZDOVars.s_fuel, -1f) < 0f) zdo.Set(ZDOVars.s_fuel, m_startFuel);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
@@ -60,20 +58,14 @@ public class Fireplace : MonoBehaviour
 
     // Adds that much fuel.
     public void RPC_AddFuelAmount(long sender, float amount)
-    {
-        var zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_fuel, zdo.GetFloat(ZDOVars.s_fuel) + amount);
-    }
+        => Stations.AddFuel(m_nview, amount);
 
     // Burns fuel for the ZNet time passed since the last update.
     private void UpdateFireplace()
     {
         if (ZNet.instance == null || m_infiniteFuel) return;
         var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_lastTime, now);
-        zdo.Set(ZDOVars.s_lastTime, now);
-        float burnt = (float)TimeSpan.FromTicks(now - last).TotalSeconds / m_secPerFuel;
+        float burnt = (float)Stations.Elapsed(zdo, ZDOVars.s_lastTime) / m_secPerFuel;
         if (burnt > 0f) zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, zdo.GetFloat(ZDOVars.s_fuel) - burnt));
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game's ResourceRoot (an ancient root): a sap level ("level", a float) that regrows by
 // m_regenPerSec per second of ZNet time up to m_maxLevel, stored at each tick ("lastTime" = ZNet ticks).
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,8 +13,7 @@ public class ResourceRoot : MonoBehaviour
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
     }
 
     private void Update()
@@ -42,10 +40,7 @@ public class ResourceRoot : MonoBehaviour
     {
         if (ZNet.instance == null) return;
         var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_lastTime, now);
-        zdo.Set(ZDOVars.s_lastTime, now);
-        double seconds = TimeSpan.FromTicks(now - last).TotalSeconds;
+        double seconds = Stations.Elapsed(zdo, ZDOVars.s_lastTime);
         if (seconds > 0) zdo.Set(ZDOVars.s_level, Mathf.Min(m_maxLevel, GetLevel() + (float)(m_regenPerSec * seconds)));
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for the game's SapCollector (a sap extractor): once connected to a root, it draws one unit
 // ("level") per m_secPerUnit of ZNet time while the root can give it ("product", "lastTime" as on a
 // beehive), up to m_maxLevel; extracting drops them all.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,8 +20,7 @@ public class SapCollector : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         m_nview.Register("RPC_Extract", RPC_Extract);
     }
 
@@ -45,8 +43,7 @@ public class SapCollector : MonoBehaviour
         if (m_spawnItem == null) return;
         int level = GetLevel();
         Transform at = m_spawnPoint != null ? m_spawnPoint : transform;
-        for (int i = 0; i < level; i++) Instantiate(m_spawnItem.gameObject, at.position, Quaternion.identity);
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
+        Stations.Extract(m_nview, m_spawnItem, level, at);
     }
 
     private void UpdateTick()
@@ -54,12 +51,10 @@ public class SapCollector : MonoBehaviour
         if (ZNet.instance == null) return;
         if (m_root == null && m_mustConnectTo != null) m_root = NearestRoot();
         var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_lastTime, now);
-        zdo.Set(ZDOVars.s_lastTime, now);
+        double seconds = Stations.Elapsed(zdo, ZDOVars.s_lastTime);
         int level = zdo.GetInt(ZDOVars.s_level);
         if (m_root == null || level >= m_maxLevel || !m_root.CanDrain(1f)) return;
-        float product = zdo.GetFloat(ZDOVars.s_product) + (float)TimeSpan.FromTicks(now - last).TotalSeconds;
+        float product = zdo.GetFloat(ZDOVars.s_product) + (float)seconds;
         while (product >= m_secPerUnit && level < m_maxLevel && m_root.Drain(1f))
         {
             product -= m_secPerUnit;

@@ -3,6 +3,7 @@
 // while there is input and enough fuel. Only the members the plug-in uses, doing the plain state change.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -36,8 +37,7 @@ public class Smelter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null) m_nview = gameObject.AddComponent<ZNetView>();
+        m_nview = Stations.View(this);
         if (m_windmill == null) m_windmill = GetComponentInParent<Windmill>();
         m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
@@ -61,24 +61,11 @@ public class Smelter : MonoBehaviour
     public int GetQueueSize() => m_nview.GetZDO().GetInt(ZDOVars.s_queued);
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
 
-    public bool IsItemAllowed(string itemName)
-    {
-        foreach (var c in m_conversion)
-            if (c.m_from != null && c.m_from.gameObject.name == itemName) return true;
-        return false;
-    }
+    public bool IsItemAllowed(string itemName) => Stations.Takes(m_conversion.Select(c => c.m_from), itemName);
 
     // The first item in the inventory that one of the conversions takes.
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (var c in m_conversion)
-        {
-            if (c.m_from == null) continue;
-            var item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+        => Stations.FirstCarried(inventory, m_conversion.Select(c => c.m_from));
 
     public void SetAnimation(bool active) => m_animating = active;
 
@@ -106,28 +93,7 @@ public class Smelter : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuel))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.GetInventory().RemoveItem(fuel, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuel);
-        return true;
-    }
+        => Stations.FuelSwitch(m_nview, m_fuelItem, m_maxFuel, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddOre()
@@ -137,9 +103,7 @@ public class Smelter : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string OnHoverAddFuel()
-    {
-        return m_name + " (" + m_fuelItem.m_itemData.m_shared.m_name + " " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel + ")\n[$KEY_Use] $piece_smelter_add";
-    }
+        => Stations.FuelHover(m_name, m_fuelItem, GetFuel(), m_maxFuel);
 
     // Queues one item.
     public void RPC_AddOre(long sender, string name, bool cheated)
@@ -151,11 +115,7 @@ public class Smelter : MonoBehaviour
     }
 
     // Adds one fuel.
-    public void RPC_AddFuel(long sender)
-    {
-        var zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_fuel, zdo.GetFloat(ZDOVars.s_fuel) + 1f);
-    }
+    public void RPC_AddFuel(long sender) => Stations.AddFuel(m_nview, 1f);
 
     // Works for the ZNet time passed since the last update (slower with a windmill in a light wind):
     // each m_secPerProduct of work turns the first queued item into its product, using m_fuelPerProduct fuel.
@@ -164,11 +124,9 @@ public class Smelter : MonoBehaviour
     {
         if (ZNet.instance == null || !m_nview.IsValid()) return;
         var zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks;
-        long last = zdo.GetLong(ZDOVars.s_startTime, now);
-        zdo.Set(ZDOVars.s_startTime, now);
+        float seconds = (float)Stations.Elapsed(zdo, ZDOVars.s_startTime);
         float power = m_windmill != null ? m_windmill.GetPowerOutput() : 1f;
-        float work = zdo.GetFloat(ZDOVars.s_accTime) + (float)TimeSpan.FromTicks(now - last).TotalSeconds * power;
+        float work = zdo.GetFloat(ZDOVars.s_accTime) + seconds * power;
         bool usesFuel = m_fuelItem != null && m_maxFuel > 0;
         while (true)
         {
