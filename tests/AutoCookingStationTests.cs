@@ -50,7 +50,7 @@ namespace Tests
             var player = Start();
             player.m_skills.RaiseSkill(Skills.SkillType.Cooking, 50f);
             new GameObject("_GameMain").AddComponent<InventoryGui>().m_craftBonusChance = 2f; // factor 0.5: always a bonus
-            var output = Yard.Chest(new Vector3(5, 0, 0));
+            var output = World.Chest(new Vector3(5, 0, 0));
             var station = Station(Vector3.zero, 2, true);
             var alone = Station(new Vector3(50, 0, 0), 1, true);
             station.m_nview.InvokeRPC("RPC_AddItem", "RawMeat", false);
@@ -83,10 +83,10 @@ namespace Tests
             var neck = World.Item("NeckTail", 20, ItemDrop.ItemData.ItemType.Consumable);
             Yard.Set("Auto Cooking Station - Items", "Neck Tail", false);
             var lit = Station(Vector3.zero, 3, true, neck);
-            var beside = Yard.Chest(new Vector3(0.5f, 0, 0), (neck, 5), (raw, 2));
-            var outOfInputRange = Yard.Chest(new Vector3(4, 0, 0), (raw, 5));
+            var beside = World.Chest(new Vector3(0.5f, 0, 0), (neck, 5), (raw, 2));
+            var outOfInputRange = World.Chest(new Vector3(4, 0, 0), (raw, 5));
             var cold = Station(new Vector3(50, 0, 0), 3, false);
-            var besideCold = Yard.Chest(new Vector3(50.5f, 0, 0), (raw, 5));
+            var besideCold = World.Chest(new Vector3(50.5f, 0, 0), (raw, 5));
 
             Frames.Play();
 

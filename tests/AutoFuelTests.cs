@@ -21,7 +21,7 @@ namespace Tests
             Yard.Start();
             GameObject wood = World.Item("Wood"), coal = World.Item("Coal");
             Yard.Set("Auto Fuel - Fires", "$piece_hearth (hearth)", false);
-            var chest = Yard.Chest(new Vector3(20, 0, 0), (wood, 30), (coal, 4));
+            var chest = World.Chest(new Vector3(20, 0, 0), (wood, 30), (coal, 4));
             var pit = Fire("fire_pit", Vector3.zero, wood);
             var brazier = Fire("piece_brazierceiling01", new Vector3(5, 0, 0), coal);
             var hearth = Fire("hearth", new Vector3(-5, 0, 0), wood);
@@ -46,7 +46,7 @@ namespace Tests
         {
             Yard.Start();
             GameObject wood = World.Item("Wood");
-            var chest = Yard.Chest(Vector3.zero, (wood, 50));
+            var chest = World.Chest(Vector3.zero, (wood, 50));
             var half = Fire("fire_pit", new Vector3(3, 0, 0), wood);
             half.m_nview.GetZDO().Set(ZDOVars.s_fuel, 5.5f);
             var wild = Fire("fire_pit_world", new Vector3(-3, 0, 0), wood);

@@ -13,17 +13,6 @@ namespace Tests
             return World.Player(Vector3.zero);
         }
 
-        // A chest the player built (a piece), holding the given stacks.
-        public static Container Chest(Vector3 at, params (GameObject item, int count)[] stacks)
-        {
-            var go = new GameObject("piece_chest_wood");
-            go.transform.position = at;
-            go.AddComponent<Piece>().SetCreator(1L);
-            var chest = go.AddComponent<Container>();
-            foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
-            return chest;
-        }
-
         // A station placed from a prefab of that name, as the game places it (its fields set before it wakes).
         public static GameObject Place(string prefab, Vector3 at, Action<GameObject> build)
         {
@@ -63,8 +52,8 @@ namespace Tests
             GameObject wood = World.Item("Wood"), flax = World.Item("Flax"), thread = World.Item("LinenThread");
             GameObject tissue = World.Item("Softtissue"), sap = World.Item("Sap"), eitr = World.Item("Eitr");
             GameObject barley = World.Item("Barley"), flour = World.Item("BarleyFlour"), ice = World.Item("FreezeGland");
-            var chest = Yard.Chest(new Vector3(0, 0, 0), (ore, 20), (coal, 30), (wood, 10), (flax, 5), (tissue, 4), (sap, 10));
-            var second = Yard.Chest(new Vector3(1, 0, 1), (barley, 7), (ice, 30));
+            var chest = World.Chest(new Vector3(0, 0, 0), (ore, 20), (coal, 30), (wood, 10), (flax, 5), (tissue, 4), (sap, 10));
+            var second = World.Chest(new Vector3(1, 0, 1), (barley, 7), (ice, 30));
             var furnace = Yard.Smelter("smelter", new Vector3(3, 0, 0), coal, (ore, copper));
             var kiln = Yard.Smelter("charcoal_kiln", new Vector3(-3, 0, 0), null, (wood, coal));
             var wheel = Yard.Smelter("piece_spinningwheel", new Vector3(0, 0, 3), null, (flax, thread));
@@ -98,8 +87,8 @@ namespace Tests
         {
             Yard.Start();
             GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
-            var near = Yard.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 3));
-            var holder = Yard.Chest(new Vector3(8, 0, 0), (copper, 1));
+            var near = World.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 3));
+            var holder = World.Chest(new Vector3(8, 0, 0), (copper, 1));
             Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
             var lonely = Yard.Smelter("smelter", new Vector3(100, 0, 0), coal, (ore, copper));
             lonely.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
@@ -124,7 +113,7 @@ namespace Tests
             Localization.instance.AddWord("item_honey", "Honey");
             var hive = Yard.Place("piece_beehive", Vector3.zero, go => go.AddComponent<Beehive>().m_honeyItem = honey.AsDrop()).GetComponent<Beehive>();
             var nest = Yard.Place("piece_birdnest", new Vector3(0, 0, 3), go => go.AddComponent<Beehive>().m_honeyItem = feathers.AsDrop()).GetComponent<Beehive>();
-            var hiveChest = Yard.Chest(new Vector3(15, 0, 0));
+            var hiveChest = World.Chest(new Vector3(15, 0, 0));
             Assert.Equal((50, 600f, (Heightmap.Biome)(-1), 0f), (hive.m_maxHoney, hive.m_secPerUnit, hive.m_biome, hive.m_maxCover));
 
             Frames.Play();
@@ -145,7 +134,7 @@ namespace Tests
                 e.m_mustConnectTo = root.m_nview;
             }).GetComponent<SapCollector>();
             extractor.ZdoOf().Set(ZDOVars.s_level, 3);
-            var sapChest = Yard.Chest(new Vector3(103, 0, 0));
+            var sapChest = World.Chest(new Vector3(103, 0, 0));
 
             Frames.PlayFor(130f, 2f);
 
@@ -164,7 +153,7 @@ namespace Tests
             Yard.Set("Auto Processing - 7 - Windmill", "Ignore wind and cover", true);
             GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
             GameObject barley = World.Item("Barley"), barleyFlour = World.Item("BarleyFlour"), oat = World.Item("Oat"), oatFlour = World.Item("OatFlour");
-            var chest = Yard.Chest(new Vector3(2, 0, 0), (ore, 20), (coal, 20), (barley, 3), (oat, 10));
+            var chest = World.Chest(new Vector3(2, 0, 0), (ore, 20), (coal, 20), (barley, 3), (oat, 10));
             var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
             var windmill = Yard.Smelter("windmill", new Vector3(4, 0, 0), null, (barley, barleyFlour), (oat, oatFlour));
             windmill.m_windmill.m_power = 0.1f; // a light wind
@@ -215,15 +204,15 @@ namespace Tests
             Yard.Set("Craft From Chests - Chest rules", "Leave 1 in each chest", true);
             Yard.Set("Craft From Chests - Chest rules", "Only store into chests that already have it", true);
             GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");
-            var kept = Yard.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 10));
-            var blocked = Yard.Chest(new Vector3(-2, 0, 0), (ore, 5));
+            var kept = World.Chest(new Vector3(2, 0, 0), (ore, 3), (coal, 10));
+            var blocked = World.Chest(new Vector3(-2, 0, 0), (ore, 5));
             blocked.m_nview.GetZDO().Set(SolveRa.ChestFlags.NoTake, true);
-            var othersPrivate = Yard.Chest(new Vector3(0, 0, 2), (ore, 5));
+            var othersPrivate = World.Chest(new Vector3(0, 0, 2), (ore, 5));
             othersPrivate.m_privacy = Container.PrivacySetting.Private;
             othersPrivate.GetComponent<Piece>().SetCreator(2L);
-            var group = Yard.Chest(new Vector3(0, 0, -2), (ore, 5));
+            var group = World.Chest(new Vector3(0, 0, -2), (ore, 5));
             group.m_privacy = Container.PrivacySetting.Group;
-            var open = Yard.Chest(new Vector3(3, 0, 3), (ore, 5));
+            var open = World.Chest(new Vector3(3, 0, 3), (ore, 5));
             open.SetInUse(true);
             var furnace = Yard.Smelter("smelter", Vector3.zero, coal, (ore, copper));
 
@@ -243,7 +232,7 @@ namespace Tests
             GameObject honey = World.Item("Honey");
             var stacks = new (GameObject, int)[6];
             for (int i = 0; i < 6; i++) stacks[i] = (World.Item("Stone" + i), 50);
-            var chest = Yard.Chest(new Vector3(5, 0, 0), stacks);
+            var chest = World.Chest(new Vector3(5, 0, 0), stacks);
             Beehive Hive(Vector3 at) => Yard.Place("piece_beehive", at, go =>
             {
                 var h = go.AddComponent<Beehive>();

@@ -17,17 +17,6 @@ namespace Tests
             return World.Player(Vector3.zero);
         }
 
-        /// <summary>A chest built by a player (id 1 is the local one), holding the given stacks.</summary>
-        static Container Built(Vector3 at, params (GameObject item, int count)[] stacks)
-        {
-            var go = new GameObject("piece_chest_wood");
-            go.transform.position = at;
-            go.AddComponent<Piece>().SetCreator(1L);
-            var chest = go.AddComponent<Container>();
-            foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
-            return chest;
-        }
-
         static Piece.Requirement Needs(GameObject item, int amount) =>
             new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount };
 
@@ -58,7 +47,7 @@ namespace Tests
             var club = World.Item("Club", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
             Recipe(player, club, Needs(wood, 5));
             player.GetInventory().AddItem(wood, 2);
-            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 10));
 
             var gui = InventoryGui.instance;
             gui.Show(null);
@@ -79,13 +68,13 @@ namespace Tests
             Recipe(player, World.Item("Club", 1), Needs(wood, 5));
             bool CanCraft() { Frames.Play(1f); InventoryGui.instance.Show(null); return InventoryGui.instance.m_availableRecipes[0].CanCraft; }
 
-            var far = Built(new Vector3(60, 0, 0), (wood, 10));
+            var far = World.Chest(new Vector3(60, 0, 0), (wood, 10));
             Assert.False(CanCraft());
             Set("1 - Chests", "Range (m)", "70");
             Assert.True(CanCraft());
             Object.Destroy(far.gameObject);
 
-            var mine = Built(new Vector3(5, 0, 0), (wood, 10));
+            var mine = World.Chest(new Vector3(5, 0, 0), (wood, 10));
             mine.m_privacy = Container.PrivacySetting.Private;
             Assert.False(CanCraft());
             Set("1 - Chests", "Personal chests", "true");
@@ -98,7 +87,7 @@ namespace Tests
             ward.transform.position = new Vector3(40, 0, 0);
             ward.AddComponent<Piece>().SetCreator(2L);
             ward.AddComponent<PrivateArea>().m_radius = 10f;
-            var warded = Built(new Vector3(40, 0, 0), (wood, 10));
+            var warded = World.Chest(new Vector3(40, 0, 0), (wood, 10));
             warded.m_checkGuardStone = true;
             Assert.False(CanCraft());
             ward.GetComponent<PrivateArea>().m_permitted.Add(1L);
@@ -125,7 +114,7 @@ namespace Tests
             var player = Start();
             var wood = World.Item("Wood");
             player.GetInventory().AddItem(wood, 1);
-            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 10));
             player.m_inPlaceMode = true;
             player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
 
@@ -144,7 +133,7 @@ namespace Tests
             var player = Start();
             var wood = World.Item("Wood");
             player.GetInventory().AddItem(wood, 2);
-            Built(new Vector3(10, 0, 0), (wood, 3));
+            World.Chest(new Vector3(10, 0, 0), (wood, 3));
             Recipe(player, World.Item("Club", 1), Needs(wood, 5));
             player.m_inPlaceMode = true;
             player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
@@ -166,7 +155,7 @@ namespace Tests
             var player = Start();
             var wood = World.Item("Wood");
             Recipe(player, World.Item("Club", 1), Needs(wood, 5));
-            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 10));
             var gui = InventoryGui.instance;
 
             gui.Show(chest);
@@ -200,7 +189,7 @@ namespace Tests
         {
             var player = Start();
             var wood = World.Item("Wood");
-            var chest = Built(new Vector3(10, 0, 0), (wood, 20));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 20));
             var fire = new GameObject("fire_pit").AddComponent<Fireplace>();
             fire.m_fuelItem = wood.GetComponent<ItemDrop>();
             float Fuel() => fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
@@ -224,7 +213,7 @@ namespace Tests
             var player = Start();
             var (coal, ore, wood, meat, mead) = (World.Item("Coal"), World.Item("CopperOre"), World.Item("Wood"),
                 World.Item("RawMeat"), World.Item("MeadBaseTasty"));
-            var chest = Built(new Vector3(10, 0, 0), (coal, 5), (ore, 30), (wood, 5), (meat, 5), (mead, 2));
+            var chest = World.Chest(new Vector3(10, 0, 0), (coal, 5), (ore, 30), (wood, 5), (meat, 5), (mead, 2));
             ItemDrop Drop(GameObject item) => item.GetComponent<ItemDrop>();
 
             var smelter = new GameObject("smelter").AddComponent<Smelter>();
@@ -267,7 +256,7 @@ namespace Tests
             var player = Start();
             var (wood, stone, flint) = (World.Item("Wood"), World.Item("Stone"), World.Item("Flint"));
             player.GetInventory().AddItem(wood, 2);
-            Built(new Vector3(10, 0, 0), (wood, 7), (stone, 3));
+            World.Chest(new Vector3(10, 0, 0), (wood, 7), (stone, 3));
             Recipe(player, World.Item("Club", 1), Needs(wood, 5), Needs(flint, 1));
             player.m_inPlaceMode = true;
             player.m_selectedPiece = PiecePrefab(Needs(stone, 4), Needs(flint, 2));
@@ -289,7 +278,7 @@ namespace Tests
         {
             var player = Start();
             var wood = World.Item("Wood");
-            var chest = Built(new Vector3(10, 0, 0), (wood, 10));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 10));
             chest.m_nview.GetZDO().SetOwner(2L);   // another client holds it
             player.m_inPlaceMode = true;
             player.m_selectedPiece = PiecePrefab(Needs(wood, 4));
@@ -339,7 +328,7 @@ namespace Tests
         {
             var player = Start();
             var wood = World.Item("Wood");
-            var chest = Built(new Vector3(10, 0, 0), (wood, 5));
+            var chest = World.Chest(new Vector3(10, 0, 0), (wood, 5));
             Set("Chest rules", "Leave 1 in each chest", "true");
             var recipe = Recipe(player, World.Item("Club", 1), Needs(wood, 5));
             var gui = InventoryGui.instance;

@@ -181,10 +181,7 @@ namespace Tests
             World.Start();
             World.Player(Vector3.zero);
             var wood = World.Item("Wood").GetComponent<ItemDrop>();
-            var chestObject = new GameObject("piece_chest_wood");
-            chestObject.AddComponent<Piece>().SetCreator(1);
-            var chest = chestObject.AddComponent<Container>();
-            chest.GetInventory().AddItem(wood.gameObject, 10);
+            var chest = World.Chest(Vector3.zero, (wood.gameObject, 10));
             var fireObject = new GameObject("fire_pit");
             fireObject.transform.position = new Vector3(3, 0, 0);
             var piece = fireObject.AddComponent<Piece>();

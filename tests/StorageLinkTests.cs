@@ -213,17 +213,6 @@ namespace Tests
             Assert.Empty(Debug.Exceptions);
         }
 
-        /// <summary>A built chest (a piece, as the auto stations require) holding the stacks, in the slots in order.</summary>
-        static Inventory BuiltChest(Vector3 at, params (GameObject item, int count)[] stacks)
-        {
-            var go = new GameObject("piece_chest_wood");
-            go.transform.position = at;
-            go.AddComponent<Piece>();
-            var inventory = go.AddComponent<Container>().GetInventory();
-            foreach (var (item, count) in stacks) inventory.AddItem(item, count);
-            return inventory;
-        }
-
         static GameObject Marker(string sharedName)
         {
             var marker = World.Item(sharedName.TrimStart('$'));
@@ -239,10 +228,10 @@ namespace Tests
             var ore = World.Item("CopperOre");
             var copper = World.Item("Copper");
             World.Player(new Vector3(0, 0, 10));
-            var noDeposit = BuiltChest(new Vector3(1, 0, 0), (Marker(ContainerMarkerPolicy.NoDeposit), 1), (copper, 1));
-            var noWithdraw = BuiltChest(new Vector3(2, 0, 0), (Marker(ContainerMarkerPolicy.NoWithdraw), 1), (ore, 5));
-            var keptRow = BuiltChest(new Vector3(3, 0, 0), (Marker(ContainerMarkerPolicy.KeepRow), 1), (ore, 4));   // the ore in the marker's row
-            var plain = BuiltChest(new Vector3(4, 0, 0), (ore, 2), (coal, 10));
+            var noDeposit = World.Chest(new Vector3(1, 0, 0), (Marker(ContainerMarkerPolicy.NoDeposit), 1), (copper, 1)).GetInventory();
+            var noWithdraw = World.Chest(new Vector3(2, 0, 0), (Marker(ContainerMarkerPolicy.NoWithdraw), 1), (ore, 5)).GetInventory();
+            var keptRow = World.Chest(new Vector3(3, 0, 0), (Marker(ContainerMarkerPolicy.KeepRow), 1), (ore, 4)).GetInventory();   // the ore in the marker's row
+            var plain = World.Chest(new Vector3(4, 0, 0), (ore, 2), (coal, 10)).GetInventory();
             var smelter = Smelter(Vector3.zero, coal, ore, copper);
             smelter.m_secPerProduct = 10f;
 

@@ -57,12 +57,12 @@ namespace Tests
             return go.AddComponent<Player>();
         }
 
-        /// <summary>A chest at a place, holding the given stacks.</summary>
+        /// <summary>A chest the local player built (a piece, creator 1) at a place, holding the given stacks.</summary>
         public static Container Chest(Vector3 at, params (GameObject item, int count)[] stacks)
         {
             var go = new GameObject("piece_chest_wood");
             go.transform.position = at;
-            go.AddComponent<Piece>();
+            go.AddComponent<Piece>().SetCreator(1L);
             var chest = go.AddComponent<Container>();
             foreach (var (item, count) in stacks) chest.GetInventory().AddItem(item, count);
             return chest;
