@@ -200,7 +200,12 @@ namespace Tests
         [Fact]
         public void ChestRulesLeaveOneSkipBlockedPrivateGroupAndOpenChestsAndStoreOnlyWhereItIs()
         {
-            Yard.Start();
+            // the other modules that bind the chest rules are off: Auto Processing binds them itself
+            var dir = System.IO.Directory.CreateTempSubdirectory("fentetor-test-").FullName;
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, ElsaDex.Plugin.Guid + ".cfg"), "[0 - Sub-mods]\n" +
+                "Auto Fuel = false\nAuto Oven = false\nAuto Fermenter = false\nAuto Cooking Station = false\nCraft From Chests = false\n");
+            World.Start(configDir: dir);
+            World.Player(Vector3.zero);
             Yard.Set("Craft From Chests - Chest rules", "Leave 1 in each chest", true);
             Yard.Set("Craft From Chests - Chest rules", "Only store into chests that already have it", true);
             GameObject ore = World.Item("CopperOre"), copper = World.Item("Copper"), coal = World.Item("Coal");

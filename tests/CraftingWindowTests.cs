@@ -81,6 +81,7 @@ namespace Tests
             tab.onClick.Invoke();
             Assert.Equal(new[] { kept }, gui.m_availableRecipes.Select(p => p.ItemData));
             var toggle = gui.m_craftButton.transform.parent.Find("RecycleShowEquipped").GetComponent<Button>();
+            Assert.Equal("[  ] Include equipped", toggle.GetComponentInChildren<TMPro.TMP_Text>().text);
             toggle.onClick.Invoke();
             Assert.Equal(2, gui.m_availableRecipes.Count);
             Assert.Contains("(Hotbar)", Name(gui.m_availableRecipes.Single(p => p.ItemData == onHotbar).InterfaceElement));

@@ -99,6 +99,7 @@ namespace AutoProcessing
     {
       _log = Logger;
       bool fresh = MigrateConfig();
+      StoreRules.BindRules(Config);
 
       _enabled = Config.Bind("1 - General", "Automation enabled", true,
         "Stations fill themselves and store what they make, using the chests near them. Off = only the capacity, speed and Shift+E changes.");

@@ -148,7 +148,7 @@ namespace RecycleTab
 
         private static void UpdateToggleText()
         {
-            var text = _toggleObject != null ? _toggleObject.GetComponentInChildren<TMP_Text>() : null;
+            var text = _toggleObject != null ? _toggleObject.GetComponentInChildren<TMP_Text>(true) : null;
             if (text == null) return;
             text.text = _showEquipped.Value ? "[X] Include equipped" : "[  ] Include equipped";
             text.fontSize = 16;
