@@ -11,7 +11,7 @@ namespace Tests
     {
         static Player Start()
         {
-            World.Start();
+            World.Start(replacements: false);   // Local Craft From Storage Prime's replacement would pay from chests too
             new GameObject("_GUI").AddComponent<InventoryGui>();
             new GameObject("_Hud").AddComponent<Hud>();
             return World.Player(Vector3.zero);
