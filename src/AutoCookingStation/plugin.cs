@@ -293,7 +293,7 @@ namespace AutoCookingStation
                         // When only one fits, the bonus copies are discarded rather than split
                         // across chests.
                         if (!destination.GetInventory().CanAddItem(item, count)) { count = 1; }
-                        destination.GetInventory().AddItem(item, count);
+                        if (!destination.GetInventory().AddItem(item, count)) { continue; }
                     }
                     else
                     {

@@ -61,8 +61,8 @@ namespace AutoFermenter
 
         private void Awake()
         {
-            StoreRules.BindRules(Config);
             MigrateConfig();
+            StoreRules.BindRules(Config);
             _enabled = Config.Bind("General", "Enabled", true, "Fermenters fill and empty themselves using the chests near them.");
             _range = Config.Bind("General", "Chest range (m)", 10f, new ConfigDescription("Chests up to this many meters from the fermenter are used.", new AcceptableValueRange<float>(1f, 30f)));
             _fill = Config.Bind("General", "Fill from chests", true, "An empty fermenter takes a mead base from a nearby chest.");
@@ -140,7 +140,8 @@ namespace AutoFermenter
                 var chest = StoreRules.PickOutputChest(UsableChests(fermenter.transform.position), conversion.m_to.gameObject, conversion.m_producedItems);
                 if (chest == null)
                     return;
-                chest.GetInventory().AddItem(conversion.m_to.gameObject, conversion.m_producedItems);
+                if (!chest.GetInventory().AddItem(conversion.m_to.gameObject, conversion.m_producedItems))
+                    return;
                 // Clearing content, start time and the queued flag leaves the fermenter empty, so
                 // the next pass can fill it again.
                 zdo.Set(ZDOVars.s_content, 0);

@@ -108,10 +108,10 @@ public partial class Plugin : FentetorModule
     private void Awake()
     {
         // must run before the first Config.Bind.
-        StoreRules.BindRules(Config);
         // Runs before the first Bind, so each entry reads the copied file instead of writing
         // defaults.
         MigrateConfig();
+        StoreRules.BindRules(Config);
         _enabled = Config.Bind("General", "Enabled", true, "Ovens fill, fuel and empty themselves using the chests near them.");
         _range = Config.Bind("General", "Chest range (m)", 10f, new ConfigDescription("Output: baked food (and the frost foundry's gear) goes into chests up to this many meters from the oven (edge to edge).", new AcceptableValueRange<float>(1f, 30f)));
         _inputRange = Config.Bind("General", "Input chest range (m)", 10f, new ConfigDescription("What the oven bakes (dough, uncooked pies, unforged gear) is taken from chests up to this many meters away (edge to edge).", new AcceptableValueRange<float>(1f, 30f)));
@@ -365,7 +365,10 @@ public partial class Plugin : FentetorModule
                 {
                     amount = 1;
                 }
-                target.GetInventory().AddItem(prefab, amount);
+                if (!target.GetInventory().AddItem(prefab, amount))
+                {
+                    break;
+                }
                 // The slot is cleared only after the item is in the chest.
                 ClearSlot(zdo, view, i);
                 if (_xp.Value && !burnt && oven.m_skill != Skills.SkillType.None)

@@ -668,8 +668,6 @@ namespace AutoProcessing
         if (conversion?.m_to == null) return true;
         GameObject item = conversion.m_to.gameObject;
 
-        // If the chest add fails, it is not checked here. The effect still plays, and nothing
-        // drops.
         Container chest = StoreRules.PickOutputChest(UsableChests(__instance.transform.position), item, stack);
         if (chest == null)
         {
@@ -681,7 +679,7 @@ namespace AutoProcessing
           }
           return true; // none free: back to the game's own behaviour
         }
-        chest.GetInventory().AddItem(item, stack);
+        if (!chest.GetInventory().AddItem(item, stack)) return true; // it did not go in: the game drops it
         ProduceEffects(__instance)?.Create(__instance.transform.position, __instance.transform.rotation);
         return false;
       }
