@@ -349,6 +349,7 @@ internal sealed class CookbookWindow
             _query = (text ?? "").Trim();
             Refresh();
             _scroll.verticalNormalizedPosition = 1f;
+            _gliding = false;
         });
 
         _undiscovered = Checkbox(window, "Show undiscovered", Pad, 66f);
