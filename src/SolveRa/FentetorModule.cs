@@ -118,10 +118,11 @@ namespace SolveRa
 
         internal void Teardown()
         {
-            // Server settings go first, then the patches, then the component; a failing unpatch is
-            // logged and the component is still destroyed.
+            // Server settings go first, then the patches, then the log source and the component; a
+            // failing unpatch is logged and the component is still destroyed.
             ServerSettings.Remove(Info2?.OldGuid);
             try { _harmony?.UnpatchSelf(); } catch (Exception e) { Logger.LogWarning($"Unpatch: {e.Message}"); }
+            _logger?.Dispose();
             Destroy(this);
         }
     }

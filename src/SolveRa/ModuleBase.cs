@@ -591,6 +591,7 @@ namespace SolveRa
             // component is still destroyed.
             try { _harmony?.UnpatchSelf(); }
             catch (Exception ex) { Logger.LogWarning("Unpatch: " + ex.Message); }
+            _logger?.Dispose();
             Destroy(this);
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for BepInEx.Logging: log sources whose lines are kept in Logger.Lines ("[Level:Source] message") for tests
-// and the start to read, and echoed to the console when Logger.Echo is on.
+// and the start to read, and echoed to the console when Logger.Echo is on. A disposed source writes nothing more.
 using System;
 using System.Collections.Generic;
 
@@ -13,13 +13,20 @@ namespace BepInEx.Logging
         Info = 16,
     }
 
-    public class ManualLogSource
+    public class ManualLogSource : IDisposable
     {
+        bool _disposed;
+
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public string SourceName { get; }
 
-        public void Log(LogLevel level, object data) => Logger.Write($"[{level}:{SourceName}] {data}");
+        public void Dispose() => _disposed = true;
+
+        public void Log(LogLevel level, object data)
+        {
+            if (!_disposed) Logger.Write($"[{level}:{SourceName}] {data}");
+        }
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
