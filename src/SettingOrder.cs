@@ -29,7 +29,7 @@ internal static class SettingOrder
         {
             ConfigEntryBase entry = config[definition];
             ConfigDescription description = entry.Description;
-            object[] tags = (object[])description?.Tags ?? new object[0];
+            object[] tags = description?.Tags ?? new object[0];
             // Matched by type name only, so the configuration manager's own attributes class and
             // the nested one here are both recognised.
             object attributes = tags.FirstOrDefault(t => t != null && t.GetType().Name == "ConfigurationManagerAttributes");

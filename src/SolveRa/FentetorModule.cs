@@ -1,7 +1,7 @@
 /*
  * Base for each sub-mod component. Its config, log source and Harmony instance are created on
  * first use and work inside the module's Awake already, because they fall back to the host's
- * StartingHost and StartingModule while Host and Info2 are still unset. ModuleConfig wraps the
+ * StartingHost and StartingModule while Host and Info are still unset. ModuleConfig wraps the
  * host's ConfigFile: it prefixes sections in a bundle and records each bound entry, so the host
  * can take over old values and ServerWide can name entries. Teardown undoes only what this module
  * set up.
@@ -30,7 +30,7 @@ namespace SolveRa
         /// own Awake.
         /// </summary>
         internal FentetorPlugin Host;
-        internal ModuleInfo Info2;
+        internal ModuleInfo Info;
 
         /// <summary>"The same thing twice": switches the other plugin off, ours does the job.
         /// Returns false when that plugin is not installed (or has no instance).</summary>
@@ -51,17 +51,17 @@ namespace SolveRa
             // nothing.
             var host = Host ?? FentetorPlugin.StartingHost;
             if (host is null) return false;
-            return host.FirstTime($"#once:{(Info2 ?? FentetorPlugin.StartingModule)?.Title}:{key}");
+            return host.FirstTime($"#once:{(Info ?? FentetorPlugin.StartingModule)?.Title}:{key}");
         }
         /// <summary>
         /// Created on first use with the module title as section prefix in a bundle and none
         /// standalone; first use must come while Host or StartingHost is set.
         /// </summary>
-        protected ModuleConfig Config => _config ?? (_config = new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info2 ?? FentetorPlugin.StartingModule).Title));
+        protected ModuleConfig Config => _config ?? (_config = new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info ?? FentetorPlugin.StartingModule).Title));
         /// <summary>
         /// Cached after first use; each sub-mod logs under a source named after its title.
         /// </summary>
-        protected ManualLogSource Logger => _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info2 ?? FentetorPlugin.StartingModule)?.Title));
+        protected ManualLogSource Logger => _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info ?? FentetorPlugin.StartingModule)?.Title));
 
         ManualLogSource _logger;
         Harmony _harmony;
@@ -105,7 +105,7 @@ namespace SolveRa
         protected void ServerWide(params ConfigEntryBase[] entries)
         {
             // The old id groups these settings, so Teardown removes them all by it.
-            var guid = (Info2 ?? FentetorPlugin.StartingModule)?.OldGuid;
+            var guid = (Info ?? FentetorPlugin.StartingModule)?.OldGuid;
             foreach (var entry in entries)
             {
                 if (entry == null) continue;
@@ -120,7 +120,7 @@ namespace SolveRa
         {
             // Server settings go first, then the patches, then the log source and the component; a
             // failing unpatch is logged and the component is still destroyed.
-            ServerSettings.Remove(Info2?.OldGuid);
+            ServerSettings.Remove(Info?.OldGuid);
             try { _harmony?.UnpatchSelf(); } catch (Exception e) { Logger.LogWarning($"Unpatch: {e.Message}"); }
             _logger?.Dispose();
             Destroy(this);

@@ -153,11 +153,11 @@ namespace SolveRa
                 if (module.FormerTitle != null && !_migrated.Contains("#renamed:" + module.FormerTitle))
                 {
                     // RENAMED afterwards: this submod's switch exists under its OLD title — keep what the user chose
-                    var oldCfg = Config.ConfigFilePath;
+                    var configPath = Config.ConfigFilePath;
                     // ReadCfg keys are section, newline, key, so this finds the switch stored
                     // under the old title in the raw file; a value that does not parse as bool
                     // leaves the current switch as it is.
-                    if (File.Exists(oldCfg) && ReadCfg(oldCfg).TryGetValue(ModulesSection + "\n" + module.FormerTitle, out var was) && bool.TryParse(was, out var wasOn)) switchEntry.Value = wasOn;
+                    if (File.Exists(configPath) && ReadCfg(configPath).TryGetValue(ModulesSection + "\n" + module.FormerTitle, out var was) && bool.TryParse(was, out var wasOn)) switchEntry.Value = wasOn;
                     Remember("#renamed:" + module.FormerTitle);
                 }
                 // OffOnce forces the switch off a single time, keyed by the old id; after that the
@@ -346,17 +346,17 @@ namespace SolveRa
         void StartModule(ModuleInfo module)
         {
             // StartingHost/StartingModule let the module reach its host and info while it is
-            // being added (its Awake runs before Host and Info2 are set).
+            // being added (its Awake runs before Host and Info are set).
             // SettingOrder then puts the settings back in the shipped order.
             StartingHost = this;
             StartingModule = module;
             try
             {
                 // Adding the component runs its Awake immediately, while StartingHost and
-                // StartingModule are set; Host and Info2 are assigned only after it returns.
+                // StartingModule are set; Host and Info are assigned only after it returns.
                 var m = (FentetorModule)gameObject.AddComponent(module.Type);
                 m.Host = this;
-                m.Info2 = module;
+                m.Info = module;
                 // Recorded before the settings take-over, so an exception there still leaves the
                 // module counted as running.
                 _running[module] = m;

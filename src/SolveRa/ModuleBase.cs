@@ -103,8 +103,8 @@ namespace SolveRa
             foreach (ModuleInfo module in Modules)
             {
                 List<string> missing = module.Requires.Where(r => !Chainloader.PluginInfos.ContainsKey(r)).ToList();
-                string after = module.Requires.Length == 0 ? "" : " Needs " + string.Join(" and ", module.Requires.Select(r => RequirementNames.TryGetValue(r, out string needed) ? needed : r)) + ".";
-                ConfigEntry<bool> toggle = Config.Bind(ModulesSection, module.Title, module.DefaultOn, module.Description + after);
+                string needs = module.Requires.Length == 0 ? "" : " Needs " + string.Join(" and ", module.Requires.Select(r => RequirementNames.TryGetValue(r, out string needed) ? needed : r)) + ".";
+                ConfigEntry<bool> toggle = Config.Bind(ModulesSection, module.Title, module.DefaultOn, module.Description + needs);
                 // On the first start, a module that is off by default is switched on when its old config file shows it was installed on its own.
                 if (firstStart && !module.DefaultOn && File.Exists(OldConfigPath(module)))
                 {
@@ -113,9 +113,9 @@ namespace SolveRa
                 if (module.FormerTitle != null && !_migrated.Contains("#renamed:" + module.FormerTitle))
                 {
                     // The value saved under the former title is carried over once.
-                    if (File.Exists(Config.ConfigFilePath) && ReadCfg(Config.ConfigFilePath).TryGetValue($"{ModulesSection}\n{module.FormerTitle}", out string era) && bool.TryParse(era, out bool atEra))
+                    if (File.Exists(Config.ConfigFilePath) && ReadCfg(Config.ConfigFilePath).TryGetValue($"{ModulesSection}\n{module.FormerTitle}", out string was) && bool.TryParse(was, out bool wasOn))
                     {
-                        toggle.Value = atEra;
+                        toggle.Value = wasOn;
                     }
                     // Recorded even when no value was found, so the carry-over is attempted only
                     // once.
@@ -360,18 +360,18 @@ namespace SolveRa
         private void StartModule(ModuleInfo module)
         {
             // Set before AddComponent, because the module's Awake runs inside that call, before
-            // Host and Info2 are assigned.
+            // Host and Info are assigned.
             StartingHost = this;
             StartingModule = module;
             try
             {
-                FentetorModule module_ = (FentetorModule)gameObject.AddComponent(module.Type);
-                module_.Host = this;
-                module_.Info2 = module;
+                FentetorModule component = (FentetorModule)gameObject.AddComponent(module.Type);
+                component.Host = this;
+                component.Info = module;
                 // The module is recorded before migration, so a failed migration still leaves it
                 // running and tracked.
-                _running[module] = module_;
-                MigrateOldSettings(module, module_);
+                _running[module] = component;
+                MigrateOldSettings(module, component);
             }
             catch (Exception ex)
             {
@@ -510,7 +510,7 @@ namespace SolveRa
     public abstract class FentetorModule : MonoBehaviour
     {
         internal FentetorPlugin Host;
-        internal ModuleInfo Info2;
+        internal ModuleInfo Info;
         private ModuleConfig _config;
         private ManualLogSource _logger;
         private Harmony _harmony;
@@ -541,7 +541,7 @@ namespace SolveRa
             }
 
             // A null module title still builds a key, of the form "#once::key".
-            return host.FirstTime("#once:" + (Info2 ?? FentetorPlugin.StartingModule)?.Title + ":" + key);
+            return host.FirstTime("#once:" + (Info ?? FentetorPlugin.StartingModule)?.Title + ":" + key);
         }
 
         /// <summary>
@@ -549,10 +549,10 @@ namespace SolveRa
         /// under the module's title inside a combined mod, without a prefix
         /// when it is standalone.
         /// </summary>
-        protected ModuleConfig Config => _config ?? (_config = new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info2 ?? FentetorPlugin.StartingModule).Title));
+        protected ModuleConfig Config => _config ?? (_config = new ModuleConfig((Host ?? FentetorPlugin.StartingHost).Config, (Host ?? FentetorPlugin.StartingHost).IsStandalone ? null : (Info ?? FentetorPlugin.StartingModule).Title));
 
         /// <summary>A log source named "Fentetor's &lt;Module>", since each module sits under a different plugin's name there.</summary>
-        protected ManualLogSource Logger => _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info2 ?? FentetorPlugin.StartingModule)?.Title));
+        protected ManualLogSource Logger => _logger ?? (_logger = BepInEx.Logging.Logger.CreateLogSource("Fentetor's " + (Info ?? FentetorPlugin.StartingModule)?.Title));
 
         /// <summary>Patches this module can take off again, instead of staying until the game closes.</summary>
         protected Harmony ModuleHarmony => _harmony ?? (_harmony = new Harmony(GetType().Namespace?.ToLowerInvariant() + "." + Guid.NewGuid().ToString("N")));
@@ -570,13 +570,13 @@ namespace SolveRa
         /// </summary>
         protected Harmony PatchModuleNamespace()
         {
-            string folder = GetType().Namespace;
+            string ns = GetType().Namespace;
             foreach (Type type in AccessTools.GetTypesFromAssembly(GetType().Assembly))
             {
                 // Matches on a namespace prefix plus a dot, so a sibling namespace that only
                 // shares its start is left out; the global namespace matches only when the
                 // module's is global too.
-                if (type.Namespace == folder || (type.Namespace != null && folder != null && type.Namespace.StartsWith(folder + ".")))
+                if (type.Namespace == ns || (type.Namespace != null && ns != null && type.Namespace.StartsWith(ns + ".")))
                 {
                     ModuleHarmony.CreateClassProcessor(type).Patch();
                 }

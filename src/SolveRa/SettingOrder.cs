@@ -8,8 +8,8 @@ using BepInEx.Configuration;
 using HarmonyLib;
 namespace SolveRa { internal static class SettingOrder {
     internal static void Apply(ConfigFile config) {
-        var f = AccessTools.Field(typeof(ConfigEntryBase), "<Description>k__BackingField");
-        if (f == null) return;
+        var descriptionField = AccessTools.Field(typeof(ConfigEntryBase), "<Description>k__BackingField");
+        if (descriptionField == null) return;
         int order = 1000;
         foreach (var def in config.Keys.ToList()) {
             var entry = config[def];
@@ -17,13 +17,13 @@ namespace SolveRa { internal static class SettingOrder {
             var tags = desc?.Tags ?? new object[0];
             // The tag is matched by type name, so a tag with that name from any assembly is
             // reused.
-            var acm = tags.FirstOrDefault(t => t != null && t.GetType().Name == "ConfigurationManagerAttributes");
-            if (acm != null) {
-                var of = AccessTools.Field(acm.GetType(), "Order");
+            var attributes = tags.FirstOrDefault(t => t != null && t.GetType().Name == "ConfigurationManagerAttributes");
+            if (attributes != null) {
+                var orderField = AccessTools.Field(attributes.GetType(), "Order");
                 // An Order that is already set is left as is.
-                if (of != null && of.GetValue(acm) == null) of.SetValue(acm, order);
+                if (orderField != null && orderField.GetValue(attributes) == null) orderField.SetValue(attributes, order);
             } else {
-                f.SetValue(entry, new ConfigDescription(desc?.Description ?? "", desc?.AcceptableValues,
+                descriptionField.SetValue(entry, new ConfigDescription(desc?.Description ?? "", desc?.AcceptableValues,
                     tags.Concat(new object[] { new ConfigurationManagerAttributes { Order = order } }).ToArray()));
             }
             order--;
