@@ -86,18 +86,18 @@ namespace ZaltaVio
         /// <summary>
         /// Checks activeSelf, so it stays true while the footer's parent is hidden.
         /// </summary>
-        public bool Visible => _box != (UnityEngine.Object)null
+        public bool Visible => _box != null
             && _box.gameObject.activeSelf;
 
         public void Destroy()
         {
-            if (_box != (UnityEngine.Object)null)
+            if (_box != null)
             {
                 // Destroy only takes effect at the end of the frame; deactivating first lets
                 // SyncTitle below, which checks activeSelf of row children, already see this
                 // checkbox as gone.
                 _box.gameObject.SetActive(false);
-                UnityEngine.Object.Destroy((UnityEngine.Object)_box.gameObject);
+                UnityEngine.Object.Destroy(_box.gameObject);
             }
             // Clearing the references makes the next Refresh build a new box through Create.
             _box = null;
@@ -106,7 +106,7 @@ namespace ZaltaVio
             _labelRect = null;
             _shownFor = null;
             // The other checkbox may still be up, in which case the title stays hidden.
-            if (InventoryGui.instance != (UnityEngine.Object)null)
+            if (InventoryGui.instance != null)
                 SyncTitle(InventoryGui.instance);
         }
 
@@ -116,21 +116,21 @@ namespace ZaltaVio
             // Recorded even when nothing is shown, so Update does not call Refresh again for the
             // same container.
             _shownFor = chest;
-            if (!show || chest == (UnityEngine.Object)null || !IsBuiltChest(chest))
+            if (!show || chest == null || !IsBuiltChest(chest))
             {
-                if (_box != (UnityEngine.Object)null)
+                if (_box != null)
                     _box.gameObject.SetActive(false);
                 // With show true and no container open, the title is left as it is; in every other
                 // hidden case it is brought in line.
-                if (chest != (UnityEngine.Object)null || !show)
+                if (chest != null || !show)
                     SyncTitle(gui);
                 return;
             }
-            if (_box == (UnityEngine.Object)null)
+            if (_box == null)
                 Create(gui);
             // Create returns without a box when there is no Store all button, and then nothing is
             // shown.
-            if (_box == (UnityEngine.Object)null)
+            if (_box == null)
                 return;
             _box.gameObject.SetActive(true);
             Layout(gui);
@@ -153,7 +153,7 @@ namespace ZaltaVio
             if (Closing(gui))
                 return;
             // A different container was opened while the inventory stayed up.
-            if (gui.m_currentContainer != (UnityEngine.Object)_shownFor)
+            if (gui.m_currentContainer != _shownFor)
             {
                 Refresh(gui, show);
                 return;
@@ -161,24 +161,24 @@ namespace ZaltaVio
             if (Visible)
                 Layout(gui);
             // Catches the other checkbox appearing or disappearing after this one last refreshed.
-            if (gui.m_currentContainer != (UnityEngine.Object)null)
+            if (gui.m_currentContainer != null)
                 SyncTitle(gui);
         }
 
 
         // A placed chest: a piece that is not a wagon, not part of a ship and not a tombstone.
         public static bool IsBuiltChest(Container chest) =>
-            chest.GetComponent<Piece>() != (UnityEngine.Object)null
-            && chest.m_wagon == (UnityEngine.Object)null
-            && chest.GetComponentInParent<Ship>() == (UnityEngine.Object)null
-            && chest.GetComponent<TombStone>() == (UnityEngine.Object)null;
+            chest.GetComponent<Piece>() != null
+            && chest.m_wagon == null
+            && chest.GetComponentInParent<Ship>() == null
+            && chest.GetComponent<TombStone>() == null;
 
         // An absent flag means not blocked.
         private bool Blocked(Container chest)
         {
             var nview = chest.m_nview;
             // A missing or invalid view reads as not blocked, so the toggle shows on.
-            return nview != (UnityEngine.Object)null && nview.IsValid() && nview.GetZDO().GetBool(_flag, false);
+            return nview != null && nview.IsValid() && nview.GetZDO().GetBool(_flag, false);
         }
 
         // Writes the reversed flag on the open chest, claiming ownership first when needed.
@@ -187,11 +187,11 @@ namespace ZaltaVio
             // Runs before the guard so the label color follows every change, including the
             // programmatic ones made by Refresh.
             Tint();
-            if (_updating || InventoryGui.instance == (UnityEngine.Object)null)
+            if (_updating || InventoryGui.instance == null)
                 return;
             var chest = InventoryGui.instance.m_currentContainer;
-            var nview = chest != (UnityEngine.Object)null ? chest.m_nview : null;
-            if (nview == (UnityEngine.Object)null || !nview.IsValid())
+            var nview = chest != null ? chest.m_nview : null;
+            if (nview == null || !nview.IsValid())
                 return;
             if (!nview.IsOwner())
                 nview.ClaimOwnership();
@@ -203,31 +203,31 @@ namespace ZaltaVio
         // Colors the label by the toggle's state.
         private void Tint()
         {
-            if (_text != (UnityEngine.Object)null && _toggle != (UnityEngine.Object)null)
+            if (_text != null && _toggle != null)
                 _text.color = _toggle.isOn ? _on : Off;
         }
 
         private void Create(InventoryGui gui)
         {
             var button = gui.m_stackAllButton;
-            if (button == (UnityEngine.Object)null)
+            if (button == null)
                 return;
             var parent = button.transform.parent;
             // A leftover object with this name is removed so lookups by name only find the new
             // box.
             var old = parent.Find(_name);
-            if (old != (UnityEngine.Object)null)
-                UnityEngine.Object.Destroy((UnityEngine.Object)old.gameObject);
+            if (old != null)
+                UnityEngine.Object.Destroy(old.gameObject);
 
             var boxGo = new GameObject(_name, new[] { typeof(RectTransform) });
-            boxGo.transform.SetParent((Transform)parent, false);
+            boxGo.transform.SetParent(parent, false);
             _box = boxGo.transform as RectTransform;
             // The transparent image makes the whole row, label included, a click target for the
             // Toggle added below.
             boxGo.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
 
             var bgGo = new GameObject("Background", new[] { typeof(RectTransform) });
-            bgGo.transform.SetParent((Transform)_box, false);
+            bgGo.transform.SetParent(_box, false);
             var bgRect = bgGo.transform as RectTransform;
             // Anchored and pivoted at the left middle, so the mark's background sits on the box's
             // left edge.
@@ -238,7 +238,7 @@ namespace ZaltaVio
             var bg = bgGo.AddComponent<Image>();
             // The inventory-slot background the item grid uses.
             var slot = SlotSprite(gui);
-            if (slot != (UnityEngine.Object)null)
+            if (slot != null)
             {
                 bg.sprite = slot;
                 bg.type = Image.Type.Sliced;
@@ -246,7 +246,7 @@ namespace ZaltaVio
             bg.color = new Color(0f, 0f, 0f, 0.5f);
 
             var markGo = new GameObject("Checkmark", new[] { typeof(RectTransform) });
-            markGo.transform.SetParent((Transform)bgRect, false);
+            markGo.transform.SetParent(bgRect, false);
             var markRect = markGo.transform as RectTransform;
             markRect.anchorMin = Vector2.zero;
             markRect.anchorMax = Vector2.one;
@@ -257,21 +257,21 @@ namespace ZaltaVio
             var mark = markGo.AddComponent<Image>();
             mark.sprite = TickSprite();
             // The mark and label take Store all's label color.
-            var labels = button.GetComponentInChildren<TMP_Text>(true);
-            if (labels != (UnityEngine.Object)null)
-                _on = labels.color;
+            var storeAllLabel = button.GetComponentInChildren<TMP_Text>(true);
+            if (storeAllLabel != null)
+                _on = storeAllLabel.color;
             mark.color = _on;
             mark.raycastTarget = false;
 
             // The label to the mark's right, in Store all's font.
             var labelGo = new GameObject("Label", new[] { typeof(RectTransform) });
-            labelGo.transform.SetParent((Transform)_box, false);
+            labelGo.transform.SetParent(_box, false);
             _labelRect = labelGo.transform as RectTransform;
             _text = labelGo.AddComponent<TextMeshProUGUI>();
-            if (labels != (UnityEngine.Object)null)
+            if (storeAllLabel != null)
             {
-                _text.font = labels.font;
-                _text.fontSharedMaterial = labels.fontSharedMaterial;
+                _text.font = storeAllLabel.font;
+                _text.fontSharedMaterial = storeAllLabel.fontSharedMaterial;
             }
             _text.fontSize = LabelSize;
             _text.enableAutoSizing = false;
@@ -303,10 +303,10 @@ namespace ZaltaVio
 
         public void Layout(InventoryGui gui)
         {
-            if (_box == (UnityEngine.Object)null || gui.m_stackAllButton == (UnityEngine.Object)null)
+            if (_box == null || gui.m_stackAllButton == null)
                 return;
             // The label's rect follows the text's measured width.
-            if (_text != (UnityEngine.Object)null)
+            if (_text != null)
             {
                 var width = _text.preferredWidth;
                 // A width no larger than LabelSize is taken as not yet measured, and the estimate
@@ -318,36 +318,36 @@ namespace ZaltaVio
             // The visible checkboxes form one row, centered in the space between Take all and Store all
             // and scaled down when that space is too small.
             var parent = _box.parent as RectTransform;
-            float width2 = 0f;
+            float rowWidth = 0f;
             float here = 0f;
             int shown = 0;
-            // width2 sums the visible widths plus a Between gap before each one after the first;
+            // rowWidth sums the visible widths plus a Between gap before each one after the first;
             // here is this box's left offset in the row. Take at 120 wide and Store at 140 give
-            // width2 = 120 + 26 + 140 = 286, with here = 146 for Store.
+            // rowWidth = 120 + 26 + 140 = 286, with here = 146 for Store.
             foreach (var name in Order)
             {
                 var rect = parent.Find(name) as RectTransform;
-                if (rect == (UnityEngine.Object)null || !rect.gameObject.activeSelf)
+                if (rect == null || !rect.gameObject.activeSelf)
                     continue;
                 if (shown++ > 0)
-                    width2 += Between;
-                if (rect == (UnityEngine.Object)_box)
-                    here = width2;
-                width2 += rect.sizeDelta.x;
+                    rowWidth += Between;
+                if (rect == _box)
+                    here = rowWidth;
+                rowWidth += rect.sizeDelta.x;
             }
             // left is Store all's left edge and right is Take all's right edge; room is the gap
             // between them less a Margin on each side.
             var left = Edge(gui.m_stackAllButton.transform as RectTransform, parent, false);
-            var right = gui.m_takeAllButton != (UnityEngine.Object)null && gui.m_takeAllButton.gameObject.activeInHierarchy
+            var right = gui.m_takeAllButton != null && gui.m_takeAllButton.gameObject.activeInHierarchy
                 ? Edge(gui.m_takeAllButton.transform as RectTransform, parent, true).x
-                : left.x - width2 - Margin * 2f;
+                : left.x - rowWidth - Margin * 2f;
             var room = left.x - right - Margin * 2f;
-            // Only ever shrinks; with room 200 and width2 286 the scale is about 0.70, and a room
+            // Only ever shrinks; with room 200 and rowWidth 286 the scale is about 0.70, and a room
             // of zero or less keeps 1.
-            var scale = width2 > room && room > 0f ? room / width2 : 1f;
+            var scale = rowWidth > room && room > 0f ? room / rowWidth : 1f;
             // Center of the gap, minus half the scaled row, plus the scaled distance to this box's
             // center, which matches the centered pivot set next.
-            var x = (left.x + right) * 0.5f - width2 * scale * 0.5f + (here + _box.sizeDelta.x * 0.5f) * scale;
+            var x = (left.x + right) * 0.5f - rowWidth * scale * 0.5f + (here + _box.sizeDelta.x * 0.5f) * scale;
             _box.anchorMin = _box.anchorMax = _box.pivot = new Vector2(0.5f, 0.5f);
             // Layout() runs every refresh; skip the work when nothing has moved.
             if (Mathf.Abs(_box.localScale.x - scale) > 0.001f)
@@ -389,30 +389,30 @@ namespace ZaltaVio
         private static void SyncTitle(InventoryGui gui)
         {
             var title = gui.m_containerName;
-            if (title == (UnityEngine.Object)null || gui.m_stackAllButton == (UnityEngine.Object)null)
+            if (title == null || gui.m_stackAllButton == null)
                 return;
             var row = gui.m_stackAllButton.transform.parent;
             bool show = false;
             foreach (var name in Order)
             {
                 var candidate = row.Find(name);
-                if (candidate != (UnityEngine.Object)null && candidate.gameObject.activeSelf)
+                if (candidate != null && candidate.gameObject.activeSelf)
                     show = true;
             }
             var hidden = title.transform.Find(TitleHidden);
             // The marker is added only when this code disables an enabled title, so a title
             // disabled by anything else is never re-enabled here.
-            if (show && hidden == (UnityEngine.Object)null && title.enabled)
+            if (show && hidden == null && title.enabled)
             {
                 title.enabled = false;
                 new GameObject(TitleHidden).transform.SetParent(title.transform, false);
             }
-            else if (!show && hidden != (UnityEngine.Object)null)
+            else if (!show && hidden != null)
             {
                 // Unparenting first means a second call in the same frame no longer finds the
                 // marker, since Destroy is deferred.
                 hidden.SetParent(null);
-                UnityEngine.Object.Destroy((UnityEngine.Object)hidden.gameObject);
+                UnityEngine.Object.Destroy(hidden.gameObject);
                 title.enabled = true;
             }
         }
@@ -422,11 +422,11 @@ namespace ZaltaVio
         {
             // When this returns null, Create keeps a plain unsliced background with the same tint.
             var element = gui.m_playerGrid?.m_elementPrefab;
-            if (element == (UnityEngine.Object)null)
+            if (element == null)
                 return null;
             foreach (var image in element.GetComponentsInChildren<Image>(true))
             {
-                if (image.sprite != (UnityEngine.Object)null && image.sprite.name == "item_background")
+                if (image.sprite != null && image.sprite.name == "item_background")
                     return image.sprite;
             }
             return null;
@@ -436,7 +436,7 @@ namespace ZaltaVio
         private static Sprite TickSprite()
         {
             // Built once and shared; it is rebuilt only if Unity destroys the sprite.
-            if (_tick != (UnityEngine.Object)null)
+            if (_tick != null)
                 return _tick;
             var tex = new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = "FentetorChestTick" };
             tex.filterMode = FilterMode.Bilinear;

@@ -94,7 +94,7 @@ namespace ZaltaVio
         {
             // The cached facts are checked first; a destroyed or invalid view rejects the chest.
             if (!facts.Built || facts.View == null || !facts.View.IsValid()) return false;
-            var z = facts.View.GetZDO();
+            var zdo = facts.View.GetZDO();
             if (facts.Piece.GetCreator() == 0L) return false; // never built by anyone (shipwreck chests)
             if ((facts.Cart || facts.Ship) && !rules.CartsShips) return false;
             // A private chest counts only when the rules allow personal storage and the player
@@ -104,7 +104,7 @@ namespace ZaltaVio
             if (chest.m_privacy == Container.PrivacySetting.Group) return false;
             // An empty BlockFlag turns this check off; otherwise a chest whose ZDO has that bool
             // set is left out.
-            if (!string.IsNullOrEmpty(rules.BlockFlag) && z.GetBool(rules.BlockFlag)) return false;
+            if (!string.IsNullOrEmpty(rules.BlockFlag) && zdo.GetBool(rules.BlockFlag)) return false;
             // The ward is consulted only for chests that check guard stones, and at the chest's
             // own position.
             if (chest.m_checkGuardStone && !PrivateArea.CheckAccess(chest.transform.position, 0, false, false)) return false;
