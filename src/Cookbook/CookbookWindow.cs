@@ -1052,7 +1052,7 @@ internal sealed class CookbookWindow
         field.customCaretColor = true;
         field.caretColor = Body;
         field.caretWidth = 2;
-        field.selectionColor = new Color(1f, 0.72f, 0.36f, 0.35f);
+        field.selectionColor = new Color(Gold.r, Gold.g, Gold.b, 0.35f);
         box.gameObject.SetActive(true);
 
         var clear = Text(box, "x", 22f, Dim, TextAlignmentOptions.Center);

@@ -4,8 +4,8 @@ namespace Cookbook
 {
     internal sealed class CookingBonus
     {
-        private const string Mastery = "fentetor.valheim.crafting";  // the crafting pack that can host Cooking Mastery
-        private const string Single = "fentetor.valheim.cookingmastery";
+        private const string CraftingPack = "fentetor.valheim.crafting";  // the crafting pack that can host Cooking Mastery
+        private const string Standalone = "fentetor.valheim.cookingmastery";
         private const string Prefix = "Cooking Mastery - ";     // Mastery's section prefix, only when it hosts
 
         // The player's Cooking skill and the factor it gives each value.
@@ -30,13 +30,13 @@ namespace Cookbook
             string prefix;
             // The standalone Cooking mod is checked first. The crafting pack is only asked when
             // that one is absent or not loaded.
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Single, out BepInEx.PluginInfo single) &&
-                single.Instance != null)
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Standalone, out BepInEx.PluginInfo standalone) &&
+                standalone.Instance != null)
             {
-                config = single.Instance.Config;    // standalone
+                config = standalone.Instance.Config;    // standalone
                 prefix = "";
             }
-            else if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Mastery, out BepInEx.PluginInfo pack) &&
+            else if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(CraftingPack, out BepInEx.PluginInfo pack) &&
                      pack.Instance != null && MasteryRunning(pack.Instance))
             {
                 config = pack.Instance.Config;      // same settings, other section names
@@ -81,9 +81,9 @@ namespace Cookbook
         {
             // Both the type and the method are looked up by name through reflection. If either is
             // absent, the module counts as not running.
-            var master = host.GetType().Assembly.GetType("CookingMastery.Plugin");
-            var running = host.GetType().GetMethod("IsRunning", new[] { typeof(System.Type) });
-            return master != null && running != null && (bool)running.Invoke(host, new object[] { master });
+            var masteryType = host.GetType().Assembly.GetType("CookingMastery.Plugin");
+            var isRunning = host.GetType().GetMethod("IsRunning", new[] { typeof(System.Type) });
+            return masteryType != null && isRunning != null && (bool)isRunning.Invoke(host, new object[] { masteryType });
         }
     }
 }

@@ -228,16 +228,16 @@ public class Plugin : FentetorModule
 			_craftingFood = _cookingRaised = false;
 			__state = -1;
 			if (!_craftTrainsCooking.Value) return;
-			var recipe = CraftRecipe(__instance)?.m_item?.m_itemData;
-			if (player == null || player != Player.m_localPlayer || !IsFood(recipe?.m_shared)) return;
+			var crafted = CraftRecipe(__instance)?.m_item?.m_itemData;
+			if (player == null || player != Player.m_localPlayer || !IsFood(crafted?.m_shared)) return;
 			_craftingFood = true;
-			__state = player.GetInventory().CountItems(recipe.m_shared.m_name); // count before, so a failed craft gives nothing
+			__state = player.GetInventory().CountItems(crafted.m_shared.m_name); // count before, so a failed craft gives nothing
 		}
 		static void Postfix(InventoryGui __instance, Player player, int __state)
 		{
 			if (!_craftingFood || _cookingRaised || __state < 0 || player == null) return;
-			var recipe = CraftRecipe(__instance)?.m_item?.m_itemData;
-			if (recipe == null || player.GetInventory().CountItems(recipe.m_shared.m_name) <= __state) return;
+			var crafted = CraftRecipe(__instance)?.m_item?.m_itemData;
+			if (crafted == null || player.GetInventory().CountItems(crafted.m_shared.m_name) <= __state) return;
 			// the craft raised no skill on its own, so train Cooking directly
 			player.RaiseSkill(Skills.SkillType.Cooking, MultiCrafting(__instance) ? __instance.m_multiCraftAmount : 1);
 		}
@@ -314,7 +314,7 @@ public class Plugin : FentetorModule
 			string text = crafting
 				? Number(value) + unit + "</color>" + Bonus(Number(v - value))
 				: Number(v) + unit + "</color>";
-			return line.Replace(tooltip, _ => _.Groups[1].Value + text, 1);
+			return line.Replace(tooltip, m => m.Groups[1].Value + text, 1);
 		}
 	}
 }
