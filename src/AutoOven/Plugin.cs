@@ -242,7 +242,7 @@ public partial class Plugin : FentetorModule
             view.InvokeRPC("RPC_AddFuel");
         }
         // say how much actually went in.
-        ((Character)user).Message(MessageHud.MessageType.Center, $"$msg_added {fuelName} x{n}" + (fromChests > 0 ? $" ({fromChests} from chests)" : ""));
+        user.Message(MessageHud.MessageType.Center, $"$msg_added {fuelName} x{n}" + (fromChests > 0 ? $" ({fromChests} from chests)" : ""));
         // Reports success and skips the original method, so no extra piece is added on top.
         __result = true;
         return false;
@@ -321,7 +321,7 @@ public partial class Plugin : FentetorModule
     {
         var chests = UsableChests(oven, _range.Value);
         // the input and fuel chest lists come from their own ranges, built only when needed.
-        List<Container>? raw = null;
+        List<Container>? inputChests = null;
         List<Container>? fuelChests = null;
         var slots = oven.m_slots.Length;
         if (_empty.Value)
@@ -347,7 +347,7 @@ public partial class Plugin : FentetorModule
                 // The bonus chance is the skill factor times the craft bonus chance; for example,
                 // factor 0.5 with chance 0.2 succeeds on random values below 0.1.
                 if (_xp.Value && !burnt && oven.m_canGiveBonusYield
-                    && UnityEngine.Random.value < ((Character)player).GetSkillFactor(oven.m_skill) * InventoryGui.instance.m_craftBonusChance)
+                    && UnityEngine.Random.value < player.GetSkillFactor(oven.m_skill) * InventoryGui.instance.m_craftBonusChance)
                 {
                     amount += InventoryGui.instance.m_craftBonusAmount;
                 }
@@ -373,7 +373,7 @@ public partial class Plugin : FentetorModule
                 ClearSlot(zdo, view, i);
                 if (_xp.Value && !burnt && oven.m_skill != Skills.SkillType.None)
                 {
-                    ((Character)player).RaiseSkill(oven.m_skill, 0.6f);
+                    player.RaiseSkill(oven.m_skill, 0.6f);
                 }
             }
         }
@@ -388,12 +388,12 @@ public partial class Plugin : FentetorModule
                     continue;
                 }
                 // The input chest list is built at most once per Run, on the first empty slot.
-                raw ??= UsableChests(oven, _inputRange.Value);
+                inputChests ??= UsableChests(oven, _inputRange.Value);
                 // every input of the oven's own conversion table.
                 var doughs = StoreRules.InputNames(oven.m_conversion, c => c.m_from);
                 // Takes one matching input from the chests; when none remains, the loop stops and
                 // the other empty slots wait.
-                if (!StoreRules.TakeOne(raw, item =>
+                if (!StoreRules.TakeOne(inputChests, item =>
                         item.m_dropPrefab != null && doughs.Contains(StoreRules.NameOf(item.m_dropPrefab)), out var input))
                 {
                     break;
@@ -403,7 +403,7 @@ public partial class Plugin : FentetorModule
                 view.InvokeRPC("RPC_AddItem", input.m_dropPrefab.name, input.m_cheated);
                 if (_xp.Value && oven.m_skill != Skills.SkillType.None)
                 {
-                    ((Character)Player.m_localPlayer).RaiseSkill(oven.m_skill, 0.4f);
+                    Player.m_localPlayer.RaiseSkill(oven.m_skill, 0.4f);
                 }
             }
         }
@@ -494,7 +494,7 @@ public partial class Plugin : FentetorModule
     private static List<Container> UsableChests(CookingStation oven, Vector3? player, float handRange, float range)
     {
         // The local player's ID decides which private chests count.
-        var player_id = Game.instance.GetPlayerProfile().GetPlayerID();
+        var playerId = Game.instance.GetPlayerProfile().GetPlayerID();
         var pos = oven.transform.position;
         var ownBounds = BoundsOf(oven);
         // A centre-distance prefilter: with range 10, centres within 20 m pass on to the exact
@@ -531,7 +531,7 @@ public partial class Plugin : FentetorModule
             }
             // Private chests count only when the local player built them; group chests never
             // count.
-            if (c.m_privacy == Container.PrivacySetting.Private && piece.GetCreator() != player_id)
+            if (c.m_privacy == Container.PrivacySetting.Private && piece.GetCreator() != playerId)
             {
                 continue;
             }

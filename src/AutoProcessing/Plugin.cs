@@ -317,12 +317,12 @@ namespace AutoProcessing
       if (!File.Exists(old)) return;
       // SaveOnConfigSet is off and nothing here saves, so binding the old file's keys to read them
       // never writes to that file.
-      ConfigFile w = new ConfigFile(old, false) { SaveOnConfigSet = false };
+      ConfigFile windmillConfig = new ConfigFile(old, false) { SaveOnConfigSet = false };
       Settings settings = PerKind[Kind.Windmill];
-      _windmillMultiplier.Value = w.Bind("Windmill", "Capacity multiplier", 2).Value;
-      settings.Speed.Value = w.Bind("Windmill", "Speed multiplier", 1f).Value;
-      settings.Fill.Value = w.Bind("General", "Fill from chests", true).Value;
-      settings.Empty.Value = w.Bind("General", "Store flour in chest", true).Value;
+      _windmillMultiplier.Value = windmillConfig.Bind("Windmill", "Capacity multiplier", 2).Value;
+      settings.Speed.Value = windmillConfig.Bind("Windmill", "Speed multiplier", 1f).Value;
+      settings.Fill.Value = windmillConfig.Bind("General", "Fill from chests", true).Value;
+      settings.Empty.Value = windmillConfig.Bind("General", "Store flour in chest", true).Value;
     }
 
     // Which kind of station this is, from its prefab name; null for the ones left alone.
@@ -792,13 +792,13 @@ namespace AutoProcessing
         // The saved time-away sap lives on the root's ZDO, so it is read and written only by the
         // root's owner.
         int away = nview.IsOwner() ? Mathf.FloorToInt(z.GetFloat(SapAwayKey, 0)) : 0;
-        ItemDrop.ItemData shared = extractor.m_spawnItem.m_itemData;
+        ItemDrop.ItemData itemData = extractor.m_spawnItem.m_itemData;
         // At most one stack per pass. For example, 11 from the root plus 30 saved, with a stack
         // size of 50, gives 41. The 11 come from the root first, and the other 30 from the saved
         // amount.
-        int stack = Mathf.Min(taken + away, Mathf.Max(1, shared.m_shared.m_maxStackSize));
+        int stack = Mathf.Min(taken + away, Mathf.Max(1, itemData.m_shared.m_maxStackSize));
         if (stack <= 0) return;
-        int total = stack * Game.instance.ScaleDrops(shared, 1);
+        int total = stack * Game.instance.ScaleDrops(itemData, 1);
         GameObject item = extractor.m_spawnItem.gameObject;
         Container chest = StoreRules.PickOutputChest(UsableChests(extractor.transform.position), item, total);
         if (chest == null || !chest.GetInventory().AddItem(item, total))

@@ -69,14 +69,14 @@ namespace AutoRepair
             }
             foreach (var part in (_prices.Value ?? "").Split(','))
             {
-                var item = part.Trim();
+                var entry = part.Trim();
                 // The price is the last space-separated word, so biome names may contain spaces;
                 // an entry without a space or with a non-number is ignored.
-                var space = item.LastIndexOf(' ');
-                if (space <= 0 || !int.TryParse(item.Substring(space + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out var price)) continue;
+                var space = entry.LastIndexOf(' ');
+                if (space <= 0 || !int.TryParse(entry.Substring(space + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out var price)) continue;
                 // Names are compared without spaces and in lower case, so "blackforest" and "Black
                 // Forest" both match.
-                var i = Array.IndexOf(names, item.Substring(0, space).Replace(" ", "").ToLowerInvariant());
+                var i = Array.IndexOf(names, entry.Substring(0, space).Replace(" ", "").ToLowerInvariant());
                 if (i >= 0) Prices[i] = Math.Max(0, price);
             }
         }

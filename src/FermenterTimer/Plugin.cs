@@ -71,8 +71,7 @@ public class Plugin : FentetorModule
             {
                 // An exposed barrel or one without a roof does not progress, so the countdown
                 // would be misleading and a warning is shown instead.
-                bool noRoof = !HasRoof(__instance) || Exposed(__instance);
-                if (noRoof)
+                if (!HasRoof(__instance) || Exposed(__instance))
                     extra += "\n<color=orange>Not fermenting: needs a roof, timer restarts</color>";
                 else
                     extra += "\nReady in <color=yellow>" + Format(remaining) + "</color>";

@@ -103,7 +103,7 @@ namespace SapTimer
             else
             {
                 // Seconds since the extractor last recorded its time.
-                Single product = (Single)(ZNet.instance.GetTime() - new DateTime(zdo.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
+                Single elapsed = (Single)(ZNet.instance.GetTime() - new DateTime(zdo.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
                 Single unit = __instance.m_secPerUnit;
                 // Keeps the divisions below finite when the root does not regrow.
                 Single regrow = Mathf.Max(root.m_regenPerSec, 1e-6f);
@@ -116,7 +116,7 @@ namespace SapTimer
                 if (root.CanDrain(1f))
                 {
                     // The time left on the unit in progress.
-                    toNext = Mathf.Max(0f, unit - (zdo.GetFloat(ZDOVars.s_product, 0f) + Mathf.Max(0f, product)));
+                    toNext = Mathf.Max(0f, unit - (zdo.GetFloat(ZDOVars.s_product, 0f) + Mathf.Max(0f, elapsed)));
                 }
                 else
                 {
