@@ -59,15 +59,15 @@ internal static class ChestCounts
         // panel are skipped here.
         if (!craft || _inBuildPanel || elementRoot == null) return; // build panel goes through Hud instead
 
-        var vanilla = InventoryGui.instance;
+        var gui = InventoryGui.instance;
         // a selected recipe flagged m_requireOnlyOneIngredient hides the counts; the null checks
         // keep this from throwing when InventoryGui has no instance.
-        bool vanillaRecipe = vanilla != null && vanilla.m_selectedRecipe.Recipe != null && vanilla.m_selectedRecipe.Recipe.m_requireOnlyOneIngredient;
+        bool oneIngredientRecipe = gui != null && gui.m_selectedRecipe.Recipe != null && gui.m_selectedRecipe.Recipe.m_requireOnlyOneIngredient;
         // any failed condition still calls Set with 0, which hides an existing label instead of
         // leaving a stale number on a reused handle.
         bool show = __result && req?.m_resItem != null && player == Player.m_localPlayer
             && Plugin.ShowCounts.Value && Plugin.Crafting.Value
-            && !Linking.Recycling && !vanillaRecipe;
+            && !Linking.Recycling && !oneIngredientRecipe;
         // the greatest count over the item's qualities.
         Set(elementRoot, show ? CraftCount(player, req.m_resItem) : 0);
     }
@@ -117,14 +117,14 @@ internal static class ChestCounts
     // a crafting requirement — the greatest count of any single quality.
     private static int CraftCount(Player player, ItemDrop item)
     {
-        var data = item.m_itemData.m_shared;
+        var shared = item.m_itemData.m_shared;
         var area = Plugin.Here();
         int count = 0;
         // a craft uses a single quality, so qualities 1 to m_maxQuality are checked one by one: 3
         // at quality 1 and 2 carried plus 4 in chests at quality 2 shows 6, not 9.
-        for (int q = 1; q <= data.m_maxQuality; ++q)
-            count = Mathf.Max(count, Plugin.Own(player.m_inventory, data.m_name, q, true)
-                + Chests.Count(area, data.m_name, q, true));
+        for (int q = 1; q <= shared.m_maxQuality; ++q)
+            count = Mathf.Max(count, Plugin.Own(player.m_inventory, shared.m_name, q, true)
+                + Chests.Count(area, shared.m_name, q, true));
         return count;
     }
 

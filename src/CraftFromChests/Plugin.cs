@@ -33,7 +33,7 @@ namespace CraftFromChests
         /// The same flag string TakeCheckbox passes to its box, so the rules use the flag that box
         /// sets.
         /// </summary>
-        internal static readonly ChestRules Rules = new ChestRules { BlockFlag = "fentetor_notake" };
+        internal static readonly ChestRules Rules = new ChestRules { BlockFlag = ChestFlags.NoTake };
         /// <summary>
         /// A single Area object, refilled by Here on each call rather than made anew.
         /// </summary>

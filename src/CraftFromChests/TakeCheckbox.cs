@@ -28,7 +28,7 @@ namespace CraftFromChests
         /// scene.
         /// </summary>
         private static ChestCheckbox Box => _box ?? (_box = new ChestCheckbox(
-            "FentetorTakeFromCheckbox", "fentetor_notake", "Crafting", "Crafting takes from it", Tooltip));
+            ChestCheckbox.TakeName, SolveRa.ChestFlags.NoTake, "Crafting", "Crafting takes from it", Tooltip));
 
         /// <summary>The scene is gone; the box goes with it.</summary>
         internal static void Clear()

@@ -120,8 +120,8 @@ namespace CraftStorageCount
             _settingsBuild = _settings != null ? AccessTools.Property(_settings.PropertyType, "BuildingFromStorage") : null;
 
             Type recycle = AccessTools.TypeByName("RecycleTab.Plugin");
-            FieldInfo kept = recycle != null ? AccessTools.Field(recycle, "_active") : null;
-            _recycling = kept != null ? AccessTools.StaticFieldRefAccess<bool>(kept) : null;
+            FieldInfo activeField = recycle != null ? AccessTools.Field(recycle, "_active") : null;
+            _recycling = activeField != null ? AccessTools.StaticFieldRefAccess<bool>(activeField) : null;
             _failed = false;
             Forget();
             PatchModule(typeof(Plugin));
@@ -167,8 +167,8 @@ namespace CraftStorageCount
             }
             // Rows the game reports as not set up, rows for another player, and the recycle view
             // get 0, which hides the label.
-            bool count = __result && req?.m_resItem != null && player == Player.m_localPlayer && (_recycling == null || !_recycling());
-            Set(elementRoot, count ? Count(player, req.m_resItem) : 0);
+            bool show = __result && req?.m_resItem != null && player == Player.m_localPlayer && (_recycling == null || !_recycling());
+            Set(elementRoot, show ? Count(player, req.m_resItem) : 0);
         }
 
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.HideRequirement))]
@@ -416,31 +416,31 @@ namespace CraftStorageCount
         private static TMP_Text Create(Transform root)
         {
             Transform amount = root.Find("res_amount");
-            TMP_Text own = amount != null ? amount.GetComponent<TMP_Text>() : null;
-            if (own == null)
+            TMP_Text amountText = amount != null ? amount.GetComponent<TMP_Text>() : null;
+            if (amountText == null)
             {
                 return null;
             }
             // Parented beside res_amount, so it takes the row's font and moves with the row.
-            TMP_Text label = UnityEngine.Object.Instantiate(own, own.transform.parent);
+            TMP_Text label = UnityEngine.Object.Instantiate(amountText, amountText.transform.parent);
             label.name = LabelName;
             label.raycastTarget = false;
             label.color = Green;
             // Auto-sized, a notch smaller than the prefab's own number.
             label.enableAutoSizing = true;
             // Base size example: a fixed 20 gives auto-size limits of 9.4 to 17.4.
-            float max = own.enableAutoSizing ? own.fontSizeMax : own.fontSize;
+            float max = amountText.enableAutoSizing ? amountText.fontSizeMax : amountText.fontSize;
             label.fontSizeMin = max * 0.47f;
             label.fontSizeMax = max * 0.87f;
             label.alignment = TextAlignmentOptions.Bottom;
             label.text = "";
 
             // Wider and lower than the prefab's own column.
-            Vector2 size = own.rectTransform.sizeDelta;
+            Vector2 size = amountText.rectTransform.sizeDelta;
             label.rectTransform.sizeDelta = new Vector2(size.x * 1.26f, size.y * 0.8f);
             // Raised by 0.65 of the height while 0.8 tall, so it overlaps res_amount's top edge a
             // little.
-            label.rectTransform.anchoredPosition = own.rectTransform.anchoredPosition + new Vector2(0f, size.y * 0.65f);
+            label.rectTransform.anchoredPosition = amountText.rectTransform.anchoredPosition + new Vector2(0f, size.y * 0.65f);
             return label;
         }
     }
