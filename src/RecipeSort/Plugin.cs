@@ -59,13 +59,13 @@ namespace RecipeSort
         {
             ByKind = Config.Bind("Sorting", "Sort by kind", true,
                 "Group the list by kind of item, in the order of Kind order.");
-            KindOrder = Config.Bind("Sorting", "Kind order", "Weapons, Throwables, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other",
+            KindOrder = Config.Bind("Sorting", "Kind order", Kinds.DefaultOrder,
                 "The order of the kinds, separated by commas. Kinds left out come after, "
-                + "in this default order: " + "Weapons, Throwables, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other" + ".");
+                + "in this default order: " + Kinds.DefaultOrder + ".");
             // Runs only once, and only if the order still equals the older default, so a
             // hand-edited order is left alone.
-            if (FirstTime("throwables kind") && KindOrder.Value == "Weapons, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other")
-                KindOrder.Value = "Weapons, Throwables, Shields, Ammo, Armor, Utility, Tools, Food, Meads, Materials, Other";
+            if (FirstTime("throwables kind") && KindOrder.Value == Kinds.OldDefaultOrder)
+                KindOrder.Value = Kinds.DefaultOrder;
             ByBiome = Config.Bind("Sorting", "Sort by biome", true,
                 "Within a kind, items of earlier biomes first: Meadows, Black Forest, Swamp, Ocean, Mountains, Plains, Mistlands, "
                 + "Ashlands, Deep North. The biome comes from where an item's materials are found; items it cannot tell go last.");
@@ -295,7 +295,7 @@ namespace RecipeSort
             {
                 // Tiers of 99 and above always sort ascending, so they stay after the rest in both
                 // directions. Only the known tiers flip for Newest biome first.
-                if (a.Tier >= 99 || b.Tier >= 99 || !NewestFirst.Value) return a.Tier.CompareTo(b.Tier);
+                if (a.Tier >= Tiers.Unknown || b.Tier >= Tiers.Unknown || !NewestFirst.Value) return a.Tier.CompareTo(b.Tier);
                 return b.Tier.CompareTo(a.Tier);
             }
             if ((c = string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase)) != 0) return c;

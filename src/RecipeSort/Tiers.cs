@@ -460,15 +460,15 @@ internal static class Tiers
             if (plant?.m_grownPrefabs != null)
             {
                 // A grown plant's harvest counts at what planting it needs.
-                int pack = Needs(piece.m_resources, true);
+                int plantingTier = Needs(piece.m_resources, true);
                 foreach (GameObject stage in plant.m_grownPrefabs)
                 {
                     Pickable pickable = stage != null ? stage.GetComponent<Pickable>() : null;
                     if (pickable == null) continue;
-                    changed |= Lower(pickable.m_itemPrefab, pack);
+                    changed |= Lower(pickable.m_itemPrefab, plantingTier);
                     if (pickable.m_extraDrops?.m_drops != null)
                         foreach (DropTable.DropData extra in pickable.m_extraDrops.m_drops)
-                            changed |= Lower(extra.m_item, pack);
+                            changed |= Lower(extra.m_item, plantingTier);
                 }
             }
 

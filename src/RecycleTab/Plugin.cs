@@ -35,7 +35,7 @@ namespace RecycleTab
         // Inventory items assigned to a hotbar key or currently worn, filled per panel build
         private static readonly HashSet<ItemDrop.ItemData> Equipped = new();
         private static readonly HashSet<ItemDrop.ItemData> Hotbar = new();
-        private static readonly List<ItemDrop.ItemData> Temp = new();
+        private static readonly List<ItemDrop.ItemData> BoundItems = new();
 
         // Deep-north gear by name, mapped to the mould recipe behind it: recycling a piece of deep-north gear at quality 1 gives its mould back
         private static readonly Dictionary<string, Recipe> MouldRecipes = new();
@@ -160,10 +160,10 @@ namespace RecycleTab
             var name = station.gameObject.name.ToLowerInvariant();
             // Empty entries such as a trailing comma are skipped; otherwise Contains("") would
             // match every station and hide the tab everywhere.
-            foreach (var pos in (_excludedStations.Value ?? "").Split(','))
+            foreach (var entry in (_excludedStations.Value ?? "").Split(','))
             {
-                var el = pos.Trim().ToLowerInvariant();
-                if (el.Length > 0 && name.Contains(el)) return false;
+                var word = entry.Trim().ToLowerInvariant();
+                if (word.Length > 0 && name.Contains(word)) return false;
             }
             return true;
         }
@@ -232,9 +232,9 @@ namespace RecycleTab
             Equipped.Clear();
             foreach (var item in inventory.GetEquippedItems()) Equipped.Add(item);
             Hotbar.Clear();
-            Temp.Clear();
-            inventory.GetBoundItems(Temp);
-            foreach (var item in Temp) Hotbar.Add(item);
+            BoundItems.Clear();
+            inventory.GetBoundItems(BoundItems);
+            foreach (var item in BoundItems) Hotbar.Add(item);
 
             var station = player.GetCurrentCraftingStation();
             var list = new List<KeyValuePair<Recipe, ItemDrop.ItemData>>();
@@ -466,11 +466,11 @@ namespace RecycleTab
             var item = __instance.m_selectedRecipe.ItemData;
             var inventory = Player.m_localPlayer?.GetInventory();
             if (item == null || inventory == null) return true;
-            Temp.Clear();
-            inventory.GetBoundItems(Temp);
+            BoundItems.Clear();
+            inventory.GetBoundItems(BoundItems);
             // The hotbar list is refreshed here because the panel's sets may be stale by the time
             // the button is pressed.
-            if (!item.m_equipped && !Temp.Contains(item)) return true;
+            if (!item.m_equipped && !BoundItems.Contains(item)) return true;
 
             UnifiedPopup.Push(new YesNoPopup(
                 "Recycle item",

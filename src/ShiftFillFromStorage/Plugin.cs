@@ -69,8 +69,8 @@ namespace ShiftFillFromStorage
             // With BetterSmelter loaded, its prefixes are swapped for wrappers that only call them
             // while the player carries the item.
             Harmony harmony = ModuleHarmony;
-            MethodInfo add = AccessTools.Method(typeof(Smelter), "OnAddFuel");
-            MethodInfo ore = AccessTools.Method(typeof(Smelter), "OnAddOre");
+            MethodInfo addFuel = AccessTools.Method(typeof(Smelter), "OnAddFuel");
+            MethodInfo addOre = AccessTools.Method(typeof(Smelter), "OnAddOre");
             // The plugin check comes first because the prefix types are looked up by name only and
             // exist only while BetterSmelter is loaded.
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(BetterSmelterGuid))
@@ -82,18 +82,18 @@ namespace ShiftFillFromStorage
             {
                 // The unpatch must come before the wrapper is added, or BetterSmelter's bulk
                 // handling would run twice per press.
-                harmony.Unpatch(add, _betterFuelPrefix);
-                harmony.Patch(add, Hook(nameof(BetterFuelWrapper)));
+                harmony.Unpatch(addFuel, _betterFuelPrefix);
+                harmony.Patch(addFuel, Hook(nameof(BetterFuelWrapper)));
             }
             if (_betterOrePrefix != null)
             {
-                harmony.Unpatch(ore, _betterOrePrefix);
-                harmony.Patch(ore, Hook(nameof(BetterOreWrapper)));
+                harmony.Unpatch(addOre, _betterOrePrefix);
+                harmony.Patch(addOre, Hook(nameof(BetterOreWrapper)));
             }
             // Postfixes run after the game's own handling, so a press that added a held item is
             // already done when TryFill looks at it.
-            harmony.Patch(add, postfix: Hook(nameof(AddFuelPostfix)));
-            harmony.Patch(ore, postfix: Hook(nameof(AddOrePostfix)));
+            harmony.Patch(addFuel, postfix: Hook(nameof(AddFuelPostfix)));
+            harmony.Patch(addOre, postfix: Hook(nameof(AddOrePostfix)));
             _fermenterFromStorage = Config.Bind("Fermenter", "Fill from storage", true,
                 "Using an empty fermenter while you carry no mead base takes one from a nearby chest.");
             // A missing fermenter member disables only the fermenter part; the smelter patches
@@ -126,9 +126,9 @@ namespace ShiftFillFromStorage
             _oreRoom = Check(AccessTools.Method(supply, "SmelterOreRoom"), "SmelterOreRoom");
             _carriesOre = Check(AccessTools.Method(supply, "CarriesOre"), "CarriesOre");
             _suppliesAny = Check(AccessTools.Method(supply, "SuppliesAny"), "SuppliesAny");
-            Type llcfstorageprime = L("ContainerAccessService");
-            _busy = Check(AccessTools.Property(llcfstorageprime, "Busy"), "Busy");
-            _start = Check(AccessTools.Method(llcfstorageprime, "Start"), "Start");
+            Type accessService = L("ContainerAccessService");
+            _busy = Check(AccessTools.Property(accessService, "Busy"), "Busy");
+            _start = Check(AccessTools.Method(accessService, "Start"), "Start");
             Type operation = L("SupplyPaymentOperation");
             _operation = Check(AccessTools.Constructor(operation,
                 new[] { typeof(Player), L("SupplyTarget"), typeof(Vector3), typeof(float) }), "SupplyPaymentOperation()");
