@@ -10,7 +10,7 @@ namespace Cookbook
     public class Plugin : FentetorModule
     {
         public const string Guid = "fentetor.valheim.cookbook";
-        public new const string Name = "Fentetor's Cookbook";
+        public const string Name = "Fentetor's Cookbook";
         public const string Version = "1.0.0";
 
         internal static ConfigEntry<KeyCode> Key;

@@ -19,8 +19,8 @@ namespace CraftBatch
     [BepInPlugin(Guid, Name, Version)]
     public partial class Plugin : FentetorModule
     {
-        public new const string Guid = "fentetor.valheim.craftbatch";
-        public new const string Name = "Fentetor's Craft Batch";
+        public const string Guid = "fentetor.valheim.craftbatch";
+        public const string Name = "Fentetor's Craft Batch";
         public const string Version = "1.0.3";
 
         static ConfigEntry<int> _shiftAmount;
