@@ -106,7 +106,7 @@ internal static class StoreRules {
         ConfigFile cfg = config.File;
         string section = config.Standalone ? "Chest rules" : "Craft From Chests - Chest rules";
         _leaveOne = cfg.Bind(section, "Leave 1 in each chest", false,
-            "Crafting, building, filling by hand and the automated stations never take the last one of an item from a chest: a chest kept for one item (wood, iron, a mead) keeps one, so it stays that item'section chest. Off: all of it can be used.");
+            "Crafting, building, filling by hand and the automated stations never take the last one of an item from a chest: a chest kept for one item (wood, iron, a mead) keeps one, so it stays that item's chest. Off: all of it can be used.");
         _onlyMatching = cfg.Bind(section, "Only store into chests that already have it", false,
             "The automated stations put what they make only into a chest that already holds that item. Off: when no chest has it, it goes into the nearest chest with room. With no chest for it, fermenters, ovens, cooking stations, beehives and sap extractors keep it (food only drops just before it burns); smelters, kilns and the like drop it as in the game.");
     }
