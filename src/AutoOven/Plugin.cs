@@ -107,10 +107,10 @@ public partial class Plugin : FentetorModule
 
     private void Awake()
     {
-        // must run before the first Config.Bind.
         // Runs before the first Bind, so each entry reads the copied file instead of writing
         // defaults.
         MigrateConfig();
+        // must run before the first Config.Bind.
         StoreRules.BindRules(Config);
         _enabled = Config.Bind("General", "Enabled", true, "Ovens fill, fuel and empty themselves using the chests near them.");
         _range = Config.Bind("General", "Chest range (m)", 10f, new ConfigDescription("Output: baked food (and the frost foundry's gear) goes into chests up to this many meters from the oven (edge to edge).", new AcceptableValueRange<float>(1f, 30f)));
